@@ -1,0 +1,9 @@
+using System;
+
+namespace Riverheim.Pipeline
+{
+
+[AttributeUsage(AttributeTargets.Field)]
+public sealed class LaneAttribute: Attribute {}
+
+}

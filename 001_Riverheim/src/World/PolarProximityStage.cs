@@ -1,0 +1,39 @@
+using System;
+using Riverheim.Pipeline;
+using Riverheim.Util.Random;
+
+namespace Riverheim.World {
+[Producer("PolarProximity")]
+public class PolarProximityStage : IGeneratorStage<PolarProximityMap> {
+	public const string OUTPUT = "PolarProximity";
+
+	[Random("PolarProximityMap")]
+	public RandomDirectory random = null!;
+
+
+	[Config]
+	public PolarBeltConfig config;
+
+	public PolarProximityMap Compute() {
+		Noise.NoiseField noise = random.Noise2D(OUTPUT, config.noiseScale);
+
+		return new PolarProximityMap((pos, type) => {
+			double angle = Rmath.Atan2(pos.x, pos.y < 0 ? pos.y - config.offset : pos.y);
+			double radius = config.radius + Rmath.Sin(angle * 20) * 100;
+
+			double north = (pos + new Rfloat2(0, config.offset)).Length - radius;
+			double south = (pos - new Rfloat2(0, config.offset)).Length - radius;
+
+			double distance = type switch {
+				PolarProximityType.North => north,
+				PolarProximityType.South => south,
+				PolarProximityType.Any => Rmath.Max(north, south),
+				_ => throw new ArgumentOutOfRangeException()
+			};
+
+			double edgeLerp = distance / config.noiseAmplitude;
+			return distance + Rmath.Clamp01(edgeLerp * edgeLerp) * config.noiseAmplitude * noise.Sample(pos);
+		});
+	}
+}
+}

@@ -1,0 +1,8 @@
+namespace Skald.Server
+{
+    internal sealed class PanelSection
+    {
+        public string Topic;
+        public string Body;
+    }
+}
