@@ -1,4 +1,4 @@
-using Rmath;
+using static Riverheim.Util.Rmath;
 using Riverheim.Rendering;
 using Riverheim.Rendering.Rivers;
 using Riverheim.Util;

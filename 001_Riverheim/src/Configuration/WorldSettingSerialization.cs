@@ -5,8 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using UnityEngine;
-using Valheim.SettingsGui;
 
 namespace Riverheim.Configuration
 {

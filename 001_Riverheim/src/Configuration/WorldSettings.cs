@@ -3,7 +3,6 @@
  * two-argument constructor gives both arrays empty instances.
  */
 using System;
-using Valheim.SettingsGui;
 
 namespace Riverheim.Configuration
 {

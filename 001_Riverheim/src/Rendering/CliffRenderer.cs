@@ -7,7 +7,7 @@
  */
 using System;
 using Riverheim.Util;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Noise;
 

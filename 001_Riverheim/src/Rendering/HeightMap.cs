@@ -4,6 +4,7 @@
  */
 namespace Riverheim.Rendering
 {
+    [System.Serializable]
     public record HeightMap
     {
         public Rfloat2 range;

@@ -8,15 +8,7 @@ using Riverheim.Util.Tilings;
 
 namespace Riverheim.Rendering
 {
-    [Serializable]
-    public struct HeightMap
-    {
-        public Rfloat2 range;
-        public Rfloat2 resolution;
-        public double[,] data;
-    }
-
-    [Pipeline.Producer(outputType: OUTPUT)]
+    [Pipeline.Producer(OUTPUT)]
     public class HeightMapBuilder : Pipeline.IGeneratorStage<HeightMap>
     {
         public const string OUTPUT = "Rendering/HeightMap";

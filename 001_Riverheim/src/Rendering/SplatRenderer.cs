@@ -3,7 +3,7 @@ using Riverheim.Rendering.Splats;
 using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using Riverheim.Util.Interpolation;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Noise;
 using Riverheim.World.Splats;

@@ -2,7 +2,7 @@ using System;
 using Riverheim.Rendering.Rivers;
 using Riverheim.Util;
 using Riverheim.Util.Interpolation;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Noise;
 using Riverheim.Util.Tilings;

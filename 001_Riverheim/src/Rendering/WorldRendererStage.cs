@@ -4,7 +4,7 @@ using Riverheim.World;
 
 namespace Riverheim.Rendering
 {
-    [Pipeline.Producer(outputType: OUTPUT)]
+    [Pipeline.Producer(OUTPUT)]
     public class WorldRendererStage : Pipeline.IGeneratorStage<WorldRenderer>
     {
         public const string OUTPUT = "Rendering/WorldRenderer";

@@ -1,6 +1,7 @@
 using System;
 using Riverheim.Pipeline;
 using Riverheim.Util.Random;
+using Riverheim.Util.Random.Noise;
 using Riverheim.Util.Tilings;
 using Riverheim.World.Biomes;
 
@@ -26,7 +27,7 @@ public class ForestationStage : IGeneratorStage<TileData<InertFloat>> {
 	public TileData<InertFloat> heights = null!;
 	
 	public TileData<InertFloat> Compute() {
-		Noise.NoiseField noise = random
+		NoiseField noise = random
 			.BiasedNoise2D(OUTPUT, config.noiseScale)
 			.Fractal(config.noiseFractal);
 
@@ -62,7 +63,7 @@ public class ForestationStage : IGeneratorStage<TileData<InertFloat>> {
 	[Serializable]
 	public struct Config {
 		public double noiseScale;
-		public Noise.NoiseField.FractalConfig noiseFractal;
+		public NoiseField.FractalConfig noiseFractal;
 
 		public double marshBonus;
 		public double plainsRiverBonus;

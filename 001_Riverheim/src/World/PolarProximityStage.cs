@@ -1,8 +1,28 @@
 using System;
 using Riverheim.Pipeline;
 using Riverheim.Util.Random;
+using Riverheim.Util.Random.Noise;
 
 namespace Riverheim.World {
+public enum PolarProximityType {
+	North,
+	South,
+	Any
+}
+
+// Signed distance to the polar belt edge: positive inside the belt of the given pole.
+public delegate double PolarProximityMap(Rfloat2 pos, PolarProximityType type);
+
+// Two circles of the given radius, centred offset from the origin towards each pole; their rims
+// are displaced by noise up to noiseAmplitude.
+[Serializable]
+public struct PolarBeltConfig {
+	public double offset;
+	public double radius;
+	public double noiseScale;
+	public double noiseAmplitude;
+}
+
 [Producer("PolarProximity")]
 public class PolarProximityStage : IGeneratorStage<PolarProximityMap> {
 	public const string OUTPUT = "PolarProximity";
@@ -15,7 +35,7 @@ public class PolarProximityStage : IGeneratorStage<PolarProximityMap> {
 	public PolarBeltConfig config;
 
 	public PolarProximityMap Compute() {
-		Noise.NoiseField noise = random.Noise2D(OUTPUT, config.noiseScale);
+		NoiseField noise = random.Noise2D(OUTPUT, config.noiseScale);
 
 		return new PolarProximityMap((pos, type) => {
 			double angle = Rmath.Atan2(pos.x, pos.y < 0 ? pos.y - config.offset : pos.y);

@@ -19,7 +19,7 @@ using Riverheim.World.Tilings;
 namespace Riverheim.World
 {
     [Producer(OUTPUT)]
-    [Fork(Region.FORK)]
+    [Fork(RegionStage.FORK_DIMENSION)]
     public class TravelDistanceStage : IGeneratorStage<TileData<InertFloat>>
     {
         public const string OUTPUT = "TravelDistance";

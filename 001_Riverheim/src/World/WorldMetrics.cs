@@ -21,6 +21,20 @@ public class BiomeMetrics {
 	public double innerArea;
 }
 
+public struct LandmassMetrics {
+	public int count;
+	public double totalArea;
+	public double maxArea;
+	public double avgArea;
+	public double avgCompactness;
+}
+
+public struct RiverMetrics {
+	public int count;
+	public double maxLength;
+	public double avgLength;
+}
+
 public struct WorldMetrics {
 	public LandmassMetrics landmassMetrics;
 	public RiverMetrics riverMetrics;

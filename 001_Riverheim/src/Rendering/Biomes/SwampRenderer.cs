@@ -1,4 +1,5 @@
 using Riverheim.Util.Interpolation;
+using Riverheim.Util.Random;
 
 namespace Riverheim.Rendering.Biomes
 {

@@ -1,4 +1,4 @@
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 
 namespace Riverheim.Rendering.Rivers {
     public struct RiverPointData {

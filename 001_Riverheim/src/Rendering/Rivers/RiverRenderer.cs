@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using Riverheim.Util.Interpolation;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 using Riverheim.Util.Splines;
 using Riverheim.World.Rivers;
 

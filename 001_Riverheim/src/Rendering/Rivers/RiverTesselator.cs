@@ -4,6 +4,16 @@ using Riverheim.Util.Splines;
 using Riverheim.World.Rivers;
 
 namespace Riverheim.Rendering.Rivers {
+    /// <summary>
+    /// Step along a river's spline: width * blending * stepRatio, kept within [minStep, maxStep].
+    /// </summary>
+    [System.Serializable]
+    public struct TesselationConfig {
+        public double minStep;
+        public double maxStep;
+        public double stepRatio;
+    }
+
     public class RiverTesselator {
         public readonly struct Vertex {
             public readonly PolylineProgress splinePos;

@@ -2,7 +2,7 @@ using System;
 using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using static Riverheim.Util.Geometry.DistanceFunctions;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 
 namespace Riverheim.Rendering.Splats {
     public readonly struct CliffSplat : ISplat {

@@ -1,7 +1,7 @@
 using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using static Riverheim.Util.Geometry.DistanceFunctions;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Noise.Primitives;
 

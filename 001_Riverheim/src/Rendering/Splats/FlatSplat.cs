@@ -2,7 +2,7 @@ using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using static Riverheim.Util.Geometry.DistanceFunctions;
 using Riverheim.Util.Interpolation;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 
 namespace Riverheim.Rendering.Splats {
     public readonly struct FlatSplat : ISplat {

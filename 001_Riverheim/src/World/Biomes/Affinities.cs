@@ -12,7 +12,6 @@ using Riverheim.Util;
 using Riverheim.Util.Random;
 using Riverheim.Util.Tilings;
 using Riverheim.World.Biomes.Competitive;
-using Riverheim.World.Flags;
 using Riverheim.World.Height;
 using Riverheim.World.Rivers;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Riverheim.Pipeline;
 using Riverheim.Util;
-using Riverheim.Util.Data;
 using Riverheim.Util.Random;
 using Riverheim.Util.Tilings;
 using Riverheim.Util.Tilings.Containers;

@@ -1,7 +1,6 @@
 using System;
 using Riverheim.Pipeline;
 using Riverheim.Util;
-using Riverheim.Util.Data;
 using Riverheim.Util.Tilings;
 using Riverheim.World.Height;
 using Riverheim.World.Height.Mountains;
@@ -85,7 +84,7 @@ public class ConditionalBiomePlacementStage : IGeneratorStage<TileData<Biome>>
 
     bool IsMountain(Tile tile)
     {
-        if (region != Region.Core) return false;
+        if (region != Region.Main) return false;
 
         switch (config.mountainCriterion)
         {

@@ -6,6 +6,7 @@ using Riverheim.Util.Random.Primitives;
 using Riverheim.Util.Tilings;
 using Riverheim.Util.Tilings.Containers;
 using Riverheim.Util.Tilings.Processing;
+using Riverheim.World.Height.Mountains;
 using Riverheim.World.Rivers;
 
 namespace Riverheim.World.Height;
@@ -36,19 +37,19 @@ public class HeightSettlementStage: IGeneratorStage<TileData<InertFloat>> {
     public double polarTrenchWidth;
   }
 
-  [Resource(Tiling.RESOURCE)]
+  [Resource("Regions/Tiling")]
   public Tiling tiling;
 
   [Resource(HeightShapingStage.OUTPUT)]
   public TileData<InertFloat> input;
 
-  [Resource(PolarProximityMap.OUTPUT)]
+  [Resource(PolarProximityStage.OUTPUT)]
   public PolarProximityMap polarProximity;
 
   [Resource(FlagExtensionStage.OUTPUT)]
   public TileData<ExtendedTileFlags> flags;
 
-  [Resource(RiverPruningStage.OUTPUT)]
+  [Resource(RiverPruneStage.OUTPUT)]
   public TileData<RiverTile> prunedRivers;
 
   [Resource(MountainQualityStage.OUTPUT)]

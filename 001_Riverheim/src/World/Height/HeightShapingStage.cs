@@ -1,7 +1,7 @@
 using System;
 using Riverheim.Pipeline;
 using Riverheim.Util;
-using Riverheim.Util.ProfileUtility;
+using static Riverheim.Util.ProfileUtility;
 using Riverheim.Util.Tilings;
 using Riverheim.Util.Tilings.Containers;
 
@@ -60,17 +60,17 @@ public class HeightShapingStage: IGeneratorStage<TileData<InertFloat>> {
     }
   }
 
-  [Resource(Tiling.RESOURCE)]
+  [Resource("Regions/Tiling")]
   public Tiling tiling;
 
-  [Resource(DifferentialHeightMap.OUTPUT)]
+  [Resource(DifferentialHeightStage.OUTPUT)]
   public TileData<InertFloat> input;
 
   [Resource(FlagExtensionStage.OUTPUT)]
   public TileData<ExtendedTileFlags> flags;
 
   public TileData<InertFloat> Compute () {
-    return tiling.CreateData(tile => flags[tile].IsWater ?
+    return tiling.CreateData<InertFloat>(tile => flags[tile].IsWater ?
         Rmath.Clamp(config.water.Evaluate(input[tile]), commonConfig.oceanDepth, 0) :
         config.land.Evaluate(input[tile])
     );

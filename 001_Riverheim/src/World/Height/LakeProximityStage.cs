@@ -9,7 +9,7 @@ namespace Riverheim.World.Height;
 public class LakeProximityStage: IGeneratorStage<TileData<InertFloat>> {
   public const string OUTPUT = "Heights/LakeProximity";
 
-  [Resource(Tiling.RESOURCE)]
+  [Resource("Regions/Tiling")]
   public Tiling tiling;
 
   [Resource(FlagExtensionStage.OUTPUT)]

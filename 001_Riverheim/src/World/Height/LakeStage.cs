@@ -5,6 +5,8 @@ using Riverheim.Util.Random;
 using Riverheim.Util.Random.Noise;
 using Riverheim.Util.Tilings;
 using Riverheim.Util.Tilings.Containers;
+using Riverheim.World.Landmass;
+using Riverheim.World.Rivers;
 
 namespace Riverheim.World.Height;
 
@@ -38,10 +40,10 @@ public class LakeStage: IGeneratorStage<TileSet> {
     public double kCuriosity;
   }
 
-  [Resource(Tiling.RESOURCE)]
+  [Resource("Regions/Tiling")]
   public Tiling tiling;
 
-  [Resource(FlagStage.OUTPUT)]
+  [Resource(TileFlagStage.OUTPUT)]
   public TileData<TileFlags> flags;
 
   [Resource(CoastalProximityStage.OUTPUT)]
@@ -50,7 +52,7 @@ public class LakeStage: IGeneratorStage<TileSet> {
   [Resource(RiverCuriosityStage.OUTPUT)]
   public TileData<InertFloat> riverCuriosities;
 
-  [Resource(FlatlandStage.OUTPUT)]
+  [Resource(FlatlandsStage.OUTPUT)]
   public TileData<bool> flatlands;
 
   public TileSet Compute () {

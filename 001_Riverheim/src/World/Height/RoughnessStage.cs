@@ -8,7 +8,7 @@ namespace Riverheim.World.Height;
 public class RoughnessStage: IGeneratorStage<TileData<HeightUtility.Roughness>> {
   public const string OUTPUT = "Heights/Roughness";
 
-  [Resource(Tiling.RESOURCE)]
+  [Resource("Regions/Tiling")]
   public Tiling tiling;
 
   [Resource(HeightSettlementStage.OUTPUT)]

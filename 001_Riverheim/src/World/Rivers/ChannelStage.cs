@@ -16,6 +16,12 @@ namespace Riverheim.World.Rivers {
 	using Riverheim.Util.Tilings.Containers;
 	using Riverheim.Pipeline;
 
+	// A strait cut along a fault line between two partitions, from ocean to ocean.
+	public struct Channel {
+		public TileList path;
+		public double width;
+	}
+
 	[Producer(OUTPUT)]
 	[Fork("Region")]
 	public class ChannelStage : IGeneratorStage<Channel[]> {

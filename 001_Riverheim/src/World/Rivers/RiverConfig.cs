@@ -34,4 +34,44 @@ namespace Riverheim.World.Rivers {
 
         public RegionalConfig<Riverheim.World.Rivers.RiverSplineBuilder.Config> splines;
     }
+
+    [System.Serializable]
+    public struct PrecipitationConfig {
+        public double noiseScale;
+        public double variability;
+        public double spawnMinRadius;
+        public double spawnMaxRadius;
+        public double basinContribution;
+        public double minimum;
+    }
+
+    /// <summary>
+    /// River width from discharge: scale * discharge^power + offset, never below zero.
+    /// </summary>
+    [System.Serializable]
+    public struct RiverWidthConfig {
+        public double scale;
+        public double power;
+        public double offset;
+    }
+
+    [System.Serializable]
+    public struct RiverCuriosityConfig {
+        public double sourceMult;
+        public double sourceMinLength;
+        public double sourceMaxLength;
+
+        public double proximityMult;
+        public double proximityScanRange;
+        public double proximityDifferentBasinsMultiplier;
+        public double proximityMinRatio;
+        public double proximityMaxRatio;
+
+        public double angleMult;
+        public double angleMinDegrees;
+        public double angleMaxDegrees;
+        public double angleNormWidth;
+
+        public double smoothingRange;
+    }
 }

@@ -12,6 +12,13 @@ using Riverheim.World.Landmass;
 
 namespace Riverheim.World.Rivers
 {
+    // A coastal tile where a river reaches the sea, and the ocean tile it flows into.
+    public struct RiverOrigin
+    {
+        public int tileId;
+        public int seawardTileId;
+    }
+
     [Producer(OUTPUT)]
     [Fork("Region")]
     public class RiverOriginFinder : IGeneratorStage<List<RiverOrigin>>

@@ -18,6 +18,13 @@ using Riverheim.Util.Splines;
 
 namespace Riverheim.World.Rivers
 {
+    // A finished river: its spline and the vertex data along it.
+    public class River
+    {
+        public Spline spline = null!;
+        public PolylineData<RiverVertexData> data = null!;
+    }
+
     /// <summary>
     /// Reads river polyline data (vertices and metadata), samples values from the polyline,
     /// resamples the polylines, meanders them, and creates new splines.

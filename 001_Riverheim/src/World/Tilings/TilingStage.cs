@@ -13,6 +13,14 @@ using Riverheim.Util.Tilings;
 
 namespace Riverheim.World.Tilings
 {
+    // One layer of Poisson-disc vertices, all within boundingRadius of the origin.
+    public struct WorldVertices
+    {
+        public InertFloat2[] vertices;
+        public double spacing;
+        public double boundingRadius;
+    }
+
     [Producer(TILING, MESH)]
     public class MainTilingStage : IGeneratorStage<(Tiling, TriangleMesh)>
     {
@@ -31,7 +39,7 @@ namespace Riverheim.World.Tilings
     }
 
     [Producer(TILING, MAPPING)]
-    [Fork(Region.FORK)]
+    [Fork(RegionStage.FORK_DIMENSION)]
     public class RegionTilingStage : IGeneratorStage<(Tiling, SubtilingMapping)>
     {
         public const string TILING = "Regions/Tiling";

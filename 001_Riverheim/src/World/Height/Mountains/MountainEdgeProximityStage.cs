@@ -29,7 +29,7 @@ public class MountainEdgeProximityStage: IGeneratorStage<TileData<InertFloat>> {
     public double trimNoiseMagnitude;
   }
 
-  [Resource(Tiling.RESOURCE)]
+  [Resource("Regions/Tiling")]
   public Tiling tiling;
 
   [Resource(HeightShapingStage.OUTPUT)]
