@@ -1,5 +1,6 @@
 using System;
 using Riverheim.Pipeline;
+using Riverheim.Util;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Noise;
 

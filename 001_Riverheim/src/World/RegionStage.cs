@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Riverheim.Pipeline;
+using Riverheim.Util;
 using Riverheim.Util.Random;
 using Riverheim.Util.Tilings;
 using Riverheim.Util.Tilings.Containers;

@@ -1,4 +1,5 @@
 using System;
+using Riverheim.Util;
 using Riverheim.Util.Random;
 
 namespace Riverheim.Rendering.Biomes

@@ -1,4 +1,5 @@
 using System;
+using Riverheim.Util;
 
 namespace Riverheim.Rendering.Biomes
 {

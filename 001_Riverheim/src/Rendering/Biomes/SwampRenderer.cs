@@ -1,3 +1,4 @@
+using Riverheim.Util;
 using Riverheim.Util.Interpolation;
 using Riverheim.Util.Random;
 

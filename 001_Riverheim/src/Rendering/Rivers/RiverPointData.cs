@@ -1,3 +1,4 @@
+using Riverheim.Util;
 using static Riverheim.Util.ProfileUtility;
 
 namespace Riverheim.Rendering.Rivers {

@@ -30,7 +30,7 @@ public static class HeightUtility {
     return mod;
   }
 
-  public static Roughness ComputeRoughness (Tile tile, TileData<InertFloat> heights) {
+  public static Roughness ComputeRoughness (this Tile tile, TileData<InertFloat> heights) {
     // copied some from https://github.com/scipy/scipy/blob/v1.7.2/scipy/ndimage/filters.py#L1369-L1510 to verify
     var variance = 0.0d;
     var laplacian = 0.0d;

@@ -4,6 +4,7 @@
  * minimum.
  */
 namespace Riverheim.World.Rivers {
+	using Riverheim.Util;
 	using Riverheim.Util.Random;
 	using Riverheim.Util.Random.Noise;
 	using Riverheim.Util.Tilings;

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 namespace Riverheim.World.Rivers {
+	using Riverheim.Util;
 	using Riverheim.Util.Mathematics;
 	using static Riverheim.Util.Mathematics.Functions;
 	using Riverheim.Util.Tilings;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Riverheim.Util;
 
 namespace Riverheim.World.Rivers
 {

@@ -4,6 +4,7 @@
  * given id always yields the same crag.
  */
 using System;
+using Riverheim.Util;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Primitives;
 

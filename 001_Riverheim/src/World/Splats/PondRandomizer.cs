@@ -3,6 +3,7 @@
  * configured range.
  */
 using System;
+using Riverheim.Util;
 using Riverheim.Util.Random;
 using Riverheim.Util.Random.Primitives;
 

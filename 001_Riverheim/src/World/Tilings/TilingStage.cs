@@ -7,6 +7,7 @@
  */
 using System.Linq;
 using Riverheim.Pipeline;
+using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using Riverheim.Util.Random;
 using Riverheim.Util.Tilings;
