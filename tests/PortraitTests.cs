@@ -1,25 +1,45 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
 using Host;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
 {
-    public class PortraitTests
+    /// <summary>The plug-ins loaded once into this process by the host's loader, with every log line kept.</summary>
+    public sealed class LoadedPlugins
     {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "portrait-" + Guid.NewGuid().ToString("N"));
+        public readonly List<string> Lines = new List<string>();
+
+        public LoadedPlugins()
+        {
+            Paths.SetRoot(Root);
+            BepInEx.Logging.Logger.LogEvent += (level, source, text) => { lock (Lines) Lines.Add(text); };
+            PluginLoader.LoadAll(AppContext.BaseDirectory);
+        }
+
+        public bool Logged(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
+    }
+
+    [Collection("Game")]
+    public class PortraitTests : IClassFixture<LoadedPlugins>
+    {
+        readonly LoadedPlugins m_host;
+
+        public PortraitTests(LoadedPlugins host) { m_host = host; }
+
         [Fact]
         public void HostLoadsThePortraitPluginAndItsAwakeSetsUp()
         {
-            string root = Path.Combine(Path.GetTempPath(), "portrait-" + Guid.NewGuid().ToString("N"));
-            Paths.SetRoot(root);
-            var lines = new System.Collections.Generic.List<string>();
-            BepInEx.Logging.Logger.LogEvent += (level, source, text) => { lock (lines) lines.Add(text); };
+            string root = m_host.Root;
+            var lines = m_host.Lines;
 
-            var started = PluginLoader.LoadAll(AppContext.BaseDirectory);
-
-            Assert.Contains(started, p => p.Info.GUID == "miriza.valheim.portraitcapture");
+            Assert.Contains(PluginLoader.Plugins, p => p.Info.GUID == "miriza.valheim.portraitcapture");
             Assert.True(Directory.Exists(Path.Combine(root, "GF4Portraits")));
             lock (lines)
             {
@@ -29,6 +49,36 @@ namespace Tests
             string cfg = File.ReadAllText(Path.Combine(root, "config", "miriza.valheim.portraitcapture.cfg"));
             foreach (string key in new[] { "[Upload]", "Enabled = true", "Url = https://", "Key = ", "[Auto]", "AppearanceDebounceSeconds = 30", "[MIRIZA Server]", "AllowedEndpoints = " })
                 Assert.Contains(key, cfg);
+        }
+
+        [Fact]
+        public void F8RejectsABlackPreview()
+        {
+            var go = new GameObject("AzuEPI_PlayerPreviewImg", typeof(RawImage));
+            go.GetComponent<RawImage>().texture = new RenderTexture(64, 64, 24);
+            try
+            {
+                Commands.Run("key F8");
+                Program.Frame(0.02f);
+                Assert.True(m_host.Logged("AzuEPI preview exists but does not contain a valid visible portrait yet."));
+            }
+            finally { UnityEngine.Object.Destroy(go); }
+        }
+
+        [Fact]
+        public void F8SavesThePlayersPreviewLocally()
+        {
+            Player player = Player.SpawnLocal("Test Viking");
+            try
+            {
+                Commands.Run("key F8");
+                Program.Frame(0.02f);
+                Assert.True(m_host.Logged("PORTRAIT LOCAL PASS [F8 MANUAL]"));
+                Assert.True(m_host.Logged("Portrait upload skipped [F8 MANUAL]: current session is not an allowed MIRIZA Valheim endpoint."));
+                string file = Directory.GetFiles(Path.Combine(m_host.Root, "GF4Portraits"), "MIRIZA_portrait_Test Viking_*.png").Single();
+                Assert.Equal(0x89, File.ReadAllBytes(file)[0]);
+            }
+            finally { UnityEngine.Object.Destroy(player.gameObject); Player.m_localPlayer = null; Program.Frame(0.02f); }
         }
     }
 }
