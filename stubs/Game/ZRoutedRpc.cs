@@ -117,6 +117,7 @@ public partial class ZRoutedRpc
     {
         if (!m_functions.TryGetValue(data.m_methodHash, out Delegate f)) return;
         var args = new List<object> { data.m_senderPeerID };
+        data.m_parameters.SetPos(0);
         ZRpc.Deserialize(f, 1, data.m_parameters, args);
         try { f.DynamicInvoke(args.ToArray()); }
         catch (TargetInvocationException e) { ZLog.Log("Exception in routed call: " + e.InnerException); }
