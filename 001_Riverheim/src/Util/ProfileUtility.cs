@@ -79,7 +79,7 @@ namespace Riverheim.Util {
 
                 // A height outside the range from zero to limit has no matching distance, so it
                 // maps to zero.
-                if (!Within(height, Range.From(0, config.limit)))
+                if (!Within(height, Rmath.Range.From(0, config.limit)))
                     return 0;
 
                 // Undoes the exponential: height 5 with limit 10 gives Log(0.5) / nlog2 = 1, and 5

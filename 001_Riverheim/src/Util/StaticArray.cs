@@ -34,6 +34,11 @@ namespace Riverheim.Util {
             this.count = count;
         }
 
+        public StaticArray(T[] items) : this(items.Length) {
+            for (int i = 0; i < items.Length; i++)
+                this[i] = items[i];
+        }
+
         public T this[int index]
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Riverheim.Util.VectorMath;
 
 namespace Riverheim.Util.Geometry
 {

@@ -48,7 +48,7 @@ public static class Functions {
     return x + (end - start) * magnitude * PolySinglet(Rmath.InverseLerp(x, start, end));
   }
 
-  public static double[] Softmax (double[] values, double temperature = 1.0) {
+  public static double[] Softmax (this double[] values, double temperature = 1.0) {
     double max = double.MinValue;
     foreach (double v in values)
       if (max < v)

@@ -34,6 +34,20 @@ namespace Riverheim.Util.Tilings {
             this.Generate();
         }
 
+        /// <summary>
+        /// Cells of side minSpacing/√2 hold at most one point, and a point closer than minSpacing
+        /// lies at most two cells away, so neighbours reach two cells.
+        /// </summary>
+        private SquareGrid<int> InitGrid(double boundingRadius, double minSpacing)
+            => new SquareGrid<int>(boundingRadius, minSpacing / Rmath.Sqrt(2), 2, -1);
+
+        private void AddPoint(Rfloat2 p) {
+            points.Add(p);
+            if (grid.GetCell(p) is RectangularGrid<int>.Cell cell)
+                cell.Data = points.Count - 1;
+            active.Add(points.Count - 1);
+        }
+
         public List<Rfloat2> GetPoints()
             => points;
 
