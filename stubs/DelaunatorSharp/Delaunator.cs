@@ -74,6 +74,11 @@ namespace DelaunatorSharp
         // For each point, one triangle of the final triangulation around it, or -1.
         private readonly int[] pointTriangle;
         private int last;
+        // reused by each insertion
+        private readonly List<int> cavity = new List<int>();
+        private readonly List<(int t, int k)> boundary = new List<(int t, int k)>();
+        private readonly Dictionary<int, int> byFirst = new Dictionary<int, int>();
+        private readonly List<int> created = new List<int>();
 
         public Delaunator(IPoint[] points)
         {
@@ -99,10 +104,10 @@ namespace DelaunatorSharp
             for (int t = 0; t < alive.Count; t++)
             {
                 if (!alive[t]) continue;
-                int g = verts.IndexOf(ghost, 3 * t, 3) - 3 * t;
-                if (g >= 0)
+                if (IsGhost(t))
                 {
                     // ghost triangle (a, b, inf): the hull runs b -> a counter-clockwise
+                    int g = Corner(t, ghost);
                     hull[verts[3 * t + (g + 2) % 3]] = verts[3 * t + (g + 1) % 3];
                     continue;
                 }
@@ -143,20 +148,22 @@ namespace DelaunatorSharp
             {
                 if (pointTriangle[p] < 0) continue;
                 // walk counter-clockwise around p; a hull point's fan starts after the outside
-                var fan = new List<int>();
-                int start = pointTriangle[p], t = start;
+                int start = pointTriangle[p];
+                for (int prev = Previous(start, p); !IsGhost(prev) && prev != pointTriangle[p]; prev = Previous(start, p))
+                    start = prev;
+                var corners = new List<IPoint>();
+                int t = start;
                 do
                 {
-                    fan.Add(t);
-                    int k = Corner(t, p);
-                    t = nbrs[3 * t + (k + 1) % 3];
+                    if (!IsGhost(t)) corners.Add(center(verts[3 * t], verts[3 * t + 1], verts[3 * t + 2]));
+                    t = nbrs[3 * t + (Corner(t, p) + 1) % 3];
                 } while (t != start);
-                int open = fan.FindIndex(IsGhost);
-                if (open >= 0) fan = fan.Skip(open + 1).Concat(fan.Take(open)).ToList();
-                yield return new VoronoiCell(p, fan.Where(f => !IsGhost(f))
-                    .Select(f => center(verts[3 * f], verts[3 * f + 1], verts[3 * f + 2])).ToArray());
+                yield return new VoronoiCell(p, corners.ToArray());
             }
         }
+
+        /// <summary>The triangle before t, clockwise around its corner p.</summary>
+        private int Previous(int t, int p) => nbrs[3 * t + (Corner(t, p) + 2) % 3];
 
         private IPoint Circumcenter(int a, int b, int c)
         {
@@ -255,7 +262,7 @@ namespace DelaunatorSharp
         /// whether p lies outside its hull edge (or on the edge itself).</summary>
         private bool Conflicts(int t, int p)
         {
-            int g = verts.IndexOf(ghost, 3 * t, 3) - 3 * t;
+            int g = IsGhost(t) ? Corner(t, ghost) : -1;
             if (g >= 0)
             {
                 int a = verts[3 * t + (g + 1) % 3], b = verts[3 * t + (g + 2) % 3];
@@ -305,9 +312,12 @@ namespace DelaunatorSharp
             }
 
             // the cavity: all triangles in conflict with p, reached from the seed
-            var cavity = new List<int> { seed };
+            cavity.Clear();
+            boundary.Clear();
+            byFirst.Clear();
+            created.Clear();
+            cavity.Add(seed);
             alive[seed] = false;
-            var boundary = new List<(int t, int k)>();
             for (int i = 0; i < cavity.Count; i++)
             {
                 int t = cavity[i];
@@ -325,14 +335,12 @@ namespace DelaunatorSharp
             }
 
             // connect each boundary edge (a, b) to p: new triangle (p, a, b)
-            var byFirst = new Dictionary<int, int>();
-            var created = new List<int>();
             foreach (var (t, k) in boundary)
             {
                 int a = verts[3 * t + (k + 1) % 3], b = verts[3 * t + (k + 2) % 3];
                 int outer = nbrs[3 * t + k];
                 int nt = AddTriangle(p, a, b);
-                Link(nt, 0, outer, Array.IndexOf(new[] { nbrs[3 * outer], nbrs[3 * outer + 1], nbrs[3 * outer + 2] }, t));
+                Link(nt, 0, outer, nbrs[3 * outer] == t ? 0 : nbrs[3 * outer + 1] == t ? 1 : 2);
                 byFirst[a] = nt;
                 created.Add(nt);
             }

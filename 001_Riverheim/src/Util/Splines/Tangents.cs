@@ -19,7 +19,7 @@ namespace Riverheim.Util.Splines
             for (var k = 0; k < points.Count - 1; k++)
                 knotIntervals[k] = Rmath.Pow(Rfloat2.Distance(points[k + 1], points[k]), alpha);
 
-            for (var k = 0; k < points.Count - 1; k++)
+            for (var k = 0; k < points.Count; k++)
             {
                 if (k == 0)
                     tangents[k] = points[k + 1] - points[k];
