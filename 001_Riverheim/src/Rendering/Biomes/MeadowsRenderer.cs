@@ -1,4 +1,6 @@
 using System;
+using Riverheim.Util;
+using Riverheim.Util.Random;
 
 namespace Riverheim.Rendering.Biomes
 {

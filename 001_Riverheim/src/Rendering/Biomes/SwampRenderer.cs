@@ -1,4 +1,6 @@
+using Riverheim.Util;
 using Riverheim.Util.Interpolation;
+using Riverheim.Util.Random;
 
 namespace Riverheim.Rendering.Biomes
 {

@@ -1,4 +1,5 @@
-using Riverheim.Util.ProfileUtility;
+using Riverheim.Util;
+using static Riverheim.Util.ProfileUtility;
 
 namespace Riverheim.Rendering.Rivers {
     public struct RiverPointData {

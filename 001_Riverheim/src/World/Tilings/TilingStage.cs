@@ -7,12 +7,21 @@
  */
 using System.Linq;
 using Riverheim.Pipeline;
+using Riverheim.Util;
 using Riverheim.Util.Geometry;
 using Riverheim.Util.Random;
 using Riverheim.Util.Tilings;
 
 namespace Riverheim.World.Tilings
 {
+    // One layer of Poisson-disc vertices, all within boundingRadius of the origin.
+    public struct WorldVertices
+    {
+        public InertFloat2[] vertices;
+        public double spacing;
+        public double boundingRadius;
+    }
+
     [Producer(TILING, MESH)]
     public class MainTilingStage : IGeneratorStage<(Tiling, TriangleMesh)>
     {
@@ -31,7 +40,7 @@ namespace Riverheim.World.Tilings
     }
 
     [Producer(TILING, MAPPING)]
-    [Fork(Region.FORK)]
+    [Fork(RegionStage.FORK_DIMENSION)]
     public class RegionTilingStage : IGeneratorStage<(Tiling, SubtilingMapping)>
     {
         public const string TILING = "Regions/Tiling";
