@@ -268,7 +268,8 @@ public partial class ZNet : MonoBehaviour
         m_routedRpc.RemovePeer(peer);
         m_zdoMan.RemovePeer(peer.m_uid);
         string who = peer.m_server ? "server " + peer.m_playerName : peer.m_playerName;
-        ZLog.Log($"Peer left: {who} ({peer.m_uid}) from {peer.m_socket.GetEndPointString()}");
+        ZLog.Log(peer.IsReady() ? $"Peer left: {who} ({peer.m_uid}) from {peer.m_socket.GetEndPointString()}"
+            : "Connection closed before joining: " + peer.m_socket.GetEndPointString());
         peer.Dispose();
         if (peer.m_server && m_connectionStatus <= ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
     }
