@@ -16,7 +16,7 @@ namespace Tests
         const string Key = "test-key";
         readonly string m_dir = Path.Combine(Path.GetTempPath(), "portrait-jobs-" + Guid.NewGuid().ToString("N"));
         readonly List<Proc> m_procs = new List<Proc>();
-        int m_serverPort;
+        int m_serverPort, m_receiverPort;
 
         public void Dispose() { foreach (Proc p in m_procs) p.Dispose(); }
 
@@ -27,22 +27,27 @@ namespace Tests
             return p;
         }
 
-        /// <summary>The receiver, a server, and a client "Test Viking" whose portrait config points at both.</summary>
+        /// <summary>The receiver and a dedicated server; then a client "Test Viking" per call, its portrait config pointing at both.</summary>
         Proc StartClient(string key = Key, int debounce = 1)
         {
-            int receiverPort = FreePort();
-            m_serverPort = FreePort();
-            Start("Receiver.dll", $"--portrait-port {receiverPort} --portrait-key {Key} --dir {m_dir}/received").WaitFor("Listening on");
-            Start("Host.dll", $"--root {m_dir}/server --server Jobs --seed 1 --port {m_serverPort}");
-            WriteConfig(Path.Combine(m_dir, "client"), $"http://127.0.0.1:{receiverPort}/valheim-portrait/upload", key, debounce, m_serverPort);
-            return Start("Host.dll", $"--root {m_dir}/client --connect 127.0.0.1:{m_serverPort} --player \"Test Viking\"");
+            if (m_serverPort == 0)
+            {
+                m_receiverPort = FreePort();
+                m_serverPort = FreePort();
+                Start("Receiver.dll", $"--portrait-port {m_receiverPort} --portrait-key {Key} --dir {m_dir}/received").WaitFor("Listening on");
+                Start("Host.dll", $"--root {m_dir}/server --server Jobs --seed 1 --port {m_serverPort}").WaitFor("Server 'Jobs' started");
+            }
+            string root = Path.Combine(m_dir, "client-" + m_procs.Count);
+            WriteConfig(root, key, debounce);
+            return Start("Host.dll", $"--root {root} --connect 127.0.0.1:{m_serverPort} --player \"Test Viking\"");
         }
 
-        static void WriteConfig(string root, string url, string key, int debounce, int serverPort)
+        void WriteConfig(string root, string key, int debounce)
         {
             Directory.CreateDirectory(Path.Combine(root, "config"));
             File.WriteAllText(Path.Combine(root, "config", "miriza.valheim.portraitcapture.cfg"),
-                $"[Upload]\nUrl = {url}\nKey = {key}\n[Auto]\nAppearanceDebounceSeconds = {debounce}\n[MIRIZA Server]\nAllowedEndpoints = 127.0.0.1:{serverPort}\n");
+                $"[Upload]\nUrl = http://127.0.0.1:{m_receiverPort}/valheim-portrait/upload\nKey = {key}\n" +
+                $"[Auto]\nAppearanceDebounceSeconds = {debounce}\n[MIRIZA Server]\nAllowedEndpoints = 127.0.0.1:{m_serverPort}\n");
         }
 
         static int FreePort()
@@ -56,7 +61,76 @@ namespace Tests
 
         byte[] Received() => File.ReadAllBytes(Path.Combine(m_dir, "received", "portraits", "Test Viking.png"));
 
-        static byte[] Saved(string line) => File.ReadAllBytes(line.Substring(line.IndexOf(": ", line.IndexOf("PORTRAIT LOCAL PASS")) + 2).Split(" (")[0]);
+        /// <summary>The PNG that a "PORTRAIT LOCAL PASS [...]: PATH (WxH, N bytes)" line names.</summary>
+        static byte[] Saved(string line) => File.ReadAllBytes(line.Split("]: ")[1].Split(" (")[0]);
+
+        [Fact]
+        public void ClientJoiningAnAllowedServerUploadsItsFirstPortrait()
+        {
+            Proc client = StartClient();
+            client.WaitFor("MIRIZA session gate: connected=127.0.0.1:" + m_serverPort + " | allowed=true");
+            client.WaitFor("PORTRAIT HTTPS UPLOAD PASS [AUTO INITIAL]: 200 OK | character=Test Viking | response=ok");
+            Assert.Equal(Saved(client.WaitFor("PORTRAIT LOCAL PASS [AUTO INITIAL]")), Received());
+        }
+
+        [Fact]
+        public void EquippingAHelmetUploadsANewPortraitAfterTheDebounce()
+        {
+            Proc client = StartClient();
+            client.WaitFor("AUTO INITIAL PORTRAIT PASS.");
+            client.Send("equip helmet");
+            client.WaitFor("Visual appearance changed. Automatic portrait debounce restarted: 1 s.");
+            client.WaitFor("PORTRAIT HTTPS UPLOAD PASS [AUTO APPEARANCE]: 200 OK");
+            byte[] appearance = Saved(client.WaitFor("PORTRAIT LOCAL PASS [AUTO APPEARANCE]"));
+            Assert.Equal(appearance, Received());
+            Assert.NotEqual(Saved(client.WaitFor("PORTRAIT LOCAL PASS [AUTO INITIAL]")), appearance);
+        }
+
+        [Fact]
+        public void AppearanceRevertedBeforeTheDebounceCancelsTheUpload()
+        {
+            Proc client = StartClient(debounce: 3);
+            client.WaitFor("AUTO INITIAL PORTRAIT PASS.");
+            client.Send("equip helmet");
+            client.WaitFor("Visual appearance changed.");
+            client.Send("unequip helmet");
+            client.WaitFor("Appearance returned to the last uploaded fingerprint; automatic upload cancelled.");
+        }
+
+        [Fact]
+        public void F8OnAJoinedClientSavesAndUploads()
+        {
+            Proc client = StartClient();
+            client.WaitFor("MIRIZA endpoint verified.");
+            client.Send("key F8");
+            client.WaitFor("PORTRAIT HTTPS UPLOAD PASS [F8 MANUAL]: 200 OK");
+            Assert.Equal(Saved(client.WaitFor("PORTRAIT LOCAL PASS [F8 MANUAL]")), Received());
+        }
+
+        [Fact]
+        public void UploadWithAWrongOrEmptyKeyKeepsTheLocalPng()
+        {
+            Proc wrong = StartClient(key: "wrong-key");
+            Proc empty = StartClient(key: "");
+            wrong.WaitFor("Portrait upload failed [AUTO INITIAL] for Test Viking: The remote server returned an error: (403) Forbidden. | response=bad key. Local PNG kept.");
+            Assert.NotEmpty(Saved(wrong.WaitFor("PORTRAIT LOCAL PASS [AUTO INITIAL]")));
+            empty.WaitFor("Portrait upload skipped: Upload/Key is empty. Local PNG kept.");
+            Assert.NotEmpty(Saved(empty.WaitFor("PORTRAIT LOCAL PASS [AUTO INITIAL]")));
+            Assert.False(File.Exists(Path.Combine(m_dir, "received", "portraits", "Test Viking.png")));
+        }
+
+        [Fact]
+        public void ListenServersOwnPlayerKeepsTheGateClosedAndF8SavesLocally()
+        {
+            m_serverPort = FreePort();
+            WriteConfig(Path.Combine(m_dir, "listen"), Key, 1);
+            Proc host = Start("Host.dll", $"--root {m_dir}/listen --server Jobs --seed 1 --port {m_serverPort} --player \"Test Viking\"");
+            host.WaitFor("MIRIZA session gate: connected=local/server | allowed=false");
+            host.Send("key F8");
+            Assert.NotEmpty(Saved(host.WaitFor("PORTRAIT LOCAL PASS [F8 MANUAL]")));
+            host.WaitFor("Portrait upload skipped [F8 MANUAL]: current session is not an allowed MIRIZA Valheim endpoint. Local PNG kept.");
+            Assert.False(host.Has("AUTO INITIAL"));
+        }
 
         [Fact]
         public void F8WithoutAPlayerFindsNoPreview()

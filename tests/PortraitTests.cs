@@ -64,21 +64,5 @@ namespace Tests
             }
             finally { UnityEngine.Object.Destroy(go); }
         }
-
-        [Fact]
-        public void F8SavesThePlayersPreviewLocally()
-        {
-            Player player = Player.SpawnLocal("Test Viking");
-            try
-            {
-                Commands.Run("key F8");
-                Program.Frame(0.02f);
-                Assert.True(m_host.Logged("PORTRAIT LOCAL PASS [F8 MANUAL]"));
-                Assert.True(m_host.Logged("Portrait upload skipped [F8 MANUAL]: current session is not an allowed MIRIZA Valheim endpoint."));
-                string file = Directory.GetFiles(Path.Combine(m_host.Root, "GF4Portraits"), "MIRIZA_portrait_Test Viking_*.png").Single();
-                Assert.Equal(0x89, File.ReadAllBytes(file)[0]);
-            }
-            finally { UnityEngine.Object.Destroy(player.gameObject); Player.m_localPlayer = null; Program.Frame(0.02f); }
-        }
     }
 }
