@@ -18,7 +18,11 @@ namespace Tests
         readonly List<Proc> m_procs = new List<Proc>();
         int m_serverPort, m_receiverPort;
 
-        public void Dispose() { foreach (Proc p in m_procs) p.Dispose(); }
+        public void Dispose()
+        {
+            foreach (Proc p in m_procs) p.Dispose();
+            try { Directory.Delete(m_dir, true); } catch (IOException) { }
+        }
 
         Proc Start(string dll, string args)
         {
