@@ -10,8 +10,16 @@ using Xunit;
 namespace Tests
 {
     /// <summary>A server and its clients as separate host processes over 127.0.0.1.</summary>
-    public class NetTests
+    public class NetTests : IDisposable
     {
+        readonly List<string> m_roots = new List<string>();
+
+        public void Dispose()
+        {
+            foreach (string root in m_roots)
+                try { Directory.Delete(root, true); } catch (IOException) { }
+        }
+
         /// <summary>A host process started with these options; its output lines are kept.</summary>
         sealed class HostRun : IDisposable
         {
@@ -53,9 +61,10 @@ namespace Tests
             }
         }
 
-        static string NewRoot(string allowedEndpoints = null)
+        string NewRoot(string allowedEndpoints = null)
         {
             string root = Path.Combine(Path.GetTempPath(), "net-" + Guid.NewGuid().ToString("N"));
+            m_roots.Add(root);
             Directory.CreateDirectory(Path.Combine(root, "config"));
             if (allowedEndpoints != null)
                 File.WriteAllText(Path.Combine(root, "config", "miriza.valheim.portraitcapture.cfg"), "[MIRIZA Server]\nAllowedEndpoints = " + allowedEndpoints + "\n");
