@@ -40,11 +40,11 @@ public partial class WorldGenerator
     {
     }
 
-    /// <summary>Land between 0 and 1 (below 0.05 is sea), falling off past the world's edge.</summary>
+    /// <summary>Land between 0 and 1 (below about 0.25 is sea), falling off past the world's edge.</summary>
     float BaseHeight(float wx, float wy)
     {
         float x = wx + m_offsetX, y = wy + m_offsetY;
-        float h = 0.5f + 0.3f * MathF.Sin(x * 0.0017f) * MathF.Cos(y * 0.0013f) + 0.15f * MathF.Sin((x + y) * 0.0061f);
+        float h = 0.45f + 0.35f * MathF.Sin(x * 0.0017f) * MathF.Cos(y * 0.0013f) + 0.15f * MathF.Sin((x + y) * 0.0061f);
         float edge = MathF.Sqrt(wx * wx + wy * wy) / worldSize;
         return edge > 1f ? h - (edge - 1f) * 10f : h;
     }
@@ -53,7 +53,7 @@ public partial class WorldGenerator
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         float h = BaseHeight(wx, wy);
-        if (h < oceanLevel + 0.03f) return Heightmap.Biome.Ocean;
+        if (h < oceanLevel + 0.23f) return Heightmap.Biome.Ocean;
         float dist = MathF.Sqrt(wx * wx + wy * wy);
         if (wy > 8000f) return Heightmap.Biome.DeepNorth;
         if (wy < -8000f) return Heightmap.Biome.AshLands;
@@ -72,7 +72,7 @@ public partial class WorldGenerator
         mask = Color.black;
         float h = BaseHeight(wx, wy);
         float scale = biome == Heightmap.Biome.Mountain ? 120f : biome == Heightmap.Biome.Swamp ? 10f : 40f;
-        return waterLevel + (h - 0.05f) * scale;
+        return waterLevel + (h - 0.25f) * scale;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

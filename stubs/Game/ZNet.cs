@@ -234,7 +234,7 @@ public partial class ZNet : MonoBehaviour
     }
 
     /// <summary>The id of a player's profile: one per character name, the same in every session.</summary>
-    static long ProfileID(string playerName) => playerName.GetStableHashCode() & 0x7fffffffL;
+    internal static long ProfileID(string playerName) => playerName.GetStableHashCode() & 0x7fffffffL;
 
     void RPC_RefPos(ZRpc rpc, Vector3 pos)
     {
