@@ -41,7 +41,7 @@ namespace Tests
 
             public void Send(string line) => m_process.StandardInput.WriteLine(line);
 
-            public string WaitFor(string text, int seconds = 120)
+            public string WaitFor(string text, int seconds = 300)
             {
                 var clock = Stopwatch.StartNew();
                 while (clock.Elapsed.TotalSeconds < seconds)

@@ -20,8 +20,8 @@ namespace Host
                     world.m_seed = options.Seed;
                     world.SaveWorldMetaData(DateTime.Now);
                 }
-                ZNet net = ZNet.StartServer(world, options.Port, options.ServerWorld, options.Player == null);
                 WorldGenerator.Initialize(world);
+                ZNet net = ZNet.StartServer(world, options.Port, options.ServerWorld, options.Player == null);
                 if (options.Player != null) net.SpawnPlayer(options.Player);
             }
             else if (options.Connect != null)
