@@ -214,5 +214,52 @@ namespace Skald.Client
             }
             return new Vector2(source.rect.width + 4f, 0f);
         }
+
+        /// <summary>
+        /// Widens the row's backing panel by one step to the left, so the button added there sits on it.
+        /// </summary>
+        static void Widen(Transform parent, float step)
+        {
+            var rect = parent as RectTransform;
+            if (rect == null || step <= 0f) return;
+            rect.sizeDelta += new Vector2(step, 0f);
+            rect.anchoredPosition -= new Vector2(step * (1f - rect.pivot.x), 0f);
+        }
+
+        /// <summary>
+        /// Skald's icon, drawn once at the size of the source's own: a gold ring around a bar, on clear.
+        /// </summary>
+        static Sprite Icon(Button source)
+        {
+            if (_icon != null) return _icon;
+
+            var sourceImage = source.GetComponent<Image>();
+            int size = sourceImage != null && sourceImage.sprite != null
+                ? Mathf.Clamp(Mathf.RoundToInt(sourceImage.sprite.rect.width), 16, 128) : 64;
+            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            tex.filterMode = FilterMode.Bilinear;
+            tex.wrapMode = TextureWrapMode.Clamp;
+            tex.hideFlags = HideFlags.HideAndDontSave;
+
+            float c = size / 2f, outer = size * 0.46f, inner = size * 0.34f;
+            for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
+                {
+                    float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(c, c));
+                    float ring = Mathf.Clamp01(Mathf.Min(outer - d, d - inner) + 0.5f);
+                    float bar = Mathf.Abs(y + 0.5f - c) < size * 0.08f && d < inner - size * 0.06f ? 1f : 0f;
+                    tex.SetPixel(x, y, new Color(0.89f, 0.70f, 0.25f, Mathf.Max(ring, bar)));
+                }
+            tex.Apply();
+            _icon = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
+            return _icon;
+        }
+
+        /// <summary>Tries to add the button each time the inventory opens, until it is there.</summary>
+        [HarmonyPatch(typeof(InventoryGui), "Show")]
+        static class ShowPatch
+        {
+            static void Postfix(InventoryGui __instance) => TryAdd(__instance);
+        }
     }
 }
