@@ -15,7 +15,7 @@ namespace Tests
     public class SkaldTests
     {
         /// <summary>A host process with Skald; its output lines are kept.</summary>
-        sealed class Run : IDisposable
+        internal sealed class Run : IDisposable
         {
             readonly Process m_process;
             readonly List<string> m_lines = new List<string>();
@@ -61,7 +61,7 @@ namespace Tests
         }
 
         /// <summary>A loader root whose Skald config announces at once and reports every 3 seconds (the server takes one every 2).</summary>
-        static string NewRoot()
+        internal static string NewRoot()
         {
             string root = Path.Combine(Path.GetTempPath(), "skald-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "config"));
@@ -70,7 +70,7 @@ namespace Tests
             return root;
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

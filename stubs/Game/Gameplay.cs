@@ -55,7 +55,7 @@ public partial class Game : MonoBehaviour
         Localization.instance = new Localization();
         Chat.instance = new GameObject("Chat").AddComponent<Chat>();
         MessageHud.instance = new GameObject("MessageHud").AddComponent<MessageHud>();
-        InventoryGui.instance = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        InventoryGui.instance = InventoryGui.Load();
         ZoneSystem.instance.Register();
         Chat.instance.Register();
         return instance;

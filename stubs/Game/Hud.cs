@@ -116,22 +116,27 @@ public partial class TextsDialog : MonoBehaviour
     List<TextInfo> m_texts = new List<TextInfo>();
     readonly List<string> m_listed = new List<string>();
 
-    /// <summary>Opens the dialog for this player: gathers the texts and lists their topics.</summary>
+    /// <summary>Opens the dialog for this player and lists the topics of the texts.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Player player)
     {
         gameObject.SetActive(true);
-        UpdateTextsList();
         FillTextList();
     }
 
-    /// <summary>Gathers the texts the player knows (none are known to the stand-in's player).</summary>
+    /// <summary>Gathers the texts the local player knows (read from runestones).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateTextsList() => m_texts.Clear();
+    public void UpdateTextsList()
+    {
+        m_texts.Clear();
+        foreach (KeyValuePair<string, string> t in Player.m_localPlayer?.GetKnownTexts() ?? new List<KeyValuePair<string, string>>())
+            m_texts.Add(new TextInfo(t.Key, t.Value));
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void FillTextList()
     {
+        UpdateTextsList();
         m_listed.Clear();
         foreach (TextInfo t in m_texts) m_listed.Add(t.m_topic);
     }
