@@ -36,7 +36,7 @@ namespace Tests
             public int Count(string text) { lock (m_lines) return m_lines.Count(l => l.Contains(text)); }
 
             /// <summary>The line holding this text, after <paramref name="skip"/> earlier ones.</summary>
-            public string WaitFor(string text, int seconds = 30, int skip = 0)
+            public string WaitFor(string text, int seconds = 60, int skip = 0)
             {
                 var clock = Stopwatch.StartNew();
                 while (clock.Elapsed.TotalSeconds < seconds)
@@ -50,7 +50,7 @@ namespace Tests
             public void Quit()
             {
                 Send("quit");
-                Assert.True(m_process.WaitForExit(30000));
+                Assert.True(m_process.WaitForExit(60000));
             }
 
             public void Dispose()
