@@ -234,7 +234,7 @@ public partial class ZNet : MonoBehaviour
     }
 
     /// <summary>The id of a player's profile: one per character name, the same in every session.</summary>
-    static long ProfileID(string playerName) => playerName.GetStableHashCode() & 0x7fffffffL;
+    internal static long ProfileID(string playerName) => playerName.GetStableHashCode() & 0x7fffffffL;
 
     void RPC_RefPos(ZRpc rpc, Vector3 pos)
     {
@@ -268,7 +268,8 @@ public partial class ZNet : MonoBehaviour
         m_routedRpc.RemovePeer(peer);
         m_zdoMan.RemovePeer(peer.m_uid);
         string who = peer.m_server ? "server " + peer.m_playerName : peer.m_playerName;
-        ZLog.Log($"Peer left: {who} ({peer.m_uid}) from {peer.m_socket.GetEndPointString()}");
+        ZLog.Log(peer.IsReady() ? $"Peer left: {who} ({peer.m_uid}) from {peer.m_socket.GetEndPointString()}"
+            : "Connection closed before joining: " + peer.m_socket.GetEndPointString());
         peer.Dispose();
         if (peer.m_server && m_connectionStatus <= ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
     }
