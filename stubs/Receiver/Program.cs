@@ -1,5 +1,6 @@
 // Stand-in for the servers the plug-ins upload to, on 127.0.0.1: the portrait receiver (POST of a raw PNG with
-// the upload key and the character's name in headers). Each part listens on a port of its own, set by its options.
+// the upload key and the character's name in headers) and the Discord webhook API (Discord.cs). Each part
+// listens on a port of its own, set by its options.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -25,9 +26,14 @@ namespace Receiver
                 Serve("http://127.0.0.1:" + int.Parse(port, CultureInfo.InvariantCulture) + "/", portraits.Handle);
                 started++;
             }
+            if (options.TryGetValue("--discord-port", out string discordPort))
+            {
+                new DiscordHandler(dir).Serve(int.Parse(discordPort, CultureInfo.InvariantCulture));
+                started++;
+            }
             if (started == 0)
             {
-                System.Console.Error.WriteLine("usage: Receiver --portrait-port PORT --portrait-key KEY [--dir DIR]");
+                System.Console.Error.WriteLine("usage: Receiver [--portrait-port PORT --portrait-key KEY] [--discord-port PORT] [--dir DIR]");
                 return 2;
             }
             Thread.Sleep(Timeout.Infinite);
