@@ -12,8 +12,24 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Skald in a server and its clients, each a host process over 127.0.0.1, started as the README says.</summary>
-    public class SkaldTests
+    public class SkaldTests : IDisposable
     {
+        readonly List<string> m_roots = new List<string>();
+
+        /// <summary>A new root of this test's, removed when the test ends.</summary>
+        string Root()
+        {
+            string root = NewRoot();
+            m_roots.Add(root);
+            return root;
+        }
+
+        public void Dispose()
+        {
+            foreach (string root in m_roots)
+                try { Directory.Delete(root, true); } catch (IOException) { }
+        }
+
         /// <summary>A host process with Skald; its output lines are kept.</summary>
         internal sealed class Run : IDisposable
         {
@@ -83,10 +99,10 @@ namespace Tests
         public void AClientHandshakesEarnsAStatAchievementAndIsFirstToReachABiome()
         {
             int port = FreePort();
-            string serverRoot = NewRoot();
+            string serverRoot = Root();
             using var server = new Run(serverRoot, $"--server Skaldheim --seed 7 --port {port}");
             server.WaitFor("started on 127.0.0.1");
-            using var client = new Run(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
 
             client.WaitFor("Server accepted the Skald handshake");
             server.WaitFor("Skald handshake with Bob (mod 0.4.0).");
@@ -118,7 +134,7 @@ namespace Tests
         [Fact]
         public void AWorldKeyUnlocksForTheWorldAndARestartKeepsIt()
         {
-            string root = NewRoot();
+            string root = Root();
             using (var host = new Run(root, $"--server Keyholm --seed 3 --port {FreePort()} --player Ann"))
             {
                 host.WaitFor("Server accepted the Skald handshake");
@@ -141,7 +157,7 @@ namespace Tests
         [Fact]
         public void TheCatalogueFileIsWrittenReadWithAnAddedEntryAndLeftAloneWhenBroken()
         {
-            string root = NewRoot();
+            string root = Root();
             string file = Path.Combine(root, "config", "Skald", "achievements.json");
             using (var first = new Run(root, $"--server Cat --seed 1 --port {FreePort()}"))
             {
