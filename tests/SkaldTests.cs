@@ -36,10 +36,11 @@ namespace Tests
             readonly Process m_process;
             readonly List<string> m_lines = new List<string>();
 
-            public Run(string root, string args)
+            public Run(string root, string args, string trustedCertificate = null)
             {
                 var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --root \"{root}\" {args}")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                if (trustedCertificate != null) info.Environment["SSL_CERT_FILE"] = trustedCertificate;
                 m_process = Process.Start(info);
                 m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
                 m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };

@@ -22,7 +22,8 @@ namespace Receiver
         readonly X509Certificate2 m_certificate;
         readonly string m_log;
         readonly HashSet<string> m_messages = new HashSet<string>();
-        long m_nextId = 1300000000000000000L;
+        // Ids as Discord makes them: milliseconds since 2015 shifted left 22 bits, so a restarted receiver makes new ones.
+        long m_nextId = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1420070400000L) << 22;
 
         /// <summary>The certificate a client trusts (PEM, for SSL_CERT_FILE): made on the first start, then reused.</summary>
         public string CertificatePath { get; }
