@@ -39,7 +39,7 @@ namespace Riverheim.Plugin {
         }
 
         public static CodeMatcher AdvanceToAfterZPackageConstructor(this CodeMatcher matcher, out CodeInstruction ld_ZPackage) {
-            matcher.MatchForward(true,
+            matcher.MatchEndForward(
                 new CodeMatch(instruction => instruction.opcode == OpCodes.Newobj && ((ConstructorInfo)instruction.operand).DeclaringType == typeof(ZPackage)),
                 new CodeMatch(instruction => instruction.IsStloc()));
 
@@ -53,7 +53,7 @@ namespace Riverheim.Plugin {
 
         public static CodeMatcher AdvanceToAfterWorldVersionWrite(this CodeMatcher matcher, out CodeInstruction ld_World) {
             ld_World = new CodeInstruction(OpCodes.Ldarg_0);
-            matcher.MatchForward(true,
+            matcher.MatchEndForward(
                 new CodeMatch(instruction => instruction.opcode == OpCodes.Callvirt && ((MethodInfo)instruction.operand).DeclaringType == typeof(ZPackage) && ((MethodInfo)instruction.operand).Name == "Write" && ((MethodInfo)instruction.operand).GetParameters()[0].ParameterType == typeof(int)));
             return matcher.Advance(1);
         }
@@ -94,7 +94,7 @@ namespace Riverheim.Plugin {
         }
 
         public static CodeMatcher AdvanceToAfterWorldGenVersionWrite(this CodeMatcher matcher) {
-            matcher.MatchForward(true,
+            matcher.MatchEndForward(
                 new CodeMatch(instruction => IsWorldGenVersionAccess(instruction, OpCodes.Ldfld)), 
                 new CodeMatch(instruction => IsZPackageCall(instruction, "Write", typeof(int))));
             if (matcher.IsInvalid) {
@@ -105,7 +105,7 @@ namespace Riverheim.Plugin {
         }
 
         public static CodeMatcher AdvanceToAfterWorldGenVersionRead(this CodeMatcher matcher) {
-            matcher.MatchForward(true,
+            matcher.MatchEndForward(
                 new CodeMatch(instruction => IsZPackageCall(instruction, "ReadInt")), 
                 new CodeMatch(instruction => IsWorldGenVersionAccess(instruction, OpCodes.Stfld)));
             if (matcher.IsInvalid) {
@@ -116,7 +116,7 @@ namespace Riverheim.Plugin {
         }
 
         public static CodeMatcher MatchBadVersionWorldConstructor(this CodeMatcher matcher, out Label label) {
-            matcher.MatchForward(false,
+            matcher.MatchStartForward(
                 new CodeMatch(instruction => instruction.IsLdarg()),
                 new CodeMatch(instruction => instruction.opcode == OpCodes.Ldc_I4_1 || instruction.Is(OpCodes.Ldc_I4, 1) || instruction.Is(OpCodes.Ldc_I4_S, 1)),
                 new CodeMatch(instruction => {
@@ -146,7 +146,7 @@ namespace Riverheim.Plugin {
         }
 
         public static CodeMatcher AdvanceToAfterDefaultWorldConstructor(this CodeMatcher matcher, out CodeInstruction ld_World) {
-            matcher.MatchForward(true, 
+            matcher.MatchEndForward( 
                 new CodeMatch(instruction => {
                     if (instruction.opcode != OpCodes.Newobj) {
                         return false;

@@ -14,6 +14,7 @@ using UnityEngine;
 using DebugLogger = Riverheim.Util.Debug.Logger;
 
 namespace Riverheim.Plugin;
+using World = global::World;
 
 [BepInPlugin(GUID, PLUGIN_NAME, PLUGIN_VERSION)]
 [BepInIncompatibility(GUID_UNSTABLE)]

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Riverheim.Configuration;
 
 namespace Riverheim.Plugin;
+using World = global::World;
 
 public static class WorldExtensions
 {
@@ -9,7 +10,7 @@ public static class WorldExtensions
     {
         if (world.m_name.StartsWith("RHEXP"))
         {
-            return new WorldSettings("builtin.experimental");
+            return new WorldSettings("builtin.experimental", ConfigManager.GetCurrentVersion("builtin.experimental"));
         }
 
         return ConfigManager.DefaultWorldSettings();
