@@ -20,7 +20,7 @@ namespace Tests
 
             public HostRun(string root, string args)
             {
-                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --root \"{root}\" {args}")
+                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(VanillaHost.Folder, "Host.dll")}\" --root \"{root}\" {args}")
                 {
                     RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
                 };

@@ -26,7 +26,7 @@ namespace Tests
 
         Proc Start(string dll, string args)
         {
-            var p = new Proc(Path.Combine(AppContext.BaseDirectory, dll), args);
+            var p = new Proc(Path.Combine(VanillaHost.Folder, dll), args);
             m_procs.Add(p);
             return p;
         }

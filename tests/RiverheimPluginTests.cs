@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Riverheim's jobs from the host's start: servers and clients as separate processes, with and without Riverheim.dll.</summary>
+    public class RiverheimPluginTests : IDisposable
+    {
+        const int GenerationSeconds = 400;
+        static readonly string[] Points = { "0 0", "-12000 0", "1000 2000", "-4000 -2000", "0 2000", "-2000 0", "8000 -4000", "2000 -8000" };
+
+        readonly string m_dir = Path.Combine(Path.GetTempPath(), "riverheim-" + Guid.NewGuid().ToString("N"));
+        readonly List<HostRun> m_runs = new List<HostRun>();
+
+        public void Dispose()
+        {
+            foreach (HostRun run in m_runs) run.Dispose();
+            try { Directory.Delete(m_dir, true); } catch (IOException) { }
+        }
+
+        /// <summary>A host started as the README says, from the folder with Riverheim.dll beside it, or from one without.</summary>
+        HostRun Start(string root, string args, bool riverheim = true)
+        {
+            string folder = riverheim ? AppContext.BaseDirectory : VanillaHost.Folder;
+            var run = new HostRun(Path.Combine(folder, "Host.dll"), $"--root \"{Path.Combine(m_dir, root)}\" {args}");
+            m_runs.Add(run);
+            return run;
+        }
+
+        /// <summary>The host's height and biome at each point, one answer a line.</summary>
+        static string[] Terrain(HostRun host)
+        {
+            foreach (string p in Points) { host.Send("height " + p); host.Send("biome " + p); }
+            return Points.SelectMany(p => new[] { host.WaitFor($"height {p}: "), host.WaitFor($"biome {p}: ") }).ToArray();
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void ServersGenerateRiverheimWorldsThatASaveKeepsAndAJoiningClientShares()
+        {
+            int port = FreePort();
+            HostRun server = Start("server", $"--server RiverTest --seed 12345 --port {port}");
+            HostRun experimental = Start("experimental", $"--server RHEXPTest --seed 777 --port {FreePort()}");
+
+            server.WaitFor("Generating world 'RiverTest'/12345 with preset: 'builtin.amur' v.2...");
+            server.WaitFor("[1 / ");
+            server.WaitFor("World generation completed in ", GenerationSeconds);
+            string[] terrain = Terrain(server);
+            Assert.EndsWith("Ocean", terrain[3]);
+            Assert.True(terrain.Where((_, i) => i % 2 == 1).Select(l => l.Split(": ")[1]).Distinct().Count() >= 4, string.Join("\n", terrain));
+            Assert.Contains(terrain, l => l.StartsWith("height") && float.Parse(l.Split(": ")[1], System.Globalization.CultureInfo.InvariantCulture) > 40f);
+            string config = File.ReadAllText(Path.Combine(m_dir, "server", "config", "dev.weldetia.riverheim.stable.cfg"));
+            Assert.Contains("Parallel generation = true", config);
+            Assert.Contains("Pipeline caching = false", config);
+
+            experimental.WaitFor("Generating world 'RHEXPTest'/777 with preset: 'builtin.experimental' v.0...");
+            experimental.WaitFor("World generation completed in ", GenerationSeconds);
+            Assert.NotEqual(terrain.Select(l => l.Split(": ")[1]), Terrain(experimental).Select(l => l.Split(": ")[1]));
+            experimental.Send("quit");
+
+            server.Send("save");
+            server.WaitFor("World saved");
+            server.Send("quit");
+            Assert.True(server.WaitForExit());
+
+            HostRun restarted = Start("server", $"--server RiverTest --port {port}");
+            restarted.WaitFor("Generating world 'RiverTest'/12345 with preset: 'builtin.amur' v.2...");
+            HostRun client = Start("client", $"--connect 127.0.0.1:{port} --player Alice");
+            restarted.WaitFor("World generation completed in ", GenerationSeconds);
+            Assert.Equal(terrain, Terrain(restarted));
+
+            client.WaitFor("Joining world 'RiverTest' with preset 'builtin.amur' v.2");
+            client.WaitFor("World generation completed in ", GenerationSeconds);
+            Assert.Equal(terrain, Terrain(client));
+
+            HostRun vanilla = Start("vanilla", $"--connect 127.0.0.1:{port} --player Bob", riverheim: false);
+            vanilla.WaitFor("Got connection error msg ErrorVersion");
+            restarted.WaitFor("Riverheim plugin version mismatch! Local version: 1.2.0, remote: ");
+        }
+
+        [Fact]
+        public void ARiverheimClientIsRefusedByAServerWithoutRiverheim()
+        {
+            int port = FreePort();
+            HostRun server = Start("vanilla", $"--server Plain --seed 5 --port {port}", riverheim: false);
+            server.WaitFor("started on");
+            HostRun client = Start("client", $"--connect 127.0.0.1:{port} --player Alice");
+            client.WaitFor("Riverheim plugin version mismatch! Local version: 1.2.0, remote: ");
+            client.WaitFor("Connection closed before joining");
+            Assert.DoesNotContain(client.Lines, l => l.Contains("Peer joined"));
+        }
+
+        [Fact]
+        public void AWorldFileWithAnUnknownPresetVersionLoadsAsBadVersionAndStopsTheServer()
+        {
+            var pkg = new ZPackage();
+            pkg.Write(-1);
+            pkg.Write("dev.weldetia.riverheim.stable");
+            pkg.Write(World.c_worldVersion);
+            pkg.WriteNumItems(2);
+            pkg.Write("preset");
+            pkg.Write("builtin.amur");
+            pkg.Write("preset.version");
+            pkg.Write(3);
+            pkg.Write("Future");
+            pkg.Write(99);
+            pkg.Write(World.c_worldGenVersion);
+            string worlds = Path.Combine(m_dir, "server", "worlds_local");
+            Directory.CreateDirectory(worlds);
+            File.WriteAllBytes(Path.Combine(worlds, "Future.fwl"), pkg.GetArray());
+
+            HostRun server = Start("server", $"--server Future --port {FreePort()}");
+            server.WaitFor("Unsupported preset version '3' for preset 'builtin.amur'");
+            server.WaitFor("Failed to load world with name \"Future\", data error BadVersion.");
+            Assert.True(server.WaitForExit());
+            Assert.Equal(1, server.ExitCode);
+        }
+
+        /// <summary>A host process; its output lines are kept.</summary>
+        sealed class HostRun : IDisposable
+        {
+            readonly Process m_process;
+            readonly List<string> m_lines = new List<string>();
+
+            public HostRun(string dll, string args)
+            {
+                var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
+                {
+                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+                };
+                m_process = Process.Start(info);
+                m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
+                m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
+                m_process.BeginOutputReadLine();
+                m_process.BeginErrorReadLine();
+            }
+
+            public string[] Lines { get { lock (m_lines) return m_lines.ToArray(); } }
+            public int ExitCode => m_process.ExitCode;
+
+            public void Send(string line) => m_process.StandardInput.WriteLine(line);
+
+            public string WaitFor(string text, int seconds = 60)
+            {
+                var clock = Stopwatch.StartNew();
+                while (clock.Elapsed.TotalSeconds < seconds)
+                {
+                    string found = Array.Find(Lines, l => l.Contains(text));
+                    if (found != null) return found;
+                    Thread.Sleep(50);
+                }
+                throw new Xunit.Sdk.XunitException($"no line with '{text}' in:\n" + string.Join("\n", Lines));
+            }
+
+            public bool WaitForExit() => m_process.WaitForExit(30000);
+
+            public void Dispose()
+            {
+                if (!m_process.HasExited) m_process.Kill(true);
+                m_process.Dispose();
+            }
+        }
+    }
+}
