@@ -38,7 +38,7 @@ namespace Tests
 
             public Run(string root, string args, string trustedCertificate = null)
             {
-                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --root \"{root}\" {args}")
+                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(VanillaHost.Folder, "Host.dll")}\" --root \"{root}\" {args}")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
                 if (trustedCertificate != null) info.Environment["SSL_CERT_FILE"] = trustedCertificate;
                 m_process = Process.Start(info);
