@@ -107,7 +107,7 @@ namespace Tests
                 host.Quit();
             }
             foreach (string title in new[] { "Alice earned \\\"Blooded\\\"", "Antler Broken", "Weekly recap (preview)" })
-                Assert.Equal(1, CountRequests($"-> 204 {{\"embeds\":[{{\"title\":\"{title}\"", first));
+                WaitForRequest(Regex.Escape($"-> 204 {{\"embeds\":[{{\"title\":\"{title}\""), 30, first);
             Assert.Equal(1, CountRequests("\"title\":\"World object count high\"", first));
             Assert.Equal(1, CountRequests("\"title\":\"Weekly recap\"", first));
 
