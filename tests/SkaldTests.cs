@@ -38,7 +38,7 @@ namespace Tests
 
             public Run(string root, string args)
             {
-                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --root \"{root}\" {args}")
+                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(VanillaHost.Folder, "Host.dll")}\" --root \"{root}\" {args}")
                 { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
                 m_process = Process.Start(info);
                 m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };

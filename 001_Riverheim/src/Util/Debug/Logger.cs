@@ -17,7 +17,7 @@ namespace Riverheim.Util.Debug
 
         private static Action<LogLevel, object> impl = (_, message) =>
         {
-            Console.WriteLine(message);
+            System.Console.WriteLine(message);
         };
 
         /// <summary>
