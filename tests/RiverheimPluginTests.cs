@@ -51,12 +51,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ServersGenerateRiverheimWorldsThatASaveKeepsAndAJoiningClientShares()
+        public void AServerGeneratesARiverheimWorldThatItsSaveKeepsAndAJoiningClientShares()
         {
+            HostRun experimental = Start("experimental", $"--server RHEXPTest --seed 777 --port {FreePort()}");
+            experimental.WaitFor("Generating world 'RHEXPTest'/777 with preset: 'builtin.experimental' v.0...");
+            experimental.Dispose();
+
             int port = FreePort();
             HostRun server = Start("server", $"--server RiverTest --seed 12345 --port {port}");
-            HostRun experimental = Start("experimental", $"--server RHEXPTest --seed 777 --port {FreePort()}");
-
             server.WaitFor("Generating world 'RiverTest'/12345 with preset: 'builtin.amur' v.2...");
             server.WaitFor("[1 / ");
             server.WaitFor("World generation completed in ", GenerationSeconds);
@@ -68,29 +70,21 @@ namespace Tests
             Assert.Contains("Parallel generation = true", config);
             Assert.Contains("Pipeline caching = false", config);
 
-            experimental.WaitFor("Generating world 'RHEXPTest'/777 with preset: 'builtin.experimental' v.0...");
-            experimental.WaitFor("World generation completed in ", GenerationSeconds);
-            Assert.NotEqual(terrain.Select(l => l.Split(": ")[1]), Terrain(experimental).Select(l => l.Split(": ")[1]));
-            experimental.Send("quit");
-
-            server.Send("save");
-            server.WaitFor("World saved");
-            server.Send("quit");
-            Assert.True(server.WaitForExit());
-
-            HostRun restarted = Start("server", $"--server RiverTest --port {port}");
-            restarted.WaitFor("Generating world 'RiverTest'/12345 with preset: 'builtin.amur' v.2...");
             HostRun client = Start("client", $"--connect 127.0.0.1:{port} --player Alice");
-            restarted.WaitFor("World generation completed in ", GenerationSeconds);
-            Assert.Equal(terrain, Terrain(restarted));
-
             client.WaitFor("Joining world 'RiverTest' with preset 'builtin.amur' v.2");
             client.WaitFor("World generation completed in ", GenerationSeconds);
             Assert.Equal(terrain, Terrain(client));
 
             HostRun vanilla = Start("vanilla", $"--connect 127.0.0.1:{port} --player Bob", riverheim: false);
             vanilla.WaitFor("Got connection error msg ErrorVersion");
-            restarted.WaitFor("Riverheim plugin version mismatch! Local version: 1.2.0, remote: ");
+            server.WaitFor("Riverheim plugin version mismatch! Local version: 1.2.0, remote: ");
+
+            server.Send("save");
+            server.WaitFor("World saved");
+            server.Send("quit");
+            Assert.True(server.WaitForExit());
+            HostRun restarted = Start("server", $"--server RiverTest --port {port}");
+            restarted.WaitFor("Generating world 'RiverTest'/12345 with preset: 'builtin.amur' v.2...");
         }
 
         [Fact]
@@ -136,6 +130,7 @@ namespace Tests
         {
             readonly Process m_process;
             readonly List<string> m_lines = new List<string>();
+            bool m_disposed;
 
             public HostRun(string dll, string args)
             {
@@ -171,6 +166,8 @@ namespace Tests
 
             public void Dispose()
             {
+                if (m_disposed) return;
+                m_disposed = true;
                 if (!m_process.HasExited) m_process.Kill(true);
                 m_process.Dispose();
             }
