@@ -176,7 +176,7 @@ public partial class ZNet : MonoBehaviour
         else
         {
             zpackage.Write(password);
-            zpackage.Write(ProfileID(m_playerName));
+            zpackage.Write(new PlayerProfile(m_playerName).GetPlayerID());
         }
         rpc.Invoke("PeerInfo", zpackage);
     }
@@ -229,12 +229,9 @@ public partial class ZNet : MonoBehaviour
     {
         Player player = Player.SpawnLocal(playerName);
         ZDO zdo = m_zdoMan.CreateNewZDO(player.transform.position, "Player".GetStableHashCode());
-        zdo.Set(ZDOVars.s_playerID, ProfileID(playerName));
+        zdo.Set(ZDOVars.s_playerID, new PlayerProfile(playerName).GetPlayerID());
         m_characterID = zdo.m_uid;
     }
-
-    /// <summary>The id of a player's profile: one per character name, the same in every session.</summary>
-    internal static long ProfileID(string playerName) => playerName.GetStableHashCode() & 0x7fffffffL;
 
     void RPC_RefPos(ZRpc rpc, Vector3 pos)
     {
