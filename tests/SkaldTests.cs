@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Skald in a server and its clients, each a host process over 127.0.0.1, started as the README says.</summary>
-    public class SkaldTests
+    public partial class SkaldTests
     {
         /// <summary>A host process with Skald; its output lines are kept.</summary>
         sealed class Run : IDisposable

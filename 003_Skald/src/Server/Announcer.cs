@@ -15,8 +15,11 @@ namespace Skald.Server
     {
         static readonly HashSet<long> ModdedPeers = new HashSet<long>();
 
-        /// <summary>This connection has proved it has Skald, so it may be told about Skald.</summary>
-        public static void MarkModded(long peerUid) => ModdedPeers.Add(peerUid);
+        /// <summary>This connection has proved it has Skald, so it may be told about Skald; the local player is shown locally.</summary>
+        public static void MarkModded(long peerUid)
+        {
+            if (ZNet.instance != null && ZNet.instance.GetPeer(peerUid) != null) ModdedPeers.Add(peerUid);
+        }
 
         /// <summary>Whoever has left is no longer in the announced set, so the set cannot grow with the server.</summary>
         public static void Retain(HashSet<long> connected) => ModdedPeers.RemoveWhere(uid => !connected.Contains(uid));
