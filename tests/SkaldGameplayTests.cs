@@ -18,9 +18,9 @@ namespace Tests
         public void ChatCommandsAnswerWhoAsksAndANonAdminsRecapIsRefusedWithTheDiagnosis()
         {
             int port = FreePort();
-            using var host = new Run(NewRoot(), $"--server Talkheim --seed 5 --port {port} --player Ann");
+            using var host = new Run(Root(), $"--server Talkheim --seed 5 --port {port} --player Ann");
             host.WaitFor("Server accepted the Skald handshake");
-            using var client = new Run(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
             client.WaitFor("Server accepted the Skald handshake");
 
             // The server answers one command a second from each player.
@@ -51,11 +51,11 @@ namespace Tests
         public void ADeathIsToldToEveryoneCountedByCauseAndKeptOverARestart()
         {
             int port = FreePort();
-            string root = NewRoot();
+            string root = Root();
             using (var host = new Run(root, $"--server Deathholm --seed 5 --port {port} --player Ann"))
             {
                 host.WaitFor("Server accepted the Skald handshake");
-                using var client = new Run(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
+                using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
                 client.WaitFor("Server accepted the Skald handshake");
                 client.Send("die EnemyHit Troll");
                 string line = Announced(host, 0);
@@ -86,7 +86,7 @@ namespace Tests
         [Fact]
         public void TwoDeathsToOneKillerMakeANemesisThatKillingItAvenges()
         {
-            string root = NewRoot();
+            string root = Root();
             File.AppendAllText(Path.Combine(root, "config", "skald.cfg"), "[2. Achievements]\nNemesisThreshold = 2\n");
             using var host = new Run(root, $"--server Grudgeby --seed 5 --port {FreePort()} --player Ann");
             host.WaitFor("Server accepted the Skald handshake");
@@ -112,9 +112,9 @@ namespace Tests
         public void ABossFallsAndARaidEndsWithTheirCasualties()
         {
             int port = FreePort();
-            using var server = new Run(NewRoot(), $"--server Raidvik --seed 5 --port {port}");
+            using var server = new Run(Root(), $"--server Raidvik --seed 5 --port {port}");
             server.WaitFor("started on 127.0.0.1");
-            using var client = new Run(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
             client.WaitFor("Server accepted the Skald handshake");
 
             // The raid falls on the base of the player nearest to it, once the server knows where Bob stands.
@@ -137,7 +137,7 @@ namespace Tests
         public void AReturningPlayerIsGreetedCaughtUpAndHisStreakGoesOn()
         {
             // Bob was last here 10 days ago, a second short of 5 days (of 1800 seconds) without dying; someone died since.
-            string root = NewRoot();
+            string root = Root();
             long id = "Bob".GetStableHashCode() & 0x7fffffffL, now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             Directory.CreateDirectory(Path.Combine(root, "worlds_local"));
             File.WriteAllText(Path.Combine(root, "worlds_local", "Homecoming.skald.tsv"),
@@ -147,7 +147,7 @@ namespace Tests
             int port = FreePort();
             using var server = new Run(root, $"--server Homecoming --seed 5 --port {port}");
             server.WaitFor("Loaded Skald state: 2 player(s)");
-            using var client = new Run(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
             string back = Announced(server, 0);
             Assert.Contains("Bob", back);
             Assert.Contains("10 days", back);
