@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Skald in a server and its clients, each a host process over 127.0.0.1, started as the README says.</summary>
-    public class SkaldTests : IDisposable
+    public partial class SkaldTests : IDisposable
     {
         readonly List<string> m_roots = new List<string>();
 
