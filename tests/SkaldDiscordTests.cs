@@ -91,9 +91,14 @@ namespace Tests
                 host.Send("build wood_wall 1600");
                 host.Send("stat EnemyKills 101");
                 host.Send("globalkey defeated_eikthyr");
+                host.Send("die EnemyHit Troll");
                 host.Send("wait 11");
+                host.Send("boss Eikthyr 1");
+                host.Send("raid army_eikthyr");
                 host.Send("wait 2");
+                host.Send("raid end");
                 host.Send("chat !recap");
+                host.Send("die EnemyHit Troll");
                 host.WaitFor("Watchdog: World object count high - The world holds");
                 host.WaitFor("World census: ");
                 host.Send("wait 2");
@@ -106,8 +111,9 @@ namespace Tests
                 WaitForRequest("\"title\":\"Weekly recap\"", 90, first);
                 host.Quit();
             }
-            foreach (string title in new[] { "Alice earned \\\"Blooded\\\"", "Antler Broken", "Weekly recap (preview)" })
+            foreach (string title in new[] { "Alice earned \\\"Blooded\\\"", "Antler Broken", "Boss down", "Grudge", "Raid", "Raid over", "Weekly recap (preview)" })
                 WaitForRequest(Regex.Escape($"-> 204 {{\"embeds\":[{{\"title\":\"{title}\""), 30, first);
+            Assert.Equal(2, CountRequests("{\"title\":\"Death\"", first));
             Assert.Equal(1, CountRequests("\"title\":\"World object count high\"", first));
             Assert.Equal(1, CountRequests("\"title\":\"Weekly recap\"", first));
 
