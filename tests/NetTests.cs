@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>A server and its clients as separate host processes over 127.0.0.1.</summary>
@@ -71,14 +73,6 @@ namespace Tests
             return root;
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         [Fact]
         public void ClientsJoinAndLeaveAndThePortraitGateChecksTheServerEndpoint()

@@ -8,6 +8,8 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>The portrait plug-in's jobs, run as the README starts them: a receiver, a server, a client joining it.</summary>
@@ -54,14 +56,6 @@ namespace Tests
                 $"[Auto]\nAppearanceDebounceSeconds = {debounce}\n[MIRIZA Server]\nAllowedEndpoints = 127.0.0.1:{m_serverPort}\n");
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         byte[] Received() => File.ReadAllBytes(Path.Combine(m_dir, "received", "portraits", "Test Viking.png"));
 

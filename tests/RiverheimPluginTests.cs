@@ -8,6 +8,8 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>Riverheim's jobs from the host's start: servers and clients as separate processes, with and without Riverheim.dll.</summary>
@@ -41,14 +43,6 @@ namespace Tests
             return Points.SelectMany(p => new[] { host.WaitFor($"height {p}: "), host.WaitFor($"biome {p}: ") }).ToArray();
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         [Fact]
         public void AServerGeneratesARiverheimWorldThatItsSaveKeepsAndAJoiningClientShares()

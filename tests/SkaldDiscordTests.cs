@@ -7,6 +7,8 @@ using System.Threading;
 using Xunit;
 using static Tests.SkaldTests;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using Xunit;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>Skald's gameplay jobs through the host's commands: chat commands, deaths, grudges, bosses, raids, returns.</summary>

@@ -1,6 +1,8 @@
 using Xunit;
 using static Tests.SkaldTests;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>Skald's panel read through the host's windows: the panel key, the inventory button, the game's texts dialog.</summary>

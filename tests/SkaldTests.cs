@@ -9,6 +9,8 @@ using System.Threading;
 using Skald.Util;
 using Xunit;
 
+using static Tests.VanillaHost;
+
 namespace Tests
 {
     /// <summary>Skald in a server and its clients, each a host process over 127.0.0.1, started as the README says.</summary>
@@ -87,14 +89,6 @@ namespace Tests
             return root;
         }
 
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         [Fact]
         public void AClientHandshakesEarnsAStatAchievementAndIsFirstToReachABiome()

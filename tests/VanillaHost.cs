@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace Tests
@@ -20,5 +22,15 @@ namespace Tests
         }, LazyThreadSafetyMode.ExecutionAndPublication);
 
         public static string Folder => s_folder.Value;
+
+        /// <summary>A loopback port that is free now, for a server or receiver that a test starts.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
     }
 }
