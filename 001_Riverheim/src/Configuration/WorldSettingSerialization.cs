@@ -5,6 +5,8 @@
  */
 using System;
 using System.Collections.Generic;
+using UnityEngine;
+using Valheim.SettingsGui;
 
 namespace Riverheim.Configuration
 {

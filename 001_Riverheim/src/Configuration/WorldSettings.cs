@@ -3,6 +3,7 @@
  * two-argument constructor gives both arrays empty instances.
  */
 using System;
+using Valheim.SettingsGui;
 
 namespace Riverheim.Configuration
 {

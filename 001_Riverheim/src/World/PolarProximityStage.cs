@@ -14,8 +14,9 @@ public enum PolarProximityType {
 // Signed distance to the polar belt edge: positive inside the belt of the given pole.
 public delegate double PolarProximityMap(Rfloat2 pos, PolarProximityType type);
 
-// Two circles of the given radius, centred offset from the origin towards each pole; their rims
-// are displaced by noise up to noiseAmplitude.
+// Two circles of the given radius (wavy along the rim), North's centred at (0, -offset) and
+// South's at (0, offset). Noise up to noiseAmplitude is added with weight 0 at the rim, in full
+// from noiseAmplitude away from it.
 [Serializable]
 public struct PolarBeltConfig {
 	public double offset;

@@ -227,7 +227,7 @@ namespace Skald.Client
         }
 
         /// <summary>
-        /// Skald's icon, drawn once at the size of the source's own: a gold ring around a bar, on clear.
+        /// Skald's icon, made once at the size of the source's own: a blank (clear) placeholder.
         /// </summary>
         static Sprite Icon(Button source)
         {
@@ -237,19 +237,10 @@ namespace Skald.Client
             int size = sourceImage != null && sourceImage.sprite != null
                 ? Mathf.Clamp(Mathf.RoundToInt(sourceImage.sprite.rect.width), 16, 128) : 64;
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
-            tex.filterMode = FilterMode.Bilinear;
-            tex.wrapMode = TextureWrapMode.Clamp;
             tex.hideFlags = HideFlags.HideAndDontSave;
-
-            float c = size / 2f, outer = size * 0.46f, inner = size * 0.34f;
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
-                {
-                    float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(c, c));
-                    float ring = Mathf.Clamp01(Mathf.Min(outer - d, d - inner) + 0.5f);
-                    float bar = Mathf.Abs(y + 0.5f - c) < size * 0.08f && d < inner - size * 0.06f ? 1f : 0f;
-                    tex.SetPixel(x, y, new Color(0.89f, 0.70f, 0.25f, Mathf.Max(ring, bar)));
-                }
+                    tex.SetPixel(x, y, Color.clear);
             tex.Apply();
             _icon = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
             return _icon;

@@ -14,6 +14,7 @@ namespace Riverheim.Util.Tilings {
 
     public class Tiling {
         public const int TILE_ID_INVALID = -1;
+        public const string RESOURCE = "Regions/Tiling";
 
         private readonly TileInfo[] tileInfos;
         private readonly ITilingSpatialIndex spatialIndex;

@@ -37,7 +37,7 @@ public class HeightSettlementStage: IGeneratorStage<TileData<InertFloat>> {
     public double polarTrenchWidth;
   }
 
-  [Resource("Regions/Tiling")]
+  [Resource(Tiling.RESOURCE)]
   public Tiling tiling;
 
   [Resource(HeightShapingStage.OUTPUT)]

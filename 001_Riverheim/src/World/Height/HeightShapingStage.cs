@@ -60,7 +60,7 @@ public class HeightShapingStage: IGeneratorStage<TileData<InertFloat>> {
     }
   }
 
-  [Resource("Regions/Tiling")]
+  [Resource(Tiling.RESOURCE)]
   public Tiling tiling;
 
   [Resource(DifferentialHeightStage.OUTPUT)]

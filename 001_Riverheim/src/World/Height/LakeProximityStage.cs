@@ -9,7 +9,7 @@ namespace Riverheim.World.Height;
 public class LakeProximityStage: IGeneratorStage<TileData<InertFloat>> {
   public const string OUTPUT = "Heights/LakeProximity";
 
-  [Resource("Regions/Tiling")]
+  [Resource(Tiling.RESOURCE)]
   public Tiling tiling;
 
   [Resource(FlagExtensionStage.OUTPUT)]

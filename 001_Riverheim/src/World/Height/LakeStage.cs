@@ -40,7 +40,7 @@ public class LakeStage: IGeneratorStage<TileSet> {
     public double kCuriosity;
   }
 
-  [Resource("Regions/Tiling")]
+  [Resource(Tiling.RESOURCE)]
   public Tiling tiling;
 
   [Resource(TileFlagStage.OUTPUT)]

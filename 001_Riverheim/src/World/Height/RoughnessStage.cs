@@ -8,7 +8,7 @@ namespace Riverheim.World.Height;
 public class RoughnessStage: IGeneratorStage<TileData<HeightUtility.Roughness>> {
   public const string OUTPUT = "Heights/Roughness";
 
-  [Resource("Regions/Tiling")]
+  [Resource(Tiling.RESOURCE)]
   public Tiling tiling;
 
   [Resource(HeightSettlementStage.OUTPUT)]

@@ -29,7 +29,7 @@ public class MountainEdgeProximityStage: IGeneratorStage<TileData<InertFloat>> {
     public double trimNoiseMagnitude;
   }
 
-  [Resource("Regions/Tiling")]
+  [Resource(Tiling.RESOURCE)]
   public Tiling tiling;
 
   [Resource(HeightShapingStage.OUTPUT)]
