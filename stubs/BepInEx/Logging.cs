@@ -37,7 +37,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);

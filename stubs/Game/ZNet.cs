@@ -269,6 +269,12 @@ public partial class ZNet : MonoBehaviour
             : "Connection closed before joining: " + peer.m_socket.GetEndPointString());
         peer.Dispose();
         if (peer.m_server && m_connectionStatus <= ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
+        if (peer.m_server && Player.m_localPlayer != null)
+        {
+            // The game goes back to its menu: the client's player is gone.
+            UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+            Player.m_localPlayer = null;
+        }
     }
 
     /// <summary>One frame: the clock, new connections, the calls that arrived, the client's periodic data.</summary>
@@ -334,11 +340,14 @@ public partial class ZNet : MonoBehaviour
         var list = new List<string>();
         if (File.Exists(path))
             foreach (string line in File.ReadAllLines(path))
-                if (line.Trim().Length > 0 && !line.StartsWith("//")) list.Add(line.Trim());
+                if (line.Trim().Length > 0 && !line.StartsWith("//")) list.Add(CanonicalId(line.Trim()));
         return list;
     }
 
-    public bool IsAdmin(string hostName) => GetAdminList().Contains(hostName);
+    public bool IsAdmin(string hostName) => GetAdminList().Contains(CanonicalId(hostName));
+
+    /// <summary>An id as the game keeps it, "Platform_id"; one without a platform is the Steam platform's.</summary>
+    string CanonicalId(string id) => (Splatform.PlatformUserID.TryParse(id, out var pid) ? pid : new Splatform.PlatformUserID(m_steamPlatform, id)).ToString();
 }
 
 /// <summary>Stand-in for one connection of the game's network: the other end's ids, name, position and character.</summary>

@@ -17,13 +17,11 @@ public partial class ZRpc : IDisposable
 
     public ZRpc(ZSocket socket) { m_socket = socket; }
 
-    public ZSocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket.IsConnected();
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Sends a named call with its arguments to the other end.</summary>
     public void Invoke(string method, params object[] parameters)

@@ -41,7 +41,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime => deltaTime;
-        public static int frameCount { get; private set; }
 
         /// <summary>Host: advances the clock by one frame of dt seconds.</summary>
         public static void Advance(float dt)
@@ -49,7 +48,6 @@ namespace UnityEngine
             deltaTime = dt;
             realtimeSinceStartup += dt;
             time += dt;
-            frameCount++;
         }
     }
 }

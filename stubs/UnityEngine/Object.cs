@@ -28,8 +28,6 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal virtual void OnDestroyed() { }
 
         /// <summary>Every live object of type T, active or not, as the engine's Resources.FindObjectsOfTypeAll.</summary>
@@ -146,7 +144,6 @@ namespace UnityEngine
         Transform m_parent;
 
         public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
@@ -167,14 +164,6 @@ namespace UnityEngine
             m_parent.m_children.Add(this);
         }
 
-        public void SetAsFirstSibling()
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(0, this);
-        }
-
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
         public Transform Find(string n) => m_children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
     }

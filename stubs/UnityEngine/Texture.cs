@@ -53,9 +53,7 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
-        public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
         public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
     }
 

@@ -24,7 +24,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> m_calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
 
         public void Invoke()
         {
@@ -53,7 +52,6 @@ namespace UnityEngine.UI
 
     public partial struct ColorBlock
     {
-        public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
     }
@@ -61,7 +59,7 @@ namespace UnityEngine.UI
     public partial class Selectable : Behaviour
     {
         public Graphic targetGraphic { get; set; }
-        public ColorBlock colors { get; set; } = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white };
+        public ColorBlock colors { get; set; } = new ColorBlock { highlightedColor = Color.white, pressedColor = Color.white };
     }
 
     public partial class Button : Selectable
