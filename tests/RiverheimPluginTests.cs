@@ -36,11 +36,13 @@ namespace Tests
             return run;
         }
 
-        /// <summary>The host's height and biome at each point, one answer a line.</summary>
+        static readonly string[] Queries = { "height", "biome", "forest", "terrain" };
+
+        /// <summary>The host's answers to each query at each point, one answer a line.</summary>
         static string[] Terrain(HostRun host)
         {
-            foreach (string p in Points) { host.Send("height " + p); host.Send("biome " + p); }
-            return Points.SelectMany(p => new[] { host.WaitFor($"height {p}: "), host.WaitFor($"biome {p}: ") }).ToArray();
+            foreach (string p in Points) foreach (string q in Queries) host.Send($"{q} {p}");
+            return Points.SelectMany(p => Queries.Select(q => host.WaitFor($"{q} {p}: "))).ToArray();
         }
 
 
@@ -57,8 +59,11 @@ namespace Tests
             server.WaitFor("[1 / ");
             server.WaitFor("World generation completed in ", GenerationSeconds);
             string[] terrain = Terrain(server);
-            Assert.EndsWith("Ocean", terrain[3]);
-            Assert.True(terrain.Where((_, i) => i % 2 == 1).Select(l => l.Split(": ")[1]).Distinct().Count() >= 4, string.Join("\n", terrain));
+            Assert.EndsWith("Ocean", terrain[5]);
+            Assert.True(terrain.Where((_, i) => i % 4 == 1).Select(l => l.Split(": ")[1]).Distinct().Count() >= 4, string.Join("\n", terrain));
+            for (int i = 0; i < terrain.Length; i += 4)
+                Assert.StartsWith("height " + terrain[i].Split(": ")[1] + " mask ", terrain[i + 3].Split(": ")[1]);
+            Assert.True(terrain.Where((_, i) => i % 4 == 3).Select(l => l.Split(" mask ")[1]).Distinct().Count() >= 3, string.Join("\n", terrain));
             Assert.Contains(terrain, l => l.StartsWith("height") && float.Parse(l.Split(": ")[1], System.Globalization.CultureInfo.InvariantCulture) > 40f);
             string config = File.ReadAllText(Path.Combine(m_dir, "server", "config", "dev.weldetia.riverheim.stable.cfg"));
             Assert.Contains("Parallel generation = true", config);
