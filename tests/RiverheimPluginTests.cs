@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 using static Tests.VanillaHost;
@@ -122,54 +118,6 @@ namespace Tests
             server.WaitFor("Failed to load world with name \"Future\", data error BadVersion.");
             Assert.True(server.WaitForExit());
             Assert.Equal(1, server.ExitCode);
-        }
-
-        /// <summary>A host process; its output lines are kept.</summary>
-        sealed class HostRun : IDisposable
-        {
-            readonly Process m_process;
-            readonly List<string> m_lines = new List<string>();
-            bool m_disposed;
-
-            public HostRun(string dll, string args)
-            {
-                var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {args}")
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-                };
-                m_process = Process.Start(info);
-                m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
-                m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
-                m_process.BeginOutputReadLine();
-                m_process.BeginErrorReadLine();
-            }
-
-            public string[] Lines { get { lock (m_lines) return m_lines.ToArray(); } }
-            public int ExitCode => m_process.ExitCode;
-
-            public void Send(string line) => m_process.StandardInput.WriteLine(line);
-
-            public string WaitFor(string text, int seconds = 60)
-            {
-                var clock = Stopwatch.StartNew();
-                while (clock.Elapsed.TotalSeconds < seconds)
-                {
-                    string found = Array.Find(Lines, l => l.Contains(text));
-                    if (found != null) return found;
-                    Thread.Sleep(50);
-                }
-                throw new Xunit.Sdk.XunitException($"no line with '{text}' in:\n" + string.Join("\n", Lines));
-            }
-
-            public bool WaitForExit() => m_process.WaitForExit(30000);
-
-            public void Dispose()
-            {
-                if (m_disposed) return;
-                m_disposed = true;
-                if (!m_process.HasExited) m_process.Kill(true);
-                m_process.Dispose();
-            }
         }
     }
 }

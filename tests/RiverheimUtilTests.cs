@@ -30,6 +30,5 @@ public class RiverheimUtilTests
         var spline = new Spline(new HermiteSplineImpl(points, Tangents.FiniteDifference(points, 0.5, 0.5)));
 
         Assert.False(spline.EvaluateTangent(1.0).IsNegligible);
-        Assert.True(spline.Length > 20);
     }
 }

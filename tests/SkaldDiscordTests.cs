@@ -19,7 +19,7 @@ namespace Tests
     {
         readonly string m_dir = Path.Combine(Path.GetTempPath(), "skald-discord-" + Guid.NewGuid().ToString("N"));
         protected readonly int m_port = FreePort();
-        Proc m_receiver;
+        HostRun m_receiver;
 
         protected string Received => Path.Combine(m_dir, "received");
         protected string Certificate => Path.Combine(Received, "discord-cert.pem");
@@ -35,7 +35,7 @@ namespace Tests
         protected int StartReceiver()
         {
             m_receiver?.Dispose();
-            m_receiver = new Proc(Path.Combine(AppContext.BaseDirectory, "Receiver.dll"), $"--discord-port {m_port} --dir {Received}");
+            m_receiver = new HostRun(Path.Combine(AppContext.BaseDirectory, "Receiver.dll"), $"--discord-port {m_port} --dir {Received}");
             m_receiver.WaitFor("Listening on https://127.0.0.1:" + m_port);
             return File.Exists(Records) ? File.ReadAllLines(Records).Length : 0;
         }
@@ -85,7 +85,7 @@ namespace Tests
             File.WriteAllText(health, string.Concat(Enumerable.Range(0, 201).Select(i => $"h\t{old + i}\t100\t50\t20.0\t1\n")) +
                 $"h\t{now - 3600}\t300\t80\t16.0\t1\n");
 
-            using (var host = new Run(root, $"--server Bragi --seed 7 --port {FreePort()} --player Alice", Certificate))
+            using (var host = StartHost(root, $"--server Bragi --seed 7 --port {FreePort()} --player Alice", Certificate))
             {
                 host.WaitFor("Server accepted the Skald handshake");
                 host.Send("stat EnemyKills 1");
@@ -129,7 +129,7 @@ namespace Tests
 
             // A restart: the receiver no longer knows the message, so the status is posted anew; the recap stays posted.
             int second = StartReceiver();
-            using (var again = new Run(root, $"--server Bragi --seed 7 --port {FreePort()} --player Alice", Certificate))
+            using (var again = StartHost(root, $"--server Bragi --seed 7 --port {FreePort()} --player Alice", Certificate))
             {
                 again.WaitFor("Loaded Skald state");
                 WaitForRequest($@"^PATCH /api/webhooks/1/x/messages/{id} -> 404 ", 40, second);
@@ -151,13 +151,13 @@ namespace Tests
         {
             StartReceiver();
             int port = FreePort();
-            using var server = new Run(NewRoot("[4. Watchdog]\nSampleIntervalSeconds = 1\nObjectAlertCount = 1000\nSaveWarnSeconds = 0\n"),
+            using var server = StartHost(NewRoot("[4. Watchdog]\nSampleIntervalSeconds = 1\nObjectAlertCount = 1000\nSaveWarnSeconds = 0\n"),
                 $"--server Mimir --seed 3 --port {port}", Certificate);
             server.WaitFor("started on 127.0.0.1");
             string clientRoot = NewRoot("");
             for (int visit = 0; visit < 2; visit++)
             {
-                using var client = new Run(clientRoot, $"--connect 127.0.0.1:{port} --player Bob");
+                using var client = StartHost(clientRoot, $"--connect 127.0.0.1:{port} --player Bob");
                 client.WaitFor("Server accepted the Skald handshake");
                 client.Send("build wood_wall 1000");
                 // The server's samples count the client's pieces once they arrive.

@@ -10,7 +10,7 @@ namespace Tests
     public partial class SkaldTests
     {
         /// <summary>The text of the server's announcement after <paramref name="skip"/> earlier ones.</summary>
-        static string Announced(Run server, int skip)
+        static string Announced(HostRun server, int skip)
         {
             string line = server.WaitFor("] Announce: ", 30, skip);
             return line.Substring(line.IndexOf("Announce: ") + "Announce: ".Length);
@@ -20,9 +20,9 @@ namespace Tests
         public void ChatCommandsAnswerWhoAsksAndANonAdminsRecapIsRefusedWithTheDiagnosis()
         {
             int port = FreePort();
-            using var host = new Run(Root(), $"--server Talkheim --seed 5 --port {port} --player Ann");
+            using var host = StartHost(Root(), $"--server Talkheim --seed 5 --port {port} --player Ann");
             host.WaitFor("Server accepted the Skald handshake");
-            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = StartHost(Root(), $"--connect 127.0.0.1:{port} --player Bob");
             client.WaitFor("Server accepted the Skald handshake");
 
             // The server answers one command a second from each player.
@@ -54,20 +54,20 @@ namespace Tests
         {
             int port = FreePort();
             string root = Root();
-            using (var host = new Run(root, $"--server Deathholm --seed 5 --port {port} --player Ann"))
+            using (var host = StartHost(root, $"--server Deathholm --seed 5 --port {port} --player Ann"))
             {
+                // Right after its own handshake: the listen server's player sees its line once.
                 host.WaitFor("Server accepted the Skald handshake");
-                using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
+                host.Send("die Drowning");
+                string own = Announced(host, 0);
+                Assert.Contains("Ann", own);
+                using var client = StartHost(Root(), $"--connect 127.0.0.1:{port} --player Bob");
                 client.WaitFor("Server accepted the Skald handshake");
                 client.Send("die EnemyHit Troll");
-                string line = Announced(host, 0);
+                string line = Announced(host, 1);
                 Assert.Contains("Bob", line);
                 client.WaitFor("[chat] Skald: " + line);
                 host.WaitFor("[chat] Skald: " + line);
-                host.Send("die Drowning");
-                string own = Announced(host, 1);
-                Assert.Contains("Ann", own);
-                client.WaitFor("[chat] Skald: " + own);
                 Assert.Equal(1, host.Count("[chat] Skald: " + own));
                 client.Quit();
                 host.Quit();
@@ -76,7 +76,7 @@ namespace Tests
             Assert.Matches(@"\ndeath\t\d+\t\d+\t1\tTroll\tTroll\n", state);
             Assert.Matches(@"\ndeath\t\d+\t\d+\t4\t\t\n", state);
 
-            using var again = new Run(root, $"--server Deathholm --seed 5 --port {FreePort()} --player Ann");
+            using var again = StartHost(root, $"--server Deathholm --seed 5 --port {FreePort()} --player Ann");
             again.WaitFor("Server accepted the Skald handshake");
             again.Send("chat !deaths bo");
             again.WaitFor("[chat] Skald: Bob has died 1 time.");
@@ -90,7 +90,7 @@ namespace Tests
         {
             string root = Root();
             File.AppendAllText(Path.Combine(root, "config", "skald.cfg"), "[2. Achievements]\nNemesisThreshold = 2\n");
-            using var host = new Run(root, $"--server Grudgeby --seed 5 --port {FreePort()} --player Ann");
+            using var host = StartHost(root, $"--server Grudgeby --seed 5 --port {FreePort()} --player Ann");
             host.WaitFor("Server accepted the Skald handshake");
 
             // The server takes one death in 10 seconds from each player.
@@ -114,9 +114,9 @@ namespace Tests
         public void ABossFallsAndARaidEndsWithTheirCasualties()
         {
             int port = FreePort();
-            using var server = new Run(Root(), $"--server Raidvik --seed 5 --port {port}");
+            using var server = StartHost(Root(), $"--server Raidvik --seed 5 --port {port}");
             server.WaitFor("started on 127.0.0.1");
-            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = StartHost(Root(), $"--connect 127.0.0.1:{port} --player Bob");
             client.WaitFor("Server accepted the Skald handshake");
 
             // The raid falls on the base of the player nearest to it, once the server knows where Bob stands.
@@ -147,9 +147,9 @@ namespace Tests
                 $"player\t7\tname\tCarl\ndeath\t{now - 86400}\t7\t3\t\t\n");
 
             int port = FreePort();
-            using var server = new Run(root, $"--server Homecoming --seed 5 --port {port}");
+            using var server = StartHost(root, $"--server Homecoming --seed 5 --port {port}");
             server.WaitFor("Loaded Skald state: 2 player(s)");
-            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = StartHost(Root(), $"--connect 127.0.0.1:{port} --player Bob");
             string back = Announced(server, 0);
             Assert.Contains("Bob", back);
             Assert.Contains("10 days", back);

@@ -12,9 +12,9 @@ namespace Tests
         public void ThePanelKeyTogglesTheServersFourSectionsWithTheirBarsButNotWhileTheChatHasFocus()
         {
             int port = FreePort();
-            using var server = new Run(NewRoot(), $"--server Panelheim --seed 2 --port {port}");
+            using var server = StartHost(NewRoot(), $"--server Panelheim --seed 2 --port {port}");
             server.WaitFor("started on 127.0.0.1");
-            using var client = new Run(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = StartHost(NewRoot(), $"--connect 127.0.0.1:{port} --player Bob");
             client.WaitFor("Server accepted the Skald handshake");
             client.Send("globalkey defeated_eikthyr");
             client.WaitFor("[Center] Antler Broken");
@@ -48,7 +48,7 @@ namespace Tests
         [Fact]
         public void TheInventoryButtonGoesLeftOfTheTextsRowWidensItAndOpensThePanel()
         {
-            using var host = new Run(NewRoot(), $"--server Buttonholm --seed 4 --port {FreePort()} --player Ann");
+            using var host = StartHost(NewRoot(), $"--server Buttonholm --seed 4 --port {FreePort()} --player Ann");
             host.WaitFor("Server accepted the Skald handshake");
             host.Send("inventory");
             host.WaitFor("(panel 216 wide)");
@@ -64,7 +64,7 @@ namespace Tests
         [Fact]
         public void TheTextsDialogListsThePlaceholderThenTheFourSectionsAfterTheGamesOwnTexts()
         {
-            using var host = new Run(NewRoot(), $"--server Textholm --seed 6 --port {FreePort()} --player Ann");
+            using var host = StartHost(NewRoot(), $"--server Textholm --seed 6 --port {FreePort()} --player Ann");
             host.WaitFor("Server accepted the Skald handshake");
             host.Send("read Runestone Here lies the first king");
             host.Send("texts");

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
-using Skald.Util;
 using Xunit;
 
 using static Tests.VanillaHost;
@@ -32,53 +27,6 @@ namespace Tests
                 try { Directory.Delete(root, true); } catch (IOException) { }
         }
 
-        /// <summary>A host process with Skald; its output lines are kept.</summary>
-        internal sealed class Run : IDisposable
-        {
-            readonly Process m_process;
-            readonly List<string> m_lines = new List<string>();
-
-            public Run(string root, string args, string trustedCertificate = null)
-            {
-                var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(VanillaHost.Folder, "Host.dll")}\" --root \"{root}\" {args}")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-                if (trustedCertificate != null) info.Environment["SSL_CERT_FILE"] = trustedCertificate;
-                m_process = Process.Start(info);
-                m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
-                m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
-                m_process.BeginOutputReadLine();
-                m_process.BeginErrorReadLine();
-            }
-
-            public void Send(string line) => m_process.StandardInput.WriteLine(line);
-
-            public int Count(string text) { lock (m_lines) return m_lines.Count(l => l.Contains(text)); }
-
-            /// <summary>The line holding this text, after <paramref name="skip"/> earlier ones.</summary>
-            public string WaitFor(string text, int seconds = 60, int skip = 0)
-            {
-                var clock = Stopwatch.StartNew();
-                while (clock.Elapsed.TotalSeconds < seconds)
-                {
-                    lock (m_lines) { string found = m_lines.Where(l => l.Contains(text)).Skip(skip).FirstOrDefault(); if (found != null) return found; }
-                    Thread.Sleep(50);
-                }
-                lock (m_lines) throw new Xunit.Sdk.XunitException($"no line with '{text}' in:\n" + string.Join("\n", m_lines));
-            }
-
-            public void Quit()
-            {
-                Send("quit");
-                Assert.True(m_process.WaitForExit(60000));
-            }
-
-            public void Dispose()
-            {
-                if (!m_process.HasExited) m_process.Kill(true);
-                m_process.Dispose();
-            }
-        }
-
         /// <summary>A loader root whose Skald config announces at once and reports every 3 seconds (the server takes one every 2).</summary>
         internal static string NewRoot()
         {
@@ -95,9 +43,9 @@ namespace Tests
         {
             int port = FreePort();
             string serverRoot = Root();
-            using var server = new Run(serverRoot, $"--server Skaldheim --seed 7 --port {port}");
+            using var server = StartHost(serverRoot, $"--server Skaldheim --seed 7 --port {port}");
             server.WaitFor("started on 127.0.0.1");
-            using var client = new Run(Root(), $"--connect 127.0.0.1:{port} --player Bob");
+            using var client = StartHost(Root(), $"--connect 127.0.0.1:{port} --player Bob");
 
             client.WaitFor("Server accepted the Skald handshake");
             server.WaitFor("Skald handshake with Bob (mod 0.4.0).");
@@ -130,7 +78,7 @@ namespace Tests
         public void AWorldKeyUnlocksForTheWorldAndARestartKeepsIt()
         {
             string root = Root();
-            using (var host = new Run(root, $"--server Keyholm --seed 3 --port {FreePort()} --player Ann"))
+            using (var host = StartHost(root, $"--server Keyholm --seed 3 --port {FreePort()} --player Ann"))
             {
                 host.WaitFor("Server accepted the Skald handshake");
                 host.Send("globalkey defeated_eikthyr");
@@ -140,7 +88,7 @@ namespace Tests
                 Assert.Contains("server bosses 1/7", host.WaitFor("[chat] Skald: Ann - "));
                 host.Quit();
             }
-            using var again = new Run(root, $"--server Keyholm --seed 3 --port {FreePort()} --player Ann");
+            using var again = StartHost(root, $"--server Keyholm --seed 3 --port {FreePort()} --player Ann");
             again.WaitFor("Loaded Skald state: 1 player(s), 1 world key(s)");
             again.WaitFor("Server accepted the Skald handshake");
             again.Send("chat !skald");
@@ -154,7 +102,7 @@ namespace Tests
         {
             string root = Root();
             string file = Path.Combine(root, "config", "Skald", "achievements.json");
-            using (var first = new Run(root, $"--server Cat --seed 1 --port {FreePort()}"))
+            using (var first = StartHost(root, $"--server Cat --seed 1 --port {FreePort()}"))
             {
                 first.WaitFor("Wrote the default achievements to");
                 first.Quit();
@@ -163,7 +111,7 @@ namespace Tests
             Assert.StartsWith("// Skald achievements.", text);
             File.WriteAllText(file, text.Replace("\"achievements\": [", "\"achievements\": [\n    // added by hand\n" +
                 "    { \"id\": \"hand_key\", \"title\": \"By Hand\", \"description\": \"Set by hand.\", \"type\": \"key\", \"key\": \"hand_made\" },"));
-            using (var second = new Run(root, $"--server Cat --seed 1 --port {FreePort()}"))
+            using (var second = StartHost(root, $"--server Cat --seed 1 --port {FreePort()}"))
             {
                 second.WaitFor("Loaded 40 achievements from");
                 second.Send("globalkey hand_made");
@@ -172,40 +120,12 @@ namespace Tests
             }
             const string broken = "{ \"achievements\": [ { \"id\": \"x\" ";
             File.WriteAllText(file, broken);
-            using (var third = new Run(root, $"--server Cat --seed 1 --port {FreePort()}"))
+            using (var third = StartHost(root, $"--server Cat --seed 1 --port {FreePort()}"))
             {
                 third.WaitFor("using the built-in catalog for this session. The file has not been changed.");
                 third.Quit();
             }
             Assert.Equal(broken, File.ReadAllText(file));
-        }
-
-        [Fact]
-        public void JsonReadsCommentsWritesWhatItReadAndReportsWhereTextIsBroken()
-        {
-            JsonValue v = Json.Parse("// a header\n{ \"a\": [1, 2.5, -3e2], // after a value\n \"s\": \"q\\\"\\u00e9\\n\", \"t\": true, \"n\": null }");
-            Assert.Equal(JsonValue.Kind.Array, v.Get("a").Type);
-            Assert.Equal(new[] { 1, 2.5, -300 }, v.Get("a").Array.Select(x => x.Number));
-            Assert.Equal("q\"é\n", v.GetString("s"));
-            Assert.True(v.GetBool("t", false));
-            Assert.Null(v.GetString("n"));
-            Assert.Equal("none", v.GetString("missing", "none"));
-            Assert.Equal(7, v.GetNumber("missing", 7));
-
-            var o = JsonValue.NewObject();
-            o.Set("color", JsonValue.Of(5930394));
-            o.Set("title", JsonValue.Of("🟢 up \"now\""));
-            o.Set("scale", JsonValue.Of(0.25));
-            string written = Json.Write(o, 0);
-            Assert.Contains("\"color\": 5930394,", written);
-            Assert.True(written.IndexOf("color") < written.IndexOf("title") && written.IndexOf("title") < written.IndexOf("scale"));
-            Assert.Equal("🟢 up \"now\"", Json.Parse(written).GetString("title"));
-            Assert.Equal(0.25, Json.Parse(written).GetNumber("scale"));
-
-            Assert.Contains("line 2", Assert.Throws<JsonException>(() => Json.Parse("{\n \"a\": 1 \"b\": 2 }")).Message);
-            Assert.Throws<JsonException>(() => Json.Parse("{ \"a\": \"open"));
-            Assert.Throws<JsonException>(() => Json.Parse("[1, 2] 3"));
-            Assert.Throws<JsonException>(() => Json.Parse(""));
         }
     }
 }
