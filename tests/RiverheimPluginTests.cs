@@ -58,7 +58,8 @@ namespace Tests
             Assert.EndsWith("Ocean", terrain[5]);
             Assert.True(terrain.Where((_, i) => i % 4 == 1).Select(l => l.Split(": ")[1]).Distinct().Count() >= 4, string.Join("\n", terrain));
             for (int i = 0; i < terrain.Length; i += 4)
-                Assert.StartsWith("height " + terrain[i].Split(": ")[1] + " mask ", terrain[i + 3].Split(": ")[1]);
+                foreach (string answer in terrain[i + 3].Split(": ")[1].Split("; "))
+                    Assert.Equal(terrain[i].Split(": ")[1], answer.Split(' ')[1]);
             Assert.True(terrain.Where((_, i) => i % 4 == 3).Select(l => l.Split(" mask ")[1]).Distinct().Count() >= 3, string.Join("\n", terrain));
             Assert.Contains(terrain, l => l.StartsWith("height") && float.Parse(l.Split(": ")[1], System.Globalization.CultureInfo.InvariantCulture) > 40f);
             string config = File.ReadAllText(Path.Combine(m_dir, "server", "config", "dev.weldetia.riverheim.stable.cfg"));
