@@ -1,5 +1,6 @@
 // The host's world queries: what the game's world generator answers at a point of the world (the ground's
-// height, its biome, how thick the forest grows, and the terrain's heights with their masks), as the game asks it when it builds the terrain there.
+// height, its biome, how thick the forest grows, the terrain's heights with their masks), as the game asks it
+// when it builds the terrain there.
 using System.Globalization;
 using UnityEngine;
 
@@ -9,9 +10,9 @@ namespace Host
     {
         static partial void AddRiverheim()
         {
-            Add("height", "height X Z", a => Query("height", a, (g, x, z) => g.GetHeight(x, z).ToString("0.###", CultureInfo.InvariantCulture)));
+            Add("height", "height X Z", a => Query("height", a, (g, x, z) => Number(g.GetHeight(x, z))));
             Add("biome", "biome X Z", a => Query("biome", a, (g, x, z) => g.GetBiome(x, z).ToString()));
-            Add("forest", "forest X Z", a => Query("forest", a, (g, x, z) => WorldGenerator.GetForestFactor(new Vector3(x, 0f, z)).ToString("0.###", CultureInfo.InvariantCulture)));
+            Add("forest", "forest X Z", a => Query("forest", a, (g, x, z) => Number(WorldGenerator.GetForestFactor(new Vector3(x, 0f, z)))));
             Add("terrain", "terrain X Z", a => Query("terrain", a, (g, x, z) =>
             {
                 float height = g.GetHeight(x, z, out Color mask);
