@@ -10,6 +10,16 @@ using Xunit;
 
 namespace Tests
 {
+    [Serializable] public struct ArrayConfig { public double[] values; }
+
+    [Producer(OUTPUT)]
+    public class ArrayConfigStage : IGeneratorStage<double>
+    {
+        public const string OUTPUT = "Tests/ArrayConfigSum";
+        [Config] public ArrayConfig config;
+        public double Compute() => config.values.Sum();
+    }
+
     /// <summary>Riverheim's core computes a world through its own pipeline, as the plug-in builds it.</summary>
     public class RiverheimCoreTests
     {
@@ -47,6 +57,14 @@ namespace Tests
 
             Assert.Equal(points, Sample(ComputeWorld(12345, true)));
             Assert.NotEqual(points, Sample(ComputeWorld(54321, false)));
+        }
+
+        [Fact]
+        public void AConfigHoldingAnArrayReachesItsStage()
+        {
+            var pipeline = new GeneratorPipeline.Builder(ArrayConfigStage.OUTPUT).AddAssembly(typeof(ArrayConfigStage).Assembly).Build();
+            pipeline.Compute(1, new List<object> { new ArrayConfig { values = new[] { 1.0, 2.0 } } });
+            Assert.Equal(3, pipeline.GetResult<double>(ArrayConfigStage.OUTPUT));
         }
 
         [Fact]

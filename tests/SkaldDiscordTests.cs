@@ -175,5 +175,20 @@ namespace Tests
             WaitForRequest("\"title\":\"World save is slow\"", 20);
             server.Quit();
         }
+
+        [Fact]
+        public void AFrameAlertThatWorsensIsSentAgainAsCritical()
+        {
+            StartReceiver();
+            using var server = StartHost(NewRoot("[4. Watchdog]\nSampleIntervalSeconds = 1\nSustainedSamples = 1\n"),
+                $"--server Mimir --seed 3 --port {FreePort()}", Certificate);
+            server.WaitFor("started on 127.0.0.1");
+            server.Send("lag 50");
+            server.WaitFor("Watchdog: Server slowing down", 30);
+            server.Send("lag 150");
+            server.WaitFor("Watchdog: Server struggling", 30);
+            WaitForRequest("\"title\":\"Server struggling\"", 20);
+            server.Quit();
+        }
     }
 }

@@ -76,8 +76,11 @@ namespace Riverheim {
             y = 0.5 + r * ((1.0 / 6.0) + r * ((1.0 / 24.0) + r * ((1.0 / 120.0) + r * ((1.0 / 720.0) + r * ((1.0 / 5040.0) + r * ((1.0 / 40320.0) + r * (1.0 / 362880.0)))))));
             y = 1 + r * (1 + r * y);
 
-            // Scale the Taylor expansion of the fractional part above by 2^n
-            y *= BitConverter.Int64BitsToDouble((n + 1023) << 52);
+            // Scale the Taylor expansion of the fractional part above by 2^n, in two halves so that
+            // each factor stays a normal double near both ends of the range
+            long half = n / 2;
+            y *= BitConverter.Int64BitsToDouble((half + 1023) << 52);
+            y *= BitConverter.Int64BitsToDouble((n - half + 1023) << 52);
 
             return y;
         }

@@ -13,6 +13,7 @@ namespace Host
         static Commands()
         {
             Add("wait", "wait SECONDS", a => Program.Wait(float.Parse(a[0], CultureInfo.InvariantCulture)));
+            Add("lag", "lag MS", a => Program.Lag(int.Parse(a[0], CultureInfo.InvariantCulture)));
             Add("quit", "quit", a => Program.RequestQuit());
             Add("help", "help", a => { foreach (var c in s_all.Values) System.Console.WriteLine("  " + c.usage); });
             AddNet();

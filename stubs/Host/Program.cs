@@ -46,6 +46,7 @@ namespace Host
         static readonly BlockingCollection<string> s_input = new BlockingCollection<string>();
         static volatile bool s_quit;
         static float s_waitUntil;
+        static int s_lag;
 
         /// <summary>Per frame, before the plug-ins' Update: the game's own work (network, world).</summary>
         public static event Action<float> BeforeUpdate;
@@ -86,7 +87,7 @@ namespace Host
                 last = now;
                 while (!s_quit && Time.realtimeSinceStartup >= s_waitUntil && s_input.TryTake(out string line))
                     Commands.Run(line);
-                Thread.Sleep(15);
+                Thread.Sleep(15 + s_lag);
             }
             Quit();
         }
@@ -103,6 +104,9 @@ namespace Host
 
         /// <summary>Holds the typed commands back for this many seconds while frames go on.</summary>
         public static void Wait(float seconds) => s_waitUntil = Time.realtimeSinceStartup + seconds;
+
+        /// <summary>Makes each frame this many milliseconds longer, as a loaded server's are.</summary>
+        public static void Lag(int ms) => s_lag = ms;
 
         public static void RequestQuit() => s_quit = true;
 

@@ -227,6 +227,10 @@ namespace Riverheim.Pipeline
             
             // Spawn initial stages
             foreach (var stage in graph.GetRoots().Select(GetStageRef).Distinct()) {
+                TaskStarted?.Invoke(new TaskStartEvent {
+                    resources = stage.producerOf.ToArray(),
+                    progress = 0
+                });
                 running.Add(stage, ComputeSingleAsync(stage, random));
             }
             

@@ -84,7 +84,7 @@ namespace Riverheim.Pipeline
         /// Copies recursively. Primitives and strings are returned as they are. Other types must
         /// carry [Serializable] and have a parameterless constructor, and each non-null field
         /// declared on the runtime type is copied into the new instance. Null fields are skipped,
-        /// so the copy keeps whatever the constructor gave them.
+        /// so the copy keeps whatever the constructor gave them. Arrays are copied item by item.
         /// </summary>
         private static object CopyConfig(object config)
         {
@@ -94,6 +94,14 @@ namespace Riverheim.Pipeline
             var configType = config.GetType();
             if (configType.IsPrimitive || configType == typeof(string))
                 return config;
+
+            if (config is Array array)
+            {
+                var newArray = (Array)array.Clone();
+                for (var i = 0; i < newArray.Length; i++)
+                    newArray.SetValue(CopyConfig(array.GetValue(i)), i);
+                return newArray;
+            }
 
             if (!configType.IsPrimitive && !configType.IsEnum &&
                 configType.GetCustomAttribute<SerializableAttribute>() == null)

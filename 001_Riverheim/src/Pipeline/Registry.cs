@@ -97,7 +97,10 @@ namespace Riverheim.Pipeline
         public static Dictionary<string, int> GetForkingRules()
         {
             // Returns a copy, so callers can't change the registered rules.
-            return ForkingRules.ToDictionary(kv => kv.Key, kv => kv.Value);
+            lock (RegistryLock)
+            {
+                return ForkingRules.ToDictionary(kv => kv.Key, kv => kv.Value);
+            }
         }
 
 

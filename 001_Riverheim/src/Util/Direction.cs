@@ -30,7 +30,7 @@ namespace Riverheim.Util
         public Direction(Rfloat2 v) => angleValue = Clamped(Rmath.Atan2(v.y, v.x));
 
         public static Direction Average(Direction lhs, Direction rhs)
-            => new((lhs.Angle + rhs.Angle) / 2);
+            => rhs.Rotate((lhs - rhs) / 2);
 
         public Direction Rotate(double angle) => new(Angle + angle);
 

@@ -215,8 +215,8 @@ namespace Skald.Server
         /// The whole alerting state machine lives here.
         ///
         /// A condition alerts only once it has been bad for the required number of consecutive
-        /// samples, alerts once per episode, respects the cooldown between alerts, and announces
-        /// recovery when it clears.
+        /// samples, alerts once per episode and once more if it worsens to a higher level, respects
+        /// the cooldown between episodes, and announces recovery when it clears.
         /// </summary>
         private static void Evaluate(string key, bool bad, int requiredSamples, AlertLevel level,
             string title, string message)
@@ -243,14 +243,15 @@ namespace Skald.Server
 
             gate.Streak++;
             if (gate.Streak < requiredSamples) return;
-            if (gate.Firing) return;   // already told them
+            if (gate.Firing && level <= gate.Level) return;   // already told them, at this level or worse
 
             // Cooldown so a server hovering around a threshold can't send a steady stream,
-            // even across a gap in the bad readings.
+            // even across a gap in the bad readings. A worsening within an episode is sent at once.
             TimeSpan cooldown = TimeSpan.FromMinutes(SkaldConfig.AlertCooldownMinutes.Value);
-            if (DateTime.UtcNow - gate.LastSent < cooldown) return;
+            if (!gate.Firing && DateTime.UtcNow - gate.LastSent < cooldown) return;
 
             gate.Firing = true;
+            gate.Level = level;
             gate.LastSent = DateTime.UtcNow;
             SkaldPlugin.Log.LogWarning($"Watchdog: {title} - {message}");
             DiscordNotifier.Alert(level, title, message);
@@ -277,6 +278,7 @@ namespace Skald.Server
         {
             public int Streak;
             public bool Firing;
+            public AlertLevel Level;
             public DateTime LastSent = DateTime.MinValue;
         }
     }

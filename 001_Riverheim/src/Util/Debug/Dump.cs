@@ -23,8 +23,9 @@ namespace Riverheim.Util.Debug
 
             StringBuilder sb = new();
             sb.Append(type.Name).Append(" {\n");
-            // The first of IDictionary or IEnumerable that GetInterfaces lists decides the layout,
-            // and the method returns right there, so such an object never gets its fields printed.
+            // IDictionary, else IEnumerable, decides the layout, whatever order GetInterfaces lists
+            // them in, and the method returns right there, so such an object never gets its fields
+            // printed.
             foreach (var iface in type.GetInterfaces())
             {
                 if (iface == typeof(System.Collections.IDictionary))
@@ -36,7 +37,7 @@ namespace Riverheim.Util.Debug
                     }
                     return sb.Append(new string(' ', indent)).Append("}").ToString();
                 }
-                else if (iface == typeof(System.Collections.IEnumerable))
+                else if (iface == typeof(System.Collections.IEnumerable) && obj is not System.Collections.IDictionary)
                 {
                     var e = (System.Collections.IEnumerable)obj;
                     foreach (var key in e)

@@ -136,6 +136,7 @@ public class LandmassPartitionMerger : IGeneratorStage<TileData> {
 		var intoOriginProximity = (double) into.origin.Data(coastalProximity);
 		if (fromOriginProximity > intoOriginProximity) {
 			into.origin = from.origin;
+			partitionInfos[intoId] = into;
 		}
 
 		partitionInfos.Remove(fromId);

@@ -27,7 +27,7 @@ public class LandmassRestrictionStage : IGeneratorStage<LandmassRestrictions> {
 		var geometricRestrictions = new GeometricRestrictions(random.Sub("Geometric"), commonConfig.worldSize, config, RegionMidpoint());
 		var restrictedTileSets = new TileSet[tilingLods.Length + 1];
 		for (var i = 0; i < restrictedTileSets.Length; i++) {
-			restrictedTileSets[i] = new TileSet(tiling);
+			restrictedTileSets[i] = new TileSet(i == 0 ? tiling : tilingLods[i - 1]);
 		}
 		var featureWarp = random.WarpNoise("FeatureWarp", config.featureWarp);
 		foreach (var tile in tiling.Tiles) {

@@ -40,7 +40,7 @@ namespace Riverheim.World.Rivers
             var arg = distance / config.period;
             return width * (
                 ( Rmath.Sin(    Math.PI   * arg) +
-                 0.5 * Rmath.Sin(2 * arg)) / 1.5) ;
+                 0.5 * Rmath.Sin(2 * Math.PI * arg)) / 1.5) ;
         }
     }
 }

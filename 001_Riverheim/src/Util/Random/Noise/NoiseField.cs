@@ -36,7 +36,7 @@ namespace Riverheim.Util.Random.Noise
         private static NoiseFunc BaseFunc(Config config, Rfloat2 offset)
         {
             if (config.frequency == 0.0 || config.amplitude == 0.0)
-                return (seed, pos) => 0.0;
+                return (seed, pos) => config.bias;
                 
             switch (config.type)
             {
@@ -267,6 +267,7 @@ namespace Riverheim.Util.Random.Noise
         {
             var p = noise.config;
             p.amplitude *= -1;
+            p.bias *= -1;
             return new NoiseField(noise.seed, p);
         }
         #endregion

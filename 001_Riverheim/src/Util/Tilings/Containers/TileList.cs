@@ -31,7 +31,10 @@ namespace Riverheim.Util.Tilings.Containers {
 
         public void Remove(Tile tile) => impl.Remove(tile.Id);
 
-        public Tile Find(Predicate<Tile> predicate) => tiling.GetTile(impl.Find(id => predicate(tiling.GetTile(id))));
+        public Tile? Find(Predicate<Tile> predicate) {
+            var index = impl.FindIndex(id => predicate(tiling.GetTile(id)));
+            return index < 0 ? null : this[index];
+        }
 
         public void Sort(Comparison<Tile> comparison) => impl.Sort((a, b) => comparison(tiling.GetTile(a), tiling.GetTile(b)));
 

@@ -31,7 +31,7 @@ namespace Riverheim.Util.Tilings.Containers {
 
         public bool Add(Tile tile) => impl.Add(tile.Id);
 
-        public void Remove(Tile tile) => impl.Remove(tile.Id);
+        public bool Remove(Tile tile) => impl.Remove(tile.Id);
 
         public void UnionWith(TileSet other) => impl.UnionWith(other.impl);
 

@@ -130,7 +130,7 @@ public class DropletErosionSimulator
             tile = neighbor;
         }
 
-        if (count >= MAX_ITERATIONS)
+        if (count > MAX_ITERATIONS)
         {
             Logger.LogWarning($"Max droplet simulation iterations reached for tile {tile}");
         }

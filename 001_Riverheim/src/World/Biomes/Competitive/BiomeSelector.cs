@@ -49,7 +49,8 @@ namespace Riverheim.World.Biomes.Competitive
                 foreach (var tile in tileList)
                     totalScores[biome] += (double)scores[biome][tile];
 
-                heap.AddOrUpdate((short)biome, leftToPlace[biome] / totalScores[biome]);
+                if (leftToPlace[biome] > 0)
+                    heap.AddOrUpdate((short)biome, leftToPlace[biome] / totalScores[biome]);
             }
         }
 

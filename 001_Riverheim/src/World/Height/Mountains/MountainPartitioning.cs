@@ -111,12 +111,12 @@ namespace Riverheim.World.Height.Mountains {
                             closestId = mountainIds[neighbor];
                         }
                     } else {
-                        // This tile is next in the expansion queue.
-                        active.Remove(neighbor);
+                        // This tile is next in the expansion queue, unless it is queued already.
                         // Unlabelled neighbours are queued before the current tile is labelled, so
                         // by the time they are dequeued this tile already carries a label they can
                         // take.
-                        toAssign.Enqueue(neighbor);
+                        if (active.Remove(neighbor))
+                            toAssign.Enqueue(neighbor);
                     }
                 }
 

@@ -90,7 +90,7 @@ public static class VoronoiNoise {
       double dSqr = dx * dx + dy * dy;
 
       if (dSqr < d1Sqr) {
-        position = new Rfloat2(curX, curY) + displacement;
+        position = new Rfloat2(curX + 0.5, curY + 0.5) + displacement;
         d1Sqr = dSqr;
       }
     }
