@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace Riverheim {
     internal static class DeterministicMath {
-        private const short INLINE = 256;
+        private const MethodImplOptions INLINE = MethodImplOptions.AggressiveInlining;
 
         public const double PI = 3.141592653589793;
         public const double RELATIVE_ERROR = 1e-10;

@@ -68,8 +68,8 @@ namespace Riverheim.Configuration
 			// The default comes first, then handlers in dictionary order. Hidden presets are still
 			// returned, with their flag, for the caller to filter.
 			yield return new PresetInfo(PRESET_DEFAULT, PRESET_DEFAULT_NAME);
-			foreach (var (id, config) in PresetHandlers)
-				yield return new PresetInfo(id, config.DisplayName(), config.Hidden());
+			foreach (var (id, handler) in PresetHandlers)
+				yield return new PresetInfo(id, handler.DisplayName(), handler.Hidden());
 		}
 
 

@@ -11,7 +11,7 @@ namespace Riverheim.Pipeline
         public Type type;
 
         public bool Equals(ConfigRef other) => type == other.type;
-        public override bool Equals(object obj) => obj is ConfigRef fieldRef && Equals(fieldRef);
+        public override bool Equals(object obj) => obj is ConfigRef configRef && Equals(configRef);
         public override int GetHashCode() => type.GetHashCode();
     }
 }

@@ -18,7 +18,7 @@ namespace Riverheim.Pipeline
         /// Producer is compared by reference, since StageRef doesn't override Equals.
         /// </summary>
         public bool Equals(ResourceRef other) => type == other.type && name == other.name && producer.Equals(other.producer);
-        public override bool Equals(object obj) => obj is ResourceRef fieldRef && Equals(fieldRef);
+        public override bool Equals(object obj) => obj is ResourceRef resourceRef && Equals(resourceRef);
         public override int GetHashCode() => HashCode.Combine(name, type, producer);
     }
 }

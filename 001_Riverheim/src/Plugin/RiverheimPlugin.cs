@@ -17,7 +17,7 @@ namespace Riverheim.Plugin;
 using World = global::World;
 
 [BepInPlugin(GUID, PLUGIN_NAME, PLUGIN_VERSION)]
-[BepInIncompatibility(GUID_UNSTABLE)]
+[BepInIncompatibility(GUID_INCOMPATIBLE)]
 [BepInIncompatibility("BetterContinents")]
 public class RiverheimPlugin : BaseUnityPlugin
 {
@@ -74,7 +74,7 @@ public class RiverheimPlugin : BaseUnityPlugin
     {
         private static GeneratorPipeline BuildPipeline()
         {
-            string[] exports = ["Rendering/WorldRenderer"];
+            string[] exports = [WorldRendererStage.OUTPUT];
 
             GeneratorPipeline pipeline = new GeneratorPipeline.Builder(exports)
                 .SetParallel(parallelGeneration.Value)
@@ -132,7 +132,7 @@ public class RiverheimPlugin : BaseUnityPlugin
             pipeline.Compute(world.m_seed, ConfigManager.GetConfig(settings));
 
             __instance.SetRenderer(new ValheimWorldRenderer(
-                pipeline.GetResult<WorldRenderer>("Rendering/WorldRenderer"),
+                pipeline.GetResult<WorldRenderer>(WorldRendererStage.OUTPUT),
                 30f));
 
             return false;

@@ -10,7 +10,7 @@ public static class WorldExtensions
     {
         if (world.m_name.StartsWith("RHEXP"))
         {
-            return new WorldSettings("builtin.experimental", ConfigManager.GetCurrentVersion("builtin.experimental"));
+            return new WorldSettings(ConfigManager.PRESET_EXPERIMENTAL, ConfigManager.GetCurrentVersion(ConfigManager.PRESET_EXPERIMENTAL));
         }
 
         return ConfigManager.DefaultWorldSettings();

@@ -37,7 +37,7 @@ namespace Riverheim.Plugin {
             for (var j = 0; j < itemCount; j++) {
                 var name = package.ReadString();
                 var settingType = WorldSettingSerialization.GetSettingType(name);
-                object obj = settingType switch {
+                object value = settingType switch {
                     WorldSettings.SettingType.String => package.ReadString(),
                     WorldSettings.SettingType.Int => package.ReadInt(),
                     WorldSettings.SettingType.Bool => package.ReadBool(),
@@ -47,7 +47,7 @@ namespace Riverheim.Plugin {
                 };
                 settings[j] = new WorldSettingSerialization.Setting {
                     name = name,
-                    value = obj
+                    value = value
                 };
             }
 

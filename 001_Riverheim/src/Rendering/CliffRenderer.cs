@@ -90,7 +90,7 @@ namespace Riverheim.Rendering
             var alpha = 1 - (-config.terracing.slopeFalloff * slope).Exp();
             // The terraced height keeps the whole step and smooths the fraction, then alpha blends
             // it with the original height. Subtracting height turns the result into a delta.
-            return (alpha).Lerp(height, heightStep * (stepInt + (stepHeight - stepInt).Smooth5())) -
+            return alpha.Lerp(height, heightStep * (stepInt + (stepHeight - stepInt).Smooth5())) -
                    height;
         }
     }

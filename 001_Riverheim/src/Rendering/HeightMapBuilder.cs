@@ -62,7 +62,7 @@ namespace Riverheim.Rendering
 
         public HeightMap Compute()
         {
-            var warp = random.WarpNoise("Warp", commonConfig.tileSpacing, rendererConfig.biomeWarp);
+            var warp = random.WarpNoise(WorldRenderer.RANDOM_KEY_WARP, commonConfig.tileSpacing, rendererConfig.biomeWarp);
 
 
             Func<Rfloat2, double> func;

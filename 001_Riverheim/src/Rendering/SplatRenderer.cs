@@ -52,7 +52,7 @@ namespace Riverheim.Rendering
         {
             var flatRange = Rmath.Min(config.plateaus.noiseAmplitude, plateau.radius / 2.0);
 
-            var splatObject = new CliffSplat(new CliffSplat.Config
+            return new CliffSplat(new CliffSplat.Config
             {
                 fixedFlatRange = plateau.radius - flatRange,
                 variableFlatRange = flatRange,
@@ -67,13 +67,11 @@ namespace Riverheim.Rendering
                 plateau.inverted
                     ? (Rmath.Max(0, plateau.maxNeighborHeight - plateau.height) + config.rangeOvershoot)
                     : (lowerBound - plateau.height - config.rangeOvershoot));
-
-            return splatObject;
         }
 
         private CragSplat MakeCragSplatObject(Crag crag)
         {
-            var splatObject = new CragSplat(new CragSplat.Config
+            return new CragSplat(new CragSplat.Config
             {
                 radius = crag.radius,
                 terrace = crag.terrace,
@@ -86,17 +84,15 @@ namespace Riverheim.Rendering
                     scale = config.crags.profile.scale * crag.radius
                 }
             }, lowerBound - crag.height - config.rangeOvershoot);
-            return splatObject;
         }
 
         private FlatSplat MakePondSplatObject(Pond pond)
         {
-            var splatObject = new FlatSplat(new FlatSplat.Config
+            return new FlatSplat(new FlatSplat.Config
             {
                 blendRange = config.ponds.blendRange,
                 contourVarianceRange = config.ponds.contourVarianceRange
             }, DistanceFunctions.DiskSdf(Rfloat2.Zero, pond.radius, out var bbox), bbox);
-            return splatObject;
         }
 
         public double BlendSplats(Rfloat2 pos, double height, double profileVariance, ref double slope,

@@ -28,7 +28,7 @@ namespace Riverheim.Configuration.Extensions
 
         public string ParentPreset()
         {
-            return "builtin.amur";
+            return ConfigManager.PRESET_DEFAULT;
         }
 
         /// <summary>
@@ -47,9 +47,8 @@ namespace Riverheim.Configuration.Extensions
 
         public WorldGenerationConfig GetConfig(int version, WorldGenerationConfig parentConfig)
         {
-            WorldGenerationConfig result = parentConfig;
-            result.rendering.renderer.biomes.lavaplain.useNewLava = true;
-            return result;
+            parentConfig.rendering.renderer.biomes.lavaplain.useNewLava = true;
+            return parentConfig;
         }
     }
 }

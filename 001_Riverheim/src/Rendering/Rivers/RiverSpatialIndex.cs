@@ -26,7 +26,7 @@ namespace Riverheim.Rendering.Rivers {
             public Builder(double cellSize, BoundingBox bounds) {
                 this.cellSize = cellSize;
                 this.offset = bounds.Pos;
-                this.size = ((bounds.Size / cellSize).CeilToInt());
+                this.size = (bounds.Size / cellSize).CeilToInt();
 
                 segments = new Dictionary<int, List<RiverSegment>>[size.x * size.y];
                 for (int i = 0; i < segments.Length; i++) {
