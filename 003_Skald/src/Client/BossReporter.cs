@@ -29,7 +29,7 @@ namespace Skald.Client
                 Vector3 where = __instance.transform.position;
 
                 var pkg = new ZPackage();
-                pkg.Write(3);
+                pkg.Write(Net.Protocol.Version);
                 pkg.Write(__instance.m_name ?? "");
                 pkg.Write(__instance.GetHoverName() ?? "");
                 pkg.Write(seconds);
@@ -37,7 +37,7 @@ namespace Skald.Client
                 pkg.Write(where.y);
                 pkg.Write(where.z);
 
-                ZRoutedRpc.instance.InvokeRoutedRPC("Skald_BossDown", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcBossDown, pkg);
             }
             catch (Exception e)
             {

@@ -35,9 +35,9 @@ namespace Skald.Client
                 if (line.Length > 120) line = line.Substring(0, 120);
 
                 var pkg = new ZPackage();
-                pkg.Write(3);
+                pkg.Write(Protocol.Version);
                 pkg.Write(line);
-                ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Command", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.RpcCommand, pkg);
                 return false;
             }
             catch (Exception e)

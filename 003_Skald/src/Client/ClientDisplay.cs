@@ -17,7 +17,7 @@ namespace Skald.Client
             try
             {
                 if (!SenderGuard.FromServer(sender)) return;
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Protocol.Version) return;
 
                 var style = (ShowStyle)pkg.ReadInt();
                 string label = pkg.ReadString();

@@ -95,11 +95,11 @@ namespace Skald.Client
             if (!SenderGuard.FromServer(sender)) return;
 
             int version = pkg.ReadInt();
-            if (version != 3)
+            if (version != Protocol.Version)
             {
                 _active = false;
                 SkaldPlugin.Log.LogWarning("Skald protocol mismatch: server speaks v" + version +
-                                           ", this client speaks v" + 3 +
+                                           ", this client speaks v" + Protocol.Version +
                                            ". Stat reporting off.");
                 return;
             }
@@ -115,12 +115,12 @@ namespace Skald.Client
             if (profile == null) return;
 
             var pkg = new ZPackage();
-            pkg.Write(3);
-            pkg.Write("0.4.0");
+            pkg.Write(Protocol.Version);
+            pkg.Write(Version.SkaldVersion);
             pkg.Write(profile.GetPlayerID());
             pkg.Write(profile.GetName() ?? "");
 
-            ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Hello", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.RpcHello, pkg);
         }
 
         static void SendReport()
@@ -150,7 +150,7 @@ namespace Skald.Client
             if (changed.Count == 0) return;
 
             var pkg = new ZPackage();
-            pkg.Write(3);
+            pkg.Write(Protocol.Version);
             pkg.Write(profile.GetPlayerID());
             pkg.Write(profile.GetName() ?? "");
             pkg.Write(changed.Count);
@@ -160,7 +160,7 @@ namespace Skald.Client
                 pkg.Write(kv.Value);
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Report", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.RpcReport, pkg);
 
             foreach (KeyValuePair<int, float> kv in changed) LastSent[kv.Key] = kv.Value;
         }

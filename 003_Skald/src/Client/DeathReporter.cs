@@ -35,12 +35,12 @@ namespace Skald.Client
                 }
 
                 var pkg = new ZPackage();
-                pkg.Write(3);
+                pkg.Write(Net.Protocol.Version);
                 pkg.Write((int)hitType);
                 pkg.Write(attackerName ?? "");
                 pkg.Write(attackerKey ?? "");
 
-                ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Death", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcDeath, pkg);
             }
             catch (Exception e)
             {

@@ -23,11 +23,11 @@ namespace Skald.Client
                 string caption = loc != null ? loc.Localize(enemyName) : enemyName;
 
                 var pkg = new ZPackage();
-                pkg.Write(3);
+                pkg.Write(Net.Protocol.Version);
                 pkg.Write(enemyName);
                 pkg.Write(caption ?? "");
 
-                ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Kill", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcKill, pkg);
             }
             catch (Exception e)
             {

@@ -54,8 +54,8 @@ internal static class PanelClient
         _requested = now;
 
         var pkg = new ZPackage();
-        pkg.Write(3);
-        ZRoutedRpc.instance.InvokeRoutedRPC("Skald_Panel", pkg);
+        pkg.Write(Net.Protocol.Version);
+        ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.RpcPanel, pkg);
     }
 
     public static void OnPanel(long sender, ZPackage pkg)
@@ -63,7 +63,7 @@ internal static class PanelClient
         try
         {
             if (!Net.SenderGuard.FromServer(sender)) return;
-            if (pkg.ReadInt() != 3) return;
+            if (pkg.ReadInt() != Net.Protocol.Version) return;
 
             Sections.Clear();
 

@@ -23,10 +23,10 @@ namespace Skald.Net
         static HashSet<int> GeneratedHashes()
         {
             var set = new HashSet<int>();
-            foreach (var method in new[] { "Skald_Hello", "Skald_Report", "Skald_Death",
-                                           "Skald_Kill", "Skald_BossDown", "Skald_Command",
-                                           "Skald_Panel", "Skald_Ack", "Skald_Show",
-                                           "Skald_PanelData" })
+            foreach (var method in new[] { Protocol.RpcHello, Protocol.RpcReport, Protocol.RpcDeath,
+                                           Protocol.RpcKill, Protocol.RpcBossDown, Protocol.RpcCommand,
+                                           Protocol.RpcPanel, Protocol.RpcAck, Protocol.RpcShow,
+                                           Protocol.RpcPanelData })
                 set.Add(method.GetStableHashCode());
             return set;
         }

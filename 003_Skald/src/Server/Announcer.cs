@@ -82,12 +82,12 @@ namespace Skald.Server
             if (routed == null) return;
 
             var pkg = new ZPackage();
-            pkg.Write(3);
+            pkg.Write(Protocol.Version);
             pkg.Write((int)style);
             pkg.Write(Label());
             pkg.Write(primary ?? "");
             pkg.Write(secondary ?? "");
-            routed.InvokeRoutedRPC(peerUid, "Skald_Show", pkg);
+            routed.InvokeRoutedRPC(peerUid, Protocol.RpcShow, pkg);
         }
 
         /// <summary>The announcer's configured name, cleaned before it goes into a label.</summary>

@@ -30,14 +30,14 @@ namespace Skald.Server
         public static void OnBossDown(long sender, ZPackage pkg)
         {
             if (!SkaldConfig.BossSummaries.Value || !SkaldStore.Loaded) return;
-            if (!Throttle.Allow(sender, "boss", 10f)) return;
+            if (!Throttle.Allow(sender, "boss", Throttle.Boss)) return;
 
             string trophy, boss;
             double seconds;
             Vector3 position;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 trophy = SafeText.Clean(pkg.ReadString(), 60);
                 boss = SafeText.Clean(pkg.ReadString(), 40);
                 seconds = pkg.ReadDouble();

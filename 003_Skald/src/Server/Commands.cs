@@ -11,7 +11,7 @@ namespace Skald.Server
         {
             if (!SkaldConfig.ChatCommands.Value)
                 return;
-            if (!Throttle.Allow(sender, "command", 1f))
+            if (!Throttle.Allow(sender, "command", Throttle.Command))
                 return;
 
             string text;
@@ -19,7 +19,7 @@ namespace Skald.Server
             bool admin;
             try
             {
-                if (pkg.ReadInt() != 3)
+                if (pkg.ReadInt() != Net.Protocol.Version)
                     return;
                 text = SafeText.Clean(pkg.ReadString(), 120);
             }
@@ -68,11 +68,11 @@ namespace Skald.Server
             switch (verb)
             {
                 case "skald":
-                    var t = Target(self, arg);
-                    return t == null ? NotFound(arg) : Summary(t, dayLength);
+                    var player = Target(self, arg);
+                    return player == null ? NotFound(arg) : Summary(player, dayLength);
                 case "deaths":
-                    var o = Target(self, arg);
-                    return o == null ? NotFound(arg) : Deaths(o);
+                    var victim = Target(self, arg);
+                    return victim == null ? NotFound(arg) : Deaths(victim);
                 case "top":
                     return Top(SkaldStore.Players.Values, dayLength);
                 case "world":

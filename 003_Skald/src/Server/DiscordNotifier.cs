@@ -116,7 +116,7 @@ namespace Skald.Server
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "application/json";
-                request.UserAgent = "Skald/0.4.0";
+                request.UserAgent = "Skald/" + Skald.Version.SkaldVersion;
                 request.Timeout = 10000;
 
                 byte[] body = Encoding.UTF8.GetBytes(json);
@@ -195,7 +195,7 @@ namespace Skald.Server
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
             request.ContentType = "application/json";
-            request.UserAgent = "Skald/0.4.0";
+            request.UserAgent = "Skald/" + Skald.Version.SkaldVersion;
             request.Timeout = timeoutMs;
             request.ReadWriteTimeout = timeoutMs;
 

@@ -86,7 +86,7 @@ namespace Skald.Server
                 return;
             }
 
-            System.Threading.ThreadPool.QueueUserWorkItem(_ => Send(url, id, json));
+            ThreadPool.QueueUserWorkItem(_ => Send(url, id, json));
         }
 
         static bool Enabled()
@@ -271,9 +271,9 @@ namespace Skald.Server
                 if (Watchdog.LastSaveSeconds > 0)
                     fields.Add(Field("Last save", Watchdog.LastSaveSeconds.ToString("0.0", CultureInfo.InvariantCulture) + " s", true));
 
-                CensusSnapshot hotspot = WorldCensus.Latest;
-                if (hotspot != null && hotspot.Hotspots.Count > 0)
-                    fields.Add(Field("Busiest area", hotspot.Hotspots[0].Describe(), false));
+                CensusSnapshot snapshot = WorldCensus.Latest;
+                if (snapshot != null && snapshot.Hotspots.Count > 0)
+                    fields.Add(Field("Busiest area", snapshot.Hotspots[0].Describe(), false));
             }
 
             embed.Set("fields", fields);

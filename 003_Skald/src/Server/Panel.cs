@@ -98,10 +98,10 @@ internal static class Panel
         }
 
         b.AppendLine();
-        int world2 = world.Count(a => SkaldStore.World.Unlocked.Contains(a.Id));
-        b.AppendLine(Head + "Server bosses: " + world2 + " of " + world.Count + HeadEnd);
-        b.AppendLine("  " + Bar(world.Count > 0 ? (double)world2 / world.Count : 0)
-                    + " Bosses defeated  " + Dim + world2 + "/" + world.Count + HeadEnd);
+        int worldEarned = world.Count(a => SkaldStore.World.Unlocked.Contains(a.Id));
+        b.AppendLine(Head + "Server bosses: " + worldEarned + " of " + world.Count + HeadEnd);
+        b.AppendLine("  " + Bar(world.Count > 0 ? (double)worldEarned / world.Count : 0)
+                    + " Bosses defeated  " + Dim + worldEarned + "/" + world.Count + HeadEnd);
         foreach (Achievement a in world)
         {
             bool done = SkaldStore.World.Unlocked.Contains(a.Id);

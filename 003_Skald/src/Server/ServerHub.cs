@@ -283,17 +283,17 @@ namespace Skald.Server
         public static void OnPanelRequest(long sender, ZPackage pkg)
         {
             if (!_active || !SkaldStore.Loaded) return;
-            if (!Throttle.Allow(sender, "panel", 0.5f)) return;
+            if (!Throttle.Allow(sender, "panel", Throttle.Panel)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 List<PanelSection> sections = Panel.Build(RecordForSender(sender), DayLength());
 
                 ZPackage resp = new ZPackage();
-                resp.Write(3);
+                resp.Write(Net.Protocol.Version);
                 resp.Write(sections.Count);
                 foreach (PanelSection s in sections) { resp.Write(s.Topic); resp.Write(s.Body); }
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Skald_PanelData", resp);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Net.Protocol.RpcPanelData, resp);
             }
             catch (Exception e) { SkaldPlugin.Log.LogError("Could not build the Skald panel: " + e.Message); }
         }
@@ -327,7 +327,7 @@ namespace Skald.Server
         public static void OnHello(long sender, ZPackage pkg)
         {
             if (!_active) return;
-            if (!Throttle.Allow(sender, "hello", 2f)) return;
+            if (!Throttle.Allow(sender, "hello", Throttle.Hello)) return;
             try
             {
                 int version = pkg.ReadInt();
@@ -335,7 +335,7 @@ namespace Skald.Server
                 pkg.ReadLong();
                 string name = SafeText.Clean(pkg.ReadString(), 40);
 
-                if (version != 3)
+                if (version != Net.Protocol.Version)
                 {
                     SkaldPlugin.Log.LogWarning("Rejecting Skald handshake from " + name + ": protocol v" + version +
                         ", server speaks v3. They need the same Skald version as the server.");
@@ -345,8 +345,8 @@ namespace Skald.Server
                 Announcer.MarkModded(sender);
 
                 ZPackage ack = new ZPackage();
-                ack.Write(3);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Skald_Ack", ack);
+                ack.Write(Net.Protocol.Version);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Net.Protocol.RpcAck, ack);
 
                 SkaldPlugin.Log.LogInfo("Skald handshake with " + name + " (mod " + modVersion + ").");
             }
@@ -361,10 +361,10 @@ namespace Skald.Server
             // With achievements switched off, client stat reports are ignored entirely.
             if (!SkaldConfig.AchievementsEnabled.Value) return;
             if (!SkaldStore.Loaded) return;
-            if (!Throttle.Allow(sender, "report", 2f)) return;
+            if (!Throttle.Allow(sender, "report", Throttle.Report)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 long claimedId = pkg.ReadLong();
                 string nameHint = pkg.ReadString();
                 int count = pkg.ReadInt();
@@ -408,10 +408,10 @@ namespace Skald.Server
         {
             if (!_active) return;
             if (!SkaldConfig.DeathAnnouncements.Value) return;
-            if (!Throttle.Allow(sender, "death", 10f)) return;
+            if (!Throttle.Allow(sender, "death", Throttle.Death)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 int hitType = pkg.ReadInt();
                 string killerName = SafeText.Clean(pkg.ReadString(), 40);
                 string killerKey = SafeText.Clean(pkg.ReadString(), 60);
@@ -456,13 +456,13 @@ namespace Skald.Server
 
                     if (SkaldConfig.NemesisEnabled.Value)
                     {
-                        if (Nemesis.OnDeath(rec, killerKey, killerName, SkaldConfig.NemesisThreshold.Value) is string o) events.Add(o);
+                        if (Nemesis.OnDeath(rec, killerKey, killerName, SkaldConfig.NemesisThreshold.Value) is string grudge) events.Add(grudge);
                         if (type == HitData.HitType.PlayerHit)
                         {
                             // The killer may be offline, so their record is looked up by name.
-                            PlayerRecord vict = FindExact(killerName);
-                            if (vict != null && !ReferenceEquals(vict, rec))
-                                if (Nemesis.OnKill(vict, Nemesis.PlayerKey(victim), victim) is string kv) events.Add(kv);
+                            PlayerRecord killerRec = FindExact(killerName);
+                            if (killerRec != null && !ReferenceEquals(killerRec, rec))
+                                if (Nemesis.OnKill(killerRec, Nemesis.PlayerKey(victim), victim) is string avenged) events.Add(avenged);
                         }
                     }
 
@@ -490,10 +490,10 @@ namespace Skald.Server
         public static void OnKill(long sender, ZPackage pkg)
         {
             if (!_active || !SkaldConfig.NemesisEnabled.Value || !SkaldStore.Loaded) return;
-            if (!Throttle.Allow(sender, "kill", 0.5f)) return;
+            if (!Throttle.Allow(sender, "kill", Throttle.Kill)) return;
             try
             {
-                if (pkg.ReadInt() != 3) return;
+                if (pkg.ReadInt() != Net.Protocol.Version) return;
                 string creatureKey = SafeText.Clean(pkg.ReadString(), 60);
                 string creatureName = SafeText.Clean(pkg.ReadString(), 40);
 

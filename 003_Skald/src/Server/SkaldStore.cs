@@ -423,9 +423,9 @@ namespace Skald.Server
                     }
                     break;
                 case "nemcount":
-                    if (f.Length >= 5 && int.TryParse(f[4], out int n2))
+                    if (f.Length >= 5 && int.TryParse(f[4], out int count))
                     {
-                        rec.NemesisCount[f[3]] = n2;
+                        rec.NemesisCount[f[3]] = count;
                     }
                     break;
                 case "nemesis":

@@ -264,9 +264,9 @@ namespace Skald.Server
         /// </summary>
         private static long ProcessMemoryMb()
         {
-            long bytes = MemoryProbe.ReadMb(_process, out long limit);
+            long mb = MemoryProbe.ReadMb(_process, out long limit);
             LimitMb = limit;
-            return bytes;
+            return mb;
         }
 
         // ---- formatting ----

@@ -161,8 +161,8 @@ namespace Skald.Server
 
         private static void Begin()
         {
-            ZDOMan zdos = ZDOMan.instance;
-            if (zdos == null) return;
+            ZDOMan zdoMan = ZDOMan.instance;
+            if (zdoMan == null) return;
 
             try
             {
@@ -170,7 +170,7 @@ namespace Skald.Server
                 // several frames while the game keeps changing the original.
                 _objectsById ??= AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID");
 
-                Dictionary<ZDOID, ZDO> objects = _objectsById(zdos);
+                Dictionary<ZDOID, ZDO> objects = _objectsById(zdoMan);
                 if (objects == null) return;
 
                 _scan = new ZDO[objects.Count];
