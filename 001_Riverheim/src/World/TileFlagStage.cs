@@ -29,11 +29,11 @@ public class TileFlagStage : IGeneratorStage<TileData<TileFlags>> {
 	public TileData<TileFlags> Compute() {
 		return tiling.CreateData(tile => {
 			bool isLand = IsLandTile(tile);
-			int isCenter = tile.Id;
+			int tileId = tile.Id;
 
 			int? centerTileId = tiling.GetTile(Rfloat2.Zero)?.Id;
 			
-			return new TileFlags(isLand, isCenter == centerTileId, IsCoastalTile(tile));
+			return new TileFlags(isLand, tileId == centerTileId, IsCoastalTile(tile));
 		});
 	}
 

@@ -167,46 +167,46 @@ namespace Riverheim.Util.Geometry
             // Sort u, v and w in decreasing order
             var uBig = bc.u > bc.v;
             var vBig = bc.v > bc.w;
-            var wBgi = bc.w > bc.u;
-            int vertSw, bcSw, vertNhgt;
+            var wBig = bc.w > bc.u;
+            int largest, middle, smallest;
 
-            // The three comparisons pick one of six orders, and vertSw, bcSw and vertNhgt are the
+            // The three comparisons pick one of six orders, and largest, middle and smallest are the
             // positions of the largest, middle and smallest weight. For u=0.2, v=0.5, w=0.3 the
-            // flags are uBig false, wBgi true and vBig true, which gives the order 1, 2, 0.
+            // flags are uBig false, wBig true and vBig true, which gives the order 1, 2, 0.
             if (!uBig)
             {
-                if (!wBgi)
+                if (!wBig)
                 {
-                    vertSw = 1; bcSw = 0; vertNhgt = 2;
+                    largest = 1; middle = 0; smallest = 2;
                 }
                 else if (!vBig)
                 {
-                    vertSw = 2; bcSw = 1; vertNhgt = 0;
+                    largest = 2; middle = 1; smallest = 0;
                 }
                 else
                 {
-                    vertSw = 1; bcSw = 2; vertNhgt = 0;
+                    largest = 1; middle = 2; smallest = 0;
                 }
             }
             else if (!vBig)
             {
-                if (!wBgi)
+                if (!wBig)
                 {
-                    vertSw = 0; bcSw = 2; vertNhgt = 1;
+                    largest = 0; middle = 2; smallest = 1;
                 }
                 else
                 {
-                    vertSw = 2; bcSw = 0; vertNhgt = 1;
+                    largest = 2; middle = 0; smallest = 1;
                 }
             }
             else
             {
-                vertSw = 0; bcSw = 1; vertNhgt = 2;
+                largest = 0; middle = 1; smallest = 2;
             }
 
-            result[0] = (triangles[triOffset + vertSw], bc[vertSw]);
-            result[1] = (triangles[triOffset + bcSw], bc[bcSw]);
-            result[2] = (triangles[triOffset + vertNhgt], bc[vertNhgt]);
+            result[0] = (triangles[triOffset + largest], bc[largest]);
+            result[1] = (triangles[triOffset + middle], bc[middle]);
+            result[2] = (triangles[triOffset + smallest], bc[smallest]);
             return true;
         }
     }

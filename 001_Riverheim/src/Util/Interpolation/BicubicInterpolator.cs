@@ -44,12 +44,12 @@ public class BicubicInterpolator {
   }
 
   public double Interpolate (Rfloat2 pos, double defaultValue = 0) {
-    Rint2 tval = (pos * scale).FloorToInt();
-    Rfloat2 p = pos * scale - (Rfloat2) tval;
+    Rint2 cell = (pos * scale).FloorToInt();
+    Rfloat2 p = pos * scale - (Rfloat2) cell;
 
-    tval += size - Rint2.One;
-    int cellX = tval.x;
-    int cellY = tval.y;
+    cell += size - Rint2.One;
+    int cellX = cell.x;
+    int cellY = cell.y;
 
     if (cellX < 0 || cellX >= 2*size.x-2)
       return defaultValue;
@@ -70,12 +70,12 @@ public class BicubicInterpolator {
   public double Interpolate (Rfloat2 pos, out Rfloat2 gradient, double defaultValue = 0) {
     gradient = Rfloat2.Zero;
 
-    Rint2 tval = (pos * scale).FloorToInt();
-    Rfloat2 p = pos * scale - (Rfloat2) tval;
+    Rint2 cell = (pos * scale).FloorToInt();
+    Rfloat2 p = pos * scale - (Rfloat2) cell;
 
-    tval += size - Rint2.One;
-    int cellX = tval.x;
-    int cellY = tval.y;
+    cell += size - Rint2.One;
+    int cellX = cell.x;
+    int cellY = cell.y;
 
     if (cellX < 0 || cellX >= 2*size.x-2)
       return defaultValue;

@@ -41,25 +41,25 @@ namespace Riverheim.Util.Splines
         /// Calculate accelerations at each spline knot.
         public static Rfloat2[] FiniteDifferenceAccelerations(IList<Rfloat2> knots, double tension = 0.5)
         {
-            var tangents = new Rfloat2[knots.Count];
+            var accelerations = new Rfloat2[knots.Count];
             for (var k = 0; k < knots.Count; k++)
             {
                 if (k == 0)
-                    tangents[k] = Rfloat2.Zero;
+                    accelerations[k] = Rfloat2.Zero;
                 else if (k == knots.Count - 1)
-                    tangents[k] = Rfloat2.Zero;
+                    accelerations[k] = Rfloat2.Zero;
                 else
                 {
                     var v1 = knots[k - 1] - knots[k];
                     var v2 = knots[k + 1] - knots[k];
 
-                    tangents[k] = v1 + v2;
+                    accelerations[k] = v1 + v2;
                 }
 
-                tangents[k] *= 2 * tension;
+                accelerations[k] *= 2 * tension;
             }
 
-            return tangents;
+            return accelerations;
         }
     }
 }

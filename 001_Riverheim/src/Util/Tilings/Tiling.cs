@@ -107,15 +107,15 @@ namespace Riverheim.Util.Tilings {
                         // Tiles the predicate rejects are not marked visited and the search does
                         // not go on through them, so the predicate also blocks paths. The start
                         // tile itself is never tested.
-                        var others = adjacency[i];
+                        var neighborId = adjacency[i];
                         
                         /// Filter tiles that satisfy the test.
-                        if (predicate != null && !predicate(new Tile(others, this)))
+                        if (predicate != null && !predicate(new Tile(neighborId, this)))
                             continue;
                         
                         /// If a tile hasn't yet been visited, add it to the next search list.
-                        if (visited.Add(others))
-                            next.Add(others);
+                        if (visited.Add(neighborId))
+                            next.Add(neighborId);
                     }
                 }
             }

@@ -27,7 +27,7 @@ public class DifferentialHeightBoundaryStage : IGeneratorStage<TileData<InertFlo
 	public RandomDirectory random;
 
 	[Config] public CommonConfig commonConfig;
-	[LaneConfig] public Config distanceBasedConfig;
+	[LaneConfig] public Config heightBasedConfig;
 	[LaneConfig] public HeightShapingStage.Config shapingConfig;
 
 	[Resource("Regions/Tiling")] public Tiling tiling;
@@ -110,30 +110,30 @@ public class DifferentialHeightBoundaryStage : IGeneratorStage<TileData<InertFlo
 	private Config ConvertHeightBasedConfigToDistanceBased() =>
 		new()
 		{
-			coastalBonus = distanceBasedConfig.coastalBonus,
-			startingArea = LandTarget(distanceBasedConfig.startingArea),
-			fault = LandTarget(distanceBasedConfig.fault),
+			coastalBonus = heightBasedConfig.coastalBonus,
+			startingArea = LandTarget(heightBasedConfig.startingArea),
+			fault = LandTarget(heightBasedConfig.fault),
 			river = new Rmath.RemapConfig
 			{
-				fromA = distanceBasedConfig.river.fromA,
-				fromB = distanceBasedConfig.river.fromB,
-				toA = LandTarget(distanceBasedConfig.river.toA),
-				toB = LandTarget(distanceBasedConfig.river.toB),
+				fromA = heightBasedConfig.river.fromA,
+				fromB = heightBasedConfig.river.fromB,
+				toA = LandTarget(heightBasedConfig.river.toA),
+				toB = LandTarget(heightBasedConfig.river.toB),
 			},
-			coastalNoiseScale = distanceBasedConfig.coastalNoiseScale,
+			coastalNoiseScale = heightBasedConfig.coastalNoiseScale,
 			coastalLandHeight = new Rmath.RemapConfig
 			{
-				From = distanceBasedConfig.coastalLandHeight.From,
-				toA = LandTarget(distanceBasedConfig.coastalLandHeight.toA),
-				toB = LandTarget(distanceBasedConfig.coastalLandHeight.toB)
+				From = heightBasedConfig.coastalLandHeight.From,
+				toA = LandTarget(heightBasedConfig.coastalLandHeight.toA),
+				toB = LandTarget(heightBasedConfig.coastalLandHeight.toB)
 			},
 			coastalWaterDepth = new Rmath.RemapConfig
 			{
-				From = distanceBasedConfig.coastalWaterDepth.From,
-				toA = WaterTarget(distanceBasedConfig.coastalWaterDepth.toA),
-				toB = WaterTarget(distanceBasedConfig.coastalWaterDepth.toB)
+				From = heightBasedConfig.coastalWaterDepth.From,
+				toA = WaterTarget(heightBasedConfig.coastalWaterDepth.toA),
+				toB = WaterTarget(heightBasedConfig.coastalWaterDepth.toB)
 			},
-			riverDeltaDepth = WaterTarget(distanceBasedConfig.riverDeltaDepth)
+			riverDeltaDepth = WaterTarget(heightBasedConfig.riverDeltaDepth)
 		};
 
 	/// <summary>
@@ -158,10 +158,10 @@ public class DifferentialHeightBoundaryStage : IGeneratorStage<TileData<InertFlo
 
 		foreach (var tile in tiling.Tiles)
 		{
-			var rivers = tile.Data(this.rivers);
+			var river = tile.Data(this.rivers);
 
-			if (rivers.IsRiverMouth())
-				seaOutletIds.Add(tiling.GetTile(rivers.outletId));
+			if (river.IsRiverMouth())
+				seaOutletIds.Add(tiling.GetTile(river.outletId));
 		}
 
 		// Outlet membership is passed as the source test and coastal ocean tiles as the area test

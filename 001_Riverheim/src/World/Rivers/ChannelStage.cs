@@ -161,13 +161,13 @@ namespace Riverheim.World.Rivers {
 			// The first ocean tile and the ocean tiles that GetNeighbors(3, ...) returns for it
 			// form the source group. If every coastal ocean tile falls inside it, toTiles stays
 			// empty and no channel is made.
-			var i = TileSet.Of(oceanTiles[0]);
+			var sourceGroup = TileSet.Of(oceanTiles[0]);
 			foreach (var neighbor in oceanTiles[0].GetNeighbors(3, neighbor => neighbor.Data(flags).IsOcean)) {
-				i.Add(neighbor);
+				sourceGroup.Add(neighbor);
 			}
 
 			foreach (var tile in oceanTiles) {
-				(i.Contains(tile) ? fromTiles : toTiles).Add(tile);
+				(sourceGroup.Contains(tile) ? fromTiles : toTiles).Add(tile);
 			}
 
 			return (fromTiles, toTiles);

@@ -70,19 +70,19 @@ namespace Riverheim.World.Rivers
             foreach (var tile in sortedTiles.Reversed())
             {
                 var upstreamNumbers = new List<int>();
-                var tileDischarge = metrics[tile].catchment;
+                var tileCatchment = metrics[tile].catchment;
                 
                 foreach (var inletTile in riverFill[tile].inlets)
                 {
                     upstreamNumbers.Add(
                         inletTile.Data(metrics).strahlerNumber);
-                    tileDischarge += inletTile.Data(metrics).catchment;
+                    tileCatchment += inletTile.Data(metrics).catchment;
                 }
 
                 metrics[tile].basinId = basinId;
                 metrics[tile].strahlerNumber =
                     ComputeStrahlerNumber(upstreamNumbers);
-                metrics[tile].catchment = tileDischarge;
+                metrics[tile].catchment = tileCatchment;
                 metrics[tile].width = (InertFloat) RiverWidth(RiverBasinTileUtility.Discharge(metrics[tile]));
                 metrics[tile].flowDirection =
                     TilingUtility.DirectionTo(tile, riverFill[tile].outlet);

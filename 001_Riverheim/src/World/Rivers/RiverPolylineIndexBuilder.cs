@@ -67,13 +67,13 @@ namespace Riverheim.World.Rivers
                 {
                     frontier.Push(tile);
                     var river = index.AddRiver(this.rivers[tile].riverId, true);
-                    foreach (var vertexId in this.GetRiverPrefix(GetOutlet(tile)))
+                    foreach (var prefixTile in this.GetRiverPrefix(GetOutlet(tile)))
                     {
                         river.AddVertex(
-                            index.AddVertex(vertexId.Center),
+                            index.AddVertex(prefixTile.Center),
                             basins[tile].width * this.config.oceanWidthMult,
                             Rmath.Remap(basins[tile].width * this.config.oceanWidthMult, this.config.widthToDepth),
-                            Rmath.Remap(this.heights[vertexId], this.config.heightToSteepness),
+                            Rmath.Remap(this.heights[prefixTile], this.config.heightToSteepness),
                             1f,
                             0f
                         );
@@ -145,16 +145,16 @@ namespace Riverheim.World.Rivers
                 }                
                 
                 var river = builder.AddRiver(true);
-                foreach (var vertexId in path)
+                foreach (var pathTile in path)
                 {
                     river.AddVertex(
-                        builder.AddVertex(vertexId.Center),
-                        channel.width * (flags[vertexId].IsOcean ? this.config.oceanWidthMult : 1),
+                        builder.AddVertex(pathTile.Center),
+                        channel.width * (flags[pathTile].IsOcean ? this.config.oceanWidthMult : 1),
                         Rmath.Remap(
-                            channel.width * (flags[vertexId].IsOcean ? this.config.oceanWidthMult : 1),
+                            channel.width * (flags[pathTile].IsOcean ? this.config.oceanWidthMult : 1),
                             this.config.widthToDepth
                         ),
-                        Rmath.Remap(this.heights[vertexId], this.config.heightToSteepness),
+                        Rmath.Remap(this.heights[pathTile], this.config.heightToSteepness),
                         1f,
                         this.meanderConfig.channelAmplitude
                     );

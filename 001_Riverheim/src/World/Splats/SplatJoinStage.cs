@@ -14,7 +14,7 @@ namespace Riverheim.World.Splats {
 		public const string OUTPUT = "Splats";
 
         [Resource("Splats/Plateaus")]
-        public Splat[][] regionalRoughnessSplats;
+        public Splat[][] regionalPlateauSplats;
 
 		[Resource("Splats/RiverSources")]
 		public Splat[][] regionalRiverSourceSplats;
@@ -22,7 +22,7 @@ namespace Riverheim.World.Splats {
 		public Splat[] Compute() {
 			var result = new List<Splat>();
 
-			result.AddRange(regionalRoughnessSplats.SelectMany(splats => splats));
+			result.AddRange(regionalPlateauSplats.SelectMany(splats => splats));
 		    // Appending after the plateaus puts every river-source splat behind all plateau
 		    // splats.
 		    result.AddRange(regionalRiverSourceSplats.SelectMany(splats => splats));

@@ -42,8 +42,8 @@ public class DelaunayGraph
         }
 
         // handle components that have been disconnected by applied pruning
-        var discConnected = FindDisconnectedVertices(adjacency, boundsHops);
-        foreach (int idx in discConnected)
+        var disconnected = FindDisconnectedVertices(adjacency, boundsHops);
+        foreach (int idx in disconnected)
         {
             adjacency.Remove(idx);
         }

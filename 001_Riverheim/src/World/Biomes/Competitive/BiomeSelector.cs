@@ -83,14 +83,14 @@ namespace Riverheim.World.Biomes.Competitive
 
             // The keys are copied first so the loop never enumerates the dictionary it writes
             // into.
-            foreach (var kv in totalScores.Keys.ToArray())
+            foreach (var biome in totalScores.Keys.ToArray())
             {
-                totalScores[kv] -= (double)scores[kv][tile];
+                totalScores[biome] -= (double)scores[biome][tile];
 
                 // Only biomes still in the heap are re-ranked, so a biome whose quota is used up
                 // keeps losing score but is never added back.
-                if (heap.Contains((short)kv))
-                    heap.AddOrUpdate((short)kv, leftToPlace[kv] / totalScores[kv]);
+                if (heap.Contains((short)biome))
+                    heap.AddOrUpdate((short)biome, leftToPlace[biome] / totalScores[biome]);
             }
 
             selectedBiome = (Biome)(short)heap.Peek();
