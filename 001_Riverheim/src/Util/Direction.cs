@@ -18,7 +18,7 @@ namespace Riverheim.Util
         /// Subtracts a whole number of turns, found by flooring (1 + angle/π)/2: for 3π/2 that
         /// number is 1, giving −π/2, and π itself maps to −π.
         /// </summary>
-        private static double Clamped(double angle) => angle - (2.0 * Math.PI) * Rmath.FloorToInt(0.5 * (1.0 + (angle / Math.PI)));
+        private static double Clamped(double angle) => angle - Rmath.TWO_PI * Rmath.FloorToInt(0.5 * (1.0 + (angle / Math.PI)));
 
         public double Angle
         {

@@ -58,8 +58,7 @@ namespace Riverheim.Util
                     var p0 = points[i - 1];
 
                     var t = Rmath.InverseLerp(x, p0.x, p1.x);
-                    var result = Rmath.Lerp(t, p0.y, p1.y);
-                    return result;
+                    return Rmath.Lerp(t, p0.y, p1.y);
                 }
             }
 

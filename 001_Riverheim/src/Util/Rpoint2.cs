@@ -11,10 +11,8 @@ namespace Riverheim.Util {
         public double x, y;
 
         public Rpoint2(double x, double y) {
-            var tX = x;
-            var tY = y;
-            this.x = tX;
-            this.y = tY;
+            this.x = x;
+            this.y = y;
         }
 
         public static implicit operator Rpoint2((double, double) p)

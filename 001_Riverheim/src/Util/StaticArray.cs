@@ -104,7 +104,6 @@ namespace Riverheim.Util {
         public IEnumerator<T> GetEnumerator() {
             for (int i = 0; i < count; i++)
                 yield return this[i];
-            yield break;
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -7,7 +7,7 @@ using Riverheim.Util.Tilings;
 using Riverheim.World.Biomes;
 
 namespace Riverheim.World {
-[Producer("Forestation")]
+[Producer(OUTPUT)]
 [Fork("Region")]
 public class ForestationStage : IGeneratorStage<TileData<InertFloat>> {
 	public const string OUTPUT = "Forestation";

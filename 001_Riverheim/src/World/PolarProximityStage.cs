@@ -25,7 +25,7 @@ public struct PolarBeltConfig {
 	public double noiseAmplitude;
 }
 
-[Producer("PolarProximity")]
+[Producer(OUTPUT)]
 public class PolarProximityStage : IGeneratorStage<PolarProximityMap> {
 	public const string OUTPUT = "PolarProximity";
 

@@ -7,8 +7,8 @@ using Riverheim.Util.Tilings;
 using Riverheim.Util.Tilings.Containers;
 
 namespace Riverheim.World {
-[Producer("Regions")]
-[ForkingDimension("Region", typeof(Region))]
+[Producer(OUTPUT)]
+[ForkingDimension(FORK_DIMENSION, typeof(Region))]
 public class RegionStage : IGeneratorStage<TileData<Region>[]> {
 	public const string OUTPUT = "Regions";
 	public const string FORK_DIMENSION = "Region";

@@ -16,7 +16,7 @@ public readonly struct TileFlags {
 	}
 }
 
-[Producer("Flags/Base")]
+[Producer(OUTPUT)]
 [Fork("Region")]
 public class TileFlagStage : IGeneratorStage<TileData<TileFlags>> {
 	public const string OUTPUT = "Flags/Base";

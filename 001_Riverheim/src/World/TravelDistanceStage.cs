@@ -67,7 +67,7 @@ namespace Riverheim.World
 
             // The whole field is multiplied by one factor taken from the boundary tiles.
             double correction = GetAverageRealDistanceRate(distances);
-            return distances.Transform(distance => (InertFloat)(correction * (double) distance));
+            return distances.Transform(distance => (InertFloat)(correction * distance));
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Riverheim.World
             {
                 if (tile.HopsToBounds <= 0)
                 {
-                    rateSum += tile.Center.SqrLength / ((double) distances[tile] * (double) distances[tile]);
+                    rateSum += tile.Center.SqrLength / (distances[tile] * distances[tile]);
                     rateCount++;
                 }
             }
@@ -122,7 +122,7 @@ namespace Riverheim.World
             {
                 // Rays are evenly spaced in angle. For example, 4 rays point at 0, π/2, π and
                 // 3π/2.
-                var rayDir = new Direction(2 * System.Math.PI * ray / config.frontier.rays);
+                var rayDir = new Direction(Rmath.TWO_PI * ray / config.frontier.rays);
                 Rfloat2 pos = Rfloat2.Zero;
 
                 // A ray that does not reach the region within maxSteps adds nothing to the

@@ -71,7 +71,7 @@ public struct WorldMetrics {
 	}
 }
 
-[Producer("WorldMetrics")]
+[Producer(OUTPUT)]
 public class WorldMetricCalculator : IGeneratorStage<WorldMetrics> {
 	public const string OUTPUT = "WorldMetrics";
 

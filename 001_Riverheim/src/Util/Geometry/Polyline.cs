@@ -35,8 +35,8 @@ namespace Riverheim.Util.Geometry
                 {
                     yield return new Segment
                     {
-                        a = (Rfloat2)vertices[i],
-                        b = (Rfloat2)vertices[i + 1],
+                        a = vertices[i],
+                        b = vertices[i + 1],
                     };
                 }
             }

@@ -44,7 +44,7 @@ public class BarycentricInterpolator {
       if (index < tiling.Count) {
         Tile? tile = mapping.GetChildTile(tiling.GetTile(index));
         if (tile != null)
-          x = (double) values[tile.Value];
+          x = values[tile.Value];
       }
       value += bc[i] * x;
     }

@@ -63,8 +63,7 @@ public class BicubicInterpolator {
         values[cellX,   cellY+2], values[cellX+1, cellY+2], values[cellX+2, cellY+2], values[cellX+3, cellY+2],
         values[cellX,   cellY+3], values[cellX+1, cellY+3], values[cellX+2, cellY+3], values[cellX+3, cellY+3]);
 
-    double y = InterpolationTools.Bicubic(p, vmat, matrix);
-    return y;
+    return InterpolationTools.Bicubic(p, vmat, matrix);
   }
 
   public double Interpolate (Rfloat2 pos, out Rfloat2 gradient, double defaultValue = 0) {

@@ -5,7 +5,7 @@ namespace Riverheim.Util.Random
 {
     public static class HashTools
     {
-        private const short INLINE = 256;
+        private const MethodImplOptions INLINE = MethodImplOptions.AggressiveInlining;
         // Murmur (Int)
 
         /// <summary>Quick 32-bit hash</summary>
@@ -38,7 +38,7 @@ namespace Riverheim.Util.Random
 
         // Murmur (Implementation)
         // See https://en.wikipedia.org/wiki/MurmurHash
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static uint Murmur32Mix(uint seed, uint x)
         {
             x ^= seed;
@@ -46,7 +46,7 @@ namespace Riverheim.Util.Random
             return Murmur32Mix(x);
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static uint Murmur32Mix(uint x)
         {
             x ^= x >> 16;
@@ -57,7 +57,7 @@ namespace Riverheim.Util.Random
             return x;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static ulong Murmur64Mix(uint seed, ulong x)
         {
             x ^= seed;
@@ -65,7 +65,7 @@ namespace Riverheim.Util.Random
             return Murmur64Mix(x);
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static ulong Murmur64Mix(ulong x)
         {
             x ^= x >> 33;
@@ -76,13 +76,13 @@ namespace Riverheim.Util.Random
             return x;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static uint PairMix32(int x, int y)
         {
             return (uint)((x * -1640531527) ^ (y * 1852272827));
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static ulong PairMix64(int x, int y)
         {
             return (uint)x | ((ulong)y << 32);
@@ -108,7 +108,7 @@ namespace Riverheim.Util.Random
             => ByteHash32(seed, System.Runtime.InteropServices.MemoryMarshal.AsBytes(data));
 
         // OAAT (Implementation)
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static uint JenkinsOAATHash(uint seed, string s)
         {
             var hash = seed;
@@ -124,7 +124,7 @@ namespace Riverheim.Util.Random
             return hash;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        [MethodImpl(INLINE)]
         private static uint JenkinsOAATHash(uint seed, ReadOnlySpan<byte> data)
         {
             var hash = seed;

@@ -43,8 +43,8 @@ namespace Riverheim.Util.Tilings {
             var areas = graph.BarycentricDualAreas;
             for (var i = 0; i < graph.PrunedCount; i++) {
                 tileInfos[i] = new Tiling.TileInfo {
-                    center = (InertFloat2)points[i],
-                    area = (InertFloat)areas[i],
+                    center = points[i],
+                    area = areas[i],
                     adjacency = graph.GetAdjacency(i),
                     hopsToBounds = graph.GetHopsToBounds(i),
                 };
@@ -67,13 +67,13 @@ namespace Riverheim.Util.Tilings {
             var triangleIndex = mesh.GetTriangleIndex(pos, out var barycentricCoordinates);
             // -1 means the position lies in no triangle of the mesh.
             if (triangleIndex == -1)
-                return -1;
+                return Tiling.TILE_ID_INVALID;
 
             var tileId = mesh.GetClosestVertex(triangleIndex, barycentricCoordinates);
             // Vertices at or above maxTileId have no tile, so a position nearest one of them
             // counts as outside the tiling.
             if (tileId >= maxTileId)
-                return -1;
+                return Tiling.TILE_ID_INVALID;
 
             return tileId;
         }

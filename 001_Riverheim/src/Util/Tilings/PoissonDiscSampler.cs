@@ -99,7 +99,7 @@ namespace Riverheim.Util.Tilings {
             // spreads candidates evenly by area over the ring from minSpacing to 2*minSpacing.
             // With spacing 1 and a draw of 0.5 the radius is sqrt(2.5), about 1.58.
             var radius = Rmath.Sqrt(3 * r * random.Single.Value + r);
-            var angle = random.Single.Range(0, 2 * System.Math.PI);
+            var angle = random.Single.Range(0, Rmath.TWO_PI);
             return new Rfloat2(radius * Rmath.Cos(angle), radius * Rmath.Sin(angle));
         }
     }

@@ -54,7 +54,7 @@ namespace Riverheim.Util.Tilings {
 
             // The spatial index is shared with the root tiling, so its ids have to be translated.
             var mappedTileId = subTilingMapping[tileId];
-            if (mappedTileId == -1) return null;
+            if (mappedTileId == TILE_ID_INVALID) return null;
             return new Tile(mappedTileId, this);
         }
 

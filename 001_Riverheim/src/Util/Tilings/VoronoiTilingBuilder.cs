@@ -135,7 +135,7 @@ public class VoronoiSpatialIndex : ITilingSpatialIndex
     {
         if (!InBounds(pos))
         {
-            return -1;
+            return Tiling.TILE_ID_INVALID;
         }
 
         // Run multiple iterations with increasing radii until the closest
@@ -170,7 +170,7 @@ public class VoronoiSpatialIndex : ITilingSpatialIndex
             radius *= 1.4;
         } while (radius < 100 * this.queryRadius);
 
-        return -1;
+        return Tiling.TILE_ID_INVALID;
     }
 
     private struct TilePointRef

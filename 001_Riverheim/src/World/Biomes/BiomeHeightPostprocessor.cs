@@ -29,7 +29,7 @@ namespace Riverheim.World.Biomes
 
         public TileData<InertFloat> Compute() {
             MutableTileData<InertFloat> result = tiling.CreateData(tile =>
-                (InertFloat) GetAdjustedHeight(tile.Data(biomes), tile, (double) tile.Data(baseHeights))
+                (InertFloat) GetAdjustedHeight(tile.Data(biomes), tile, tile.Data(baseHeights))
             );
             SmoothPlains(result);
             return result;
@@ -39,7 +39,7 @@ namespace Riverheim.World.Biomes
             switch (biome) {
                 case Biome.Meadows:
                     double referenceHeightMeadows = config.meadowsShapingOffset;
-                    double intensityMeadows = (double) this.forestation[tile] > config.meadowsForestThreshold ? config.meadowsForestShapingIntensity : config.meadowsShapingIntensity;
+                    double intensityMeadows = this.forestation[tile] > config.meadowsForestThreshold ? config.meadowsForestShapingIntensity : config.meadowsShapingIntensity;
                     return ParabolicShaping(height - referenceHeightMeadows, intensityMeadows) + referenceHeightMeadows;
                 case Biome.ForestLowlands:
                     double referenceHeightForestLowlands = config.forestLowlandsShapingOffset;
@@ -76,7 +76,7 @@ namespace Riverheim.World.Biomes
 
         private bool IsSmoothablePlainsTile(Tile tile, TileData<InertFloat> heights) {
             if (tile.Data(biomes) != Biome.Plains) return false;
-            if ((double) tile.Data(heights) <= config.plainSmoothingHeightThreshold) return false;
+            if (tile.Data(heights) <= config.plainSmoothingHeightThreshold) return false;
             return true;
         }
 
@@ -84,7 +84,7 @@ namespace Riverheim.World.Biomes
             MutableTileData<InertFloat> originalHeights = heights.Copy();
             foreach (Tile tile in tiling.Tiles)
                 if (IsSmoothablePlainsTile(tile, originalHeights))
-                    tile.Data(heights) = (InertFloat) TilingUtility.Smooth(tile, originalHeights,
+                    tile.Data(heights) = TilingUtility.Smooth(tile, originalHeights,
                         config.plainSmoothingRange, 3, (t) => IsSmoothablePlainsTile(t, originalHeights));
         }
     }

@@ -37,7 +37,7 @@ namespace Riverheim.World.Biomes
 
         public (Dictionary<Biome, TileData<InertFloat>> scores, Dictionary<Biome, TileList> origins) Compute() {
             Dictionary<Biome, List<Biome>> replacementMap = replacementConfig.ReplacementMap();
-            Dictionary<Biome, BiomeReplacementScoreStage.ReplacementAffinity> affinities = ComputeAffinities(replacementMap);
+            Dictionary<Biome, ReplacementAffinity> affinities = ComputeAffinities(replacementMap);
             Dictionary<Biome, TileData<InertFloat>> scores = ComputeScores(replacementMap, affinities);
             Dictionary<Biome, TileList> origins = ComputeOrigins(scores);
             return (scores, origins);
@@ -61,13 +61,13 @@ namespace Riverheim.World.Biomes
             Dictionary<int, double> patchAreas = new Dictionary<int, double>();
             foreach (Tile tile in tiling.Tiles) {
                 int patchId = patchIds[tile];
-                if (patchId == -1) continue;
+                if (patchId == TilingUtility.UNMARKED) continue;
                 if (!patchAreas.ContainsKey(patchId))
                     patchAreas[patchId] = 0;
                 patchAreas[patchId] += tile.Area;
             }
 
-            var input = new ReplacementAffinity.Input {
+            return new ReplacementAffinity.Input {
                 boundaryProximity = TilingUtility.DistanceTransform(tiling,
                     tile => tile.GetNeighbors().Any(neighbor =>
                         flags[neighbor].IsWater || biomes[neighbor] != biome),
@@ -75,8 +75,6 @@ namespace Riverheim.World.Biomes
                 patchIds = patchIds,
                 patchRadii = patchAreas.ToDictionary(pair => pair.Key, pair => Rmath.Sqrt(pair.Value))
             };
-
-            return input;
         }
 
         private Dictionary<Biome, TileData<InertFloat>> ComputeScores(Dictionary<Biome, List<Biome>> replacementMap,
@@ -127,7 +125,7 @@ namespace Riverheim.World.Biomes
 
             public double Get(Tile tile) {
                 return baseAffinity.Get(tile)
-                       + boundaryProximityCurve.Eval((double) input.boundaryProximity[tile])
+                       + boundaryProximityCurve.Eval(input.boundaryProximity[tile])
                        + patchRadiusCurve.Eval(input.patchRadii[input.patchIds[tile]]);
             }
 

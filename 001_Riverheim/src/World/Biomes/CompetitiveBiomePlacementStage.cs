@@ -110,7 +110,7 @@ namespace Riverheim.World.Biomes
                     tile => tile.GetNeighbors().Any(neighbor => result[neighbor] == biome),
                     tile => freeTiles.Contains(tile));
                 foreach (Tile tile in freeTiles.Unordered()) {
-                    double distance = (double) distanceTransform[tile];
+                    double distance = distanceTransform[tile];
                     if (distance >= double.MaxValue) continue;
                     if (expansions.ContainsKey(tile.Id)) {
                         if (distance >= expansions[tile.Id].Item2) continue;
@@ -133,10 +133,10 @@ namespace Riverheim.World.Biomes
                     double bestScore = double.MinValue;
                     foreach (Biome biome in scores.Keys) {
                         InertFloat score = scores[biome][tile];
-                        if (neighbors.Contains(biome)) score = (InertFloat) ((double) score * (1 + config.overfillNeighborBonus));
-                        if ((double) score > bestScore) {
+                        if (neighbors.Contains(biome)) score = score * (1 + config.overfillNeighborBonus);
+                        if (score > bestScore) {
                             bestBiome = biome;
-                            bestScore = (double) score;
+                            bestScore = score;
                         }
                     }
                     neighbors.Clear();

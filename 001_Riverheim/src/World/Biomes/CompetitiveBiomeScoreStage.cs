@@ -13,7 +13,7 @@ namespace Riverheim.World.Biomes
 {
 
 
-[Producer("Biomes/CompetitivePlacement/Scores", "Biomes/CompetitivePlacement/Origins")]
+[Producer(SCORES, ORIGINS)]
 [Fork("Region")]
 public class CompetitiveBiomeScoreStage :
     IGeneratorStage<(Dictionary<Biome, TileData<InertFloat>> scores, Dictionary<Biome, TileList> origins)>

@@ -10,7 +10,7 @@ namespace Riverheim.World.Biomes
 {
 
 
-[Producer("Biomes/ConditionalPlacement")]
+[Producer(OUTPUT)]
 [Fork("Region")]
 public class ConditionalBiomePlacementStage : IGeneratorStage<TileData<Biome>>
 {

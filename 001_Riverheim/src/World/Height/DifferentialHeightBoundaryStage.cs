@@ -53,16 +53,16 @@ public class DifferentialHeightBoundaryStage : IGeneratorStage<TileData<InertFlo
 			{
 				// Rivers
 				if (!config.river.IsEmpty && rivers[tile].IsRiver())
-					result[tile] = (InertFloat)Math.Min(result[tile], Rmath.Remap(basins[tile].width, config.river));
+					result[tile] = Math.Min(result[tile], Rmath.Remap(basins[tile].width, config.river));
 
 				// Starting Area
 				if (config.startingArea > 0)
 					if (tile.Center.Length < commonConfig.startingAreaRadius)
-						result[tile] = (InertFloat)Math.Min(result[tile], config.startingArea);
+						result[tile] = Math.Min(result[tile], config.startingArea);
 
 				// Faults
 				if (config.fault > 0 && artifacts[tile].isFault)
-					result[tile] = (InertFloat)Math.Min(result[tile], config.fault);
+					result[tile] = Math.Min(result[tile], config.fault);
 			}
 
 			if (flags[tile].IsCoast)
@@ -95,7 +95,7 @@ public class DifferentialHeightBoundaryStage : IGeneratorStage<TileData<InertFlo
 
 				// Math.Min combines the coastal limit with any land limits already set on this
 				// tile.
-				result[tile] = (InertFloat)Math.Min(result[tile], coastLimit);
+				result[tile] = Math.Min(result[tile], coastLimit);
 			}
 		}
 

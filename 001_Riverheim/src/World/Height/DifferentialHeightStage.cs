@@ -74,7 +74,7 @@ public class DifferentialHeightStage : IGeneratorStage<TileData<InertFloat>>
 			// Tiles pop in increasing distance order, so the first pop fixes the final value; this
 			// needs every incline to be non-negative, which Incline guarantees by clamping.
 			var start = frontier.Pop(out double startDistance);
-			result[start] = (InertFloat)startDistance;
+			result[start] = startDistance;
 			visit.Add(start);
 
 			foreach (var end in start.GetNeighbors())

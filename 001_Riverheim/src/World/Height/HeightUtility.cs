@@ -25,9 +25,7 @@ public static class HeightUtility {
   public static Rfloat2 InclineVector (Rfloat2 v1, double h1, Rfloat2 v2, double h2) {
 
     var disp = v2-v1;
-    var mod = (h2-h1) * disp / disp.SqrLength;
-
-    return mod;
+    return (h2-h1) * disp / disp.SqrLength;
   }
 
   public static Roughness ComputeRoughness (this Tile tile, TileData<InertFloat> heights) {
@@ -60,7 +58,7 @@ public static class HeightUtility {
 
     ret.variance = Rmath.Sqrt(variance/weightSum);
     ret.gradient = gradient;
-    ret.laplacian = laplacian/(double) weightSum;
+    ret.laplacian = laplacian/weightSum;
 
     return ret;
   }

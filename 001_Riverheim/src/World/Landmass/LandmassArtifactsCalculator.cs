@@ -32,7 +32,7 @@ namespace Riverheim.World.Landmass
 
         public TileData<LandmassArtifacts> Compute()
         {
-            return (TileData<LandmassArtifacts>) tiling.CreateData(tile => new LandmassArtifacts
+            return tiling.CreateData(tile => new LandmassArtifacts
             {
                 isBasin = basins.Contains(tile),
                 isFault = tile.GetNeighbors().Any(neighbor =>

@@ -60,7 +60,7 @@ public class LandmassPartitionMerger : IGeneratorStage<TileData> {
 				mergedPartitions[tile] = id;
 			}
 		}
-		return (TileData) mergedPartitions;
+		return mergedPartitions;
 	}
 
 	private Dictionary<int, PartitionInfo> ComputePartitionInfos() {

@@ -36,8 +36,8 @@ namespace Riverheim.World.Landmass
 
         private TileData<int> GetPartitionsByWatershed(TileList localMaxima)
         {
-            // -1 equals OCEAN and marks unclaimed tiles.
-            var partitions = tiling.CreateData(-1);
+            // OCEAN marks unclaimed tiles.
+            var partitions = tiling.CreateData(OCEAN);
             var queue = new TileHeap(tiling, HeapType.Max);
             for (var i = 0; i < localMaxima.Count; i++)
             {

@@ -55,7 +55,7 @@ public static class LandmassUtility {
 		);
 
 		foreach (var tile in tiling.Tiles) {
-			if ((double) tile.Data(distanceTransform) >= (1 + variance * noise.Sample(tile.Center)) * threshold) continue;
+			if (tile.Data(distanceTransform) >= (1 + variance * noise.Sample(tile.Center)) * threshold) continue;
 			tile.Data(land) = false;
 		}
 	}
@@ -81,7 +81,7 @@ public static class LandmassUtility {
 			else notOpen.Add(tile);
 		}
 		if (tiling.Count > 0 && openQueue.Count == 0)
-			Riverheim.Util.Debug.Logger.LogError("landmass doesn't contain any ocean at bounds!");
+			Logger.LogError("landmass doesn't contain any ocean at bounds!");
 
 		while (openQueue.Count > 0) {
 			var tile = openQueue.Dequeue();

@@ -60,7 +60,7 @@ public class LayerPainter {
 	private TileHeap MakeAvailableTiles(Layer layer) {
 		// Min heap based on noise data (i.e. lower noise value -> higher chance of being expanded)
 		var heap = new TileHeap(layer.tiling, HeapType.Min);
-		var availableTiles = AvailableTileSet(layer.lod, layer.tiling, (TileData) layer.landmassIds);
+		var availableTiles = AvailableTileSet(layer.lod, layer.tiling, layer.landmassIds);
 		foreach (var tile in availableTiles.Unordered()) {
 			heap.AddOrUpdate(tile, layer.orderingRandom.Single(tile.Id).Value);
 		}

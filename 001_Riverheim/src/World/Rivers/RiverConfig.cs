@@ -2,37 +2,39 @@
  * Gathers the regional settings of each river stage into one composite record, one RegionalConfig
  * per stage's config type.
  */
+using Riverheim.Pipeline;
+
 namespace Riverheim.World.Rivers {
     [System.Serializable]
-    [Riverheim.Pipeline.CompositeConfig]
+    [CompositeConfig]
     public record RiverConfig {
         /// <summary>
         /// Its type matches the PrecipitationConfig that PrecipitationStage reads as its lane
         /// config.
         /// </summary>
-        public RegionalConfig<Riverheim.World.Rivers.PrecipitationConfig> precipitation;
+        public RegionalConfig<PrecipitationConfig> precipitation;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverOriginFinder.Config> origins;
+        public RegionalConfig<RiverOriginFinder.Config> origins;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverFillStage.Config> floodfill;
+        public RegionalConfig<RiverFillStage.Config> floodfill;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverWidthConfig> width;
+        public RegionalConfig<RiverWidthConfig> width;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverPruneStage.Config> prune;
+        public RegionalConfig<RiverPruneStage.Config> prune;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverCuriosityConfig> curiosities;
+        public RegionalConfig<RiverCuriosityConfig> curiosities;
 
         /// <summary>
         /// The Config type of ChannelStage, whose width field sets channel width, and a width of
         /// zero or less gives no channels.
         /// </summary>
-        public RegionalConfig<Riverheim.World.Rivers.ChannelStage.Config> channels;
+        public RegionalConfig<ChannelStage.Config> channels;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverPolylineIndexBuilder.Config> polylineIndex;
+        public RegionalConfig<RiverPolylineIndexBuilder.Config> polylineIndex;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverMeanderer.Config> meander;
+        public RegionalConfig<RiverMeanderer.Config> meander;
 
-        public RegionalConfig<Riverheim.World.Rivers.RiverSplineBuilder.Config> splines;
+        public RegionalConfig<RiverSplineBuilder.Config> splines;
     }
 
     [System.Serializable]

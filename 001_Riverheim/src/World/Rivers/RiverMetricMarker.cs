@@ -83,7 +83,7 @@ namespace Riverheim.World.Rivers
                 metrics[tile].strahlerNumber =
                     ComputeStrahlerNumber(upstreamNumbers);
                 metrics[tile].catchment = tileCatchment;
-                metrics[tile].width = (InertFloat) RiverWidth(RiverBasinTileUtility.Discharge(metrics[tile]));
+                metrics[tile].width = RiverWidth(RiverBasinTileUtility.Discharge(metrics[tile]));
                 metrics[tile].flowDirection =
                     TilingUtility.DirectionTo(tile, riverFill[tile].outlet);
             }

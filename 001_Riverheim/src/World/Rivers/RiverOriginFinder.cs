@@ -66,7 +66,7 @@ namespace Riverheim.World.Rivers
             {
                 if (heap.Count == 0)
                 {
-                    Riverheim.Util.Debug.Logger.LogError(
+                    Logger.LogError(
                         $"Not enough coast to place {riverCount} river origins, " +
                         $"stopped abruptly at {origins.Count}!");
                     break;

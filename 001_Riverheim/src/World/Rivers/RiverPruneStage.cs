@@ -137,7 +137,7 @@ namespace Riverheim.World.Rivers
                     continue;
                 }
                 
-                maxCatchment = (double)inlet.Data(this.basins).catchment;
+                maxCatchment = inlet.Data(this.basins).catchment;
                 maxTileId = id;
             }
 

@@ -76,7 +76,7 @@ namespace Riverheim.World.Splats
 
                     // For example, a tile at height 100 with minHeightDiff 5 is rejected by a
                     // neighbor at 96 and accepted with one at 95.
-                    if (tile.GetNeighbors().Any(neighbor => (double)neighbor.Data(heights) > (double)tile.Data(heights) - cfg.minHeightDiff))
+                    if (tile.GetNeighbors().Any(neighbor => neighbor.Data(heights) > tile.Data(heights) - cfg.minHeightDiff))
                         continue;
 
                     // The tile is claimed only after every other test, so rejected tiles stay free
@@ -131,16 +131,16 @@ namespace Riverheim.World.Splats
             // at least one neighbor below neighborHeight and must not be claimed already.
             foreach (Tile tile in tiling.Tiles)
             {
-                if ((double)tile.Data(heights) < config.coastalCliffs.minHeight)
+                if (tile.Data(heights) < config.coastalCliffs.minHeight)
                     continue;
 
-                if ((double)tile.Data(heights) > config.coastalCliffs.maxHeight)
+                if (tile.Data(heights) > config.coastalCliffs.maxHeight)
                     continue;
 
                 if (spawnNoise.Sample(tile.Center) > config.coastalCliffs.spawnRate)
                     continue;
 
-                if (tile.GetNeighbors().All(neighbor => (double)neighbor.Data(heights) >= config.coastalCliffs.neighborHeight))
+                if (tile.GetNeighbors().All(neighbor => neighbor.Data(heights) >= config.coastalCliffs.neighborHeight))
                     continue;
 
                 // Tiles are claimed as soon as they become candidates, so they stay occupied even
@@ -161,13 +161,11 @@ namespace Riverheim.World.Splats
                 }
             }
 
-            foreach ((Tile, Tile) pair in pairs)
+            foreach ((Tile a, Tile b) in pairs)
             {
-                Tile a = pair.Item1;
-                Tile b = pair.Item2;
 
                 Rfloat2 pos = 0.5 * (a.Center + b.Center);
-                double height = 0.5 * ((double)a.Data(heights) + (double)b.Data(heights));
+                double height = 0.5 * (a.Data(heights) + b.Data(heights));
 
                 // Length and bulge draws are keyed by both tile ids, so each pair gets its own
                 // values; the base incline runs between the two tiles.
@@ -181,7 +179,7 @@ namespace Riverheim.World.Splats
                 // case.
                 if (commonNeighbors.Count == 2)
                 {
-                    switch (commonNeighbors.Count(neighbor => (double)neighbor.Data(heights) >= config.coastalCliffs.neighborHeight))
+                    switch (commonNeighbors.Count(neighbor => neighbor.Data(heights) >= config.coastalCliffs.neighborHeight))
                     {
                         // With both shared neighbors low, the incline across them is added, signed
                         // by which side of the a–b line they run toward. For example, a at (0,0)
@@ -194,8 +192,8 @@ namespace Riverheim.World.Splats
                         // With exactly one high neighbor, the incline from the pair midpoint
                         // toward that neighbor is clamped and then added.
                         case 1:
-                            Tile validNeighbor = commonNeighbors.First(neighbor => (double)neighbor.Data(heights) >= config.coastalCliffs.neighborHeight);
-                            incline += Clamp(HeightUtility.InclineVector(pos, height, validNeighbor.Center, (double) validNeighbor.Data(heights)),
+                            Tile validNeighbor = commonNeighbors.First(neighbor => neighbor.Data(heights) >= config.coastalCliffs.neighborHeight);
+                            incline += Clamp(HeightUtility.InclineVector(pos, height, validNeighbor.Center, validNeighbor.Data(heights)),
                                 config.coastalCliffs.gradientClamping);
                             break;
                         default:
@@ -237,7 +235,7 @@ namespace Riverheim.World.Splats
                 if (spawnNoise.Sample(tile.Center) > config.hills.spawnRate)
                     continue;
 
-                if (tile.GetNeighbors().Any(neighbor => (double)neighbor.Data(heights) > (double)tile.Data(heights) - config.hills.minHeightDiff))
+                if (tile.GetNeighbors().Any(neighbor => neighbor.Data(heights) > tile.Data(heights) - config.hills.minHeightDiff))
                     continue;
 
                 if (!occupied.Add(tile))

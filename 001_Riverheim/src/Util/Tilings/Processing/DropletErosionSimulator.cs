@@ -112,7 +112,7 @@ public class DropletErosionSimulator
             double maxSediment = config.sedimentCapacity * drop.water * drop.speed;
             if (drop.sediment > maxSediment)
             {
-                heights[tile] += Rmath.Min(drop.sediment - maxSediment, (double)until.Data(heights) - (double)tile.Data(heights));
+                heights[tile] += Rmath.Min(drop.sediment - maxSediment, until.Data(heights) - tile.Data(heights));
                 drop.sediment = maxSediment;
             }
 

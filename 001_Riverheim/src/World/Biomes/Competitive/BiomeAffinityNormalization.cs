@@ -41,7 +41,7 @@ public static class BiomeAffinityNormalization
                 var probabilities = ComputeProbabilities(weights, config.temperature);
 
                 foreach (var biome in biomeKeys)
-                    biomeMaps[biome][tile] = (InertFloat) (config.multiplier * probabilities[biome]);
+                    biomeMaps[biome][tile] = config.multiplier * probabilities[biome];
             }
 
         return biomeMaps.ToDictionary(kv => kv.Key, kv => (TileData<InertFloat>) kv.Value);

@@ -47,7 +47,7 @@ namespace Riverheim.World.Biomes.Competitive
                 totalScores[biome] = 0;
 
                 foreach (var tile in tileList)
-                    totalScores[biome] += (double)scores[biome][tile];
+                    totalScores[biome] += scores[biome][tile];
 
                 if (leftToPlace[biome] > 0)
                     heap.AddOrUpdate((short)biome, leftToPlace[biome] / totalScores[biome]);
@@ -85,7 +85,7 @@ namespace Riverheim.World.Biomes.Competitive
             // into.
             foreach (var biome in totalScores.Keys.ToArray())
             {
-                totalScores[biome] -= (double)scores[biome][tile];
+                totalScores[biome] -= scores[biome][tile];
 
                 // Only biomes still in the heap are re-ranked, so a biome whose quota is used up
                 // keeps losing score but is never added back.

@@ -79,11 +79,11 @@ namespace Riverheim.World.Biomes.Competitive
                                 // Each repeat contact adds the affinity scaled by
                                 // cohesionBonusMul, plus cohesionBonusAdd, with a floor of 0; old
                                 // 1.0, affinity 0.5, mul 2 and add 0.1 give 2.1.
-                                newWeight = Rmath.Max(0, oldWeight + (double)affinity[t] * config.cohesionBonusMul + config.cohesionBonusAdd);
+                                newWeight = Rmath.Max(0, oldWeight + affinity[t] * config.cohesionBonusMul + config.cohesionBonusAdd);
                             }
                             else
                             {
-                                newWeight = (double)affinity[t];
+                                newWeight = affinity[t];
                             }
 
                             // Vary tile affinity by patch size

@@ -124,8 +124,8 @@ namespace Riverheim.World.Height.Mountains {
                 // overstretch 0 and lies 1.5 units away (squared distance 2.25), the seed gets
                 // 1.5, and a tile 2 units beyond that seed gets 3.5.
                 mountainIds[tile] = closestId;
-                overstretch[tile] = (InertFloat)((double)overstretch[bestNeighbor] +
-                    Rmath.Sqrt(smallestDistance));
+                overstretch[tile] = overstretch[bestNeighbor] +
+                    Rmath.Sqrt(smallestDistance);
             }
 
             // What is left was never next to any grown tile: mountain tiles that no chain of
@@ -212,9 +212,9 @@ namespace Riverheim.World.Height.Mountains {
             // ComputeTraits creates an entry for every label except LOWLAND, including
             // FULLY_TRIMMED, so this lookup cannot miss; LOWLAND tiles score 0 and skip the
             // sigmoid.
-            return tiling.CreateData<InertFloat>((tile) => (InertFloat)(partitions[tile] != MountainPartitioningStage.LOWLAND
+            return tiling.CreateData<InertFloat>((tile) => partitions[tile] != MountainPartitioningStage.LOWLAND
                 ? Score(tile, partitions[tile], traits[partitions[tile]])
-                : 0.0));
+                : 0.0);
         }
 
         private double Score(Tile tile, int partitionId, PartitionTraits traits) {
@@ -267,7 +267,7 @@ namespace Riverheim.World.Height.Mountains {
                 partition.area += tile.Area;
                 // Span is the largest edge proximity found in the partition, not a geometric
                 // width.
-                partition.span = Rmath.Max(partition.span, (double)proximity[tile]);
+                partition.span = Rmath.Max(partition.span, proximity[tile]);
 
                 foreach (var neighbor in tile.GetNeighbors()) {
                     // Neighbour IDs go into a set, so a partition touching another along many

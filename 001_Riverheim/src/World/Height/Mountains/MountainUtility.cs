@@ -57,11 +57,11 @@ namespace Riverheim.World.Height.Mountains {
         public static double MountainRoughnessScore(HeightUtility.Roughness roughness, RoughnessScoreConfig config) {
             // With a positive flatnessScale, flatness is 1 at zero variance and decays
             // exponentially as variance grows.
-            var flatness = Rmath.Exp(-config.flatnessScale * (double)roughness.variance);
+            var flatness = Rmath.Exp(-config.flatnessScale * roughness.variance);
             // A negative Laplacian, as at a local peak, gives positive peakiness, and a positive
             // one gives negative; a zero Laplacian gives 0 whatever Saturation returns.
-            var peakiness = -Rmath.Sign((double)roughness.laplacian) * 
-                Functions.Saturation(Rmath.Abs((double)roughness.laplacian), config.peakinessMidpoint, config.peakinessStrength);
+            var peakiness = -Rmath.Sign(roughness.laplacian) * 
+                Functions.Saturation(Rmath.Abs(roughness.laplacian), config.peakinessMidpoint, config.peakinessStrength);
             // The saddle term is large only where the tile is rough (low flatness) yet has little
             // peakiness of either sign.
             var saddle = (1.0 - flatness) * (1.0 - Rmath.Abs(peakiness));

@@ -58,18 +58,18 @@ public static class GradientNoise {
        new Rfloat3(-0.850650808352040, -0.525731112119134,  0.000000000000000)
   };
 
-  private const short INLINE = 256;
+  private const System.Runtime.CompilerServices.MethodImplOptions INLINE = System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining;
 
   //=================================================================================
   //=== 2D NOISE ===================================================================
   //=================================================================================
 
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+  [System.Runtime.CompilerServices.MethodImpl(INLINE)]
   private static Rfloat2 Grad (uint hash) {
     return Gradients2D[hash & 0b1111];
   }
 
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+  [System.Runtime.CompilerServices.MethodImpl(INLINE)]
   private static double Grad (uint seed, int x, int y, double u, double v) {
     Rfloat2 g = Grad(HashTools.IntHash32(seed, x, y));
     return g.x * u + g.y * v;
@@ -91,7 +91,7 @@ public static class GradientNoise {
              );
   }
 
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+  [System.Runtime.CompilerServices.MethodImpl(INLINE)]
   private static Rfloat2 VGrad (uint seed, int x, int y, double u, double v) {
     uint hash = HashTools.IntHash32(seed, x, y);
     Rfloat2 g0 = Grad(hash);
@@ -115,7 +115,7 @@ public static class GradientNoise {
              );
   }
 
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+  [System.Runtime.CompilerServices.MethodImpl(INLINE)]
   private static double WiggledGrad (uint seed, int x, int y, double u, double v) {
     uint hash = HashTools.IntHash32(seed, x, y);
     Rfloat2 g00 = Gradients2D[hash & 0b1111];
@@ -145,7 +145,7 @@ public static class GradientNoise {
   //=== 3D NOISE ===================================================================
   //=================================================================================
 
-  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+  [System.Runtime.CompilerServices.MethodImpl(INLINE)]
   private static double Grad (uint seed, int x, int y, int z, double u, double v, double w) {
     Rfloat3 g = Gradients3D[HashTools.IntHash32(seed, x, y, z) & 0b11111];
     return g.x * u + g.y * v + g.z * w;
