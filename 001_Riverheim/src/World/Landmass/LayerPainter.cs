@@ -45,13 +45,13 @@ public class LayerPainter {
 			var varianceScalar = 1 + budgetVarianceRandom.Single(tile.Id).Range(-1, 1) * layerConfig.variance;
 			var budget = netBudget * layerConfig.greediness * varianceScalar;
 			if (budget <= 0) throw new InvalidOperationException("landmass budget is negative");
-			foreach (var neighbor in PaintLandmass(layer, tile, budget, heap).ConsistentOrdering()) {
-				neighbor.Data(layer.landmassIds) = currentLandmassId;
-				heap.Remove(neighbor);
-				foreach (var toRemove in neighbor.GetNeighbors()) {
+			foreach (var paintedTile in PaintLandmass(layer, tile, budget, heap).ConsistentOrdering()) {
+				paintedTile.Data(layer.landmassIds) = currentLandmassId;
+				heap.Remove(paintedTile);
+				foreach (var toRemove in paintedTile.GetNeighbors()) {
 					heap.Remove(toRemove);
 				}
-				netBudget -= neighbor.Area;
+				netBudget -= paintedTile.Area;
 			}
 			currentLandmassId++;
 		}

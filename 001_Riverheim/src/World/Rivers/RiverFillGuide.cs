@@ -51,7 +51,7 @@ namespace Riverheim.World.Rivers
             
             var configurations = candidates
                 .AllPairings()
-                .Select(inlet => MakeConfiguration(tile, inlet, outlet));
+                .Select(inlets => MakeConfiguration(tile, inlets, outlet));
                 
             return RandomSelect(configurations).inlets;
         }
