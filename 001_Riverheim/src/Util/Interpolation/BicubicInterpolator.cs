@@ -19,8 +19,7 @@ public class BicubicInterpolator {
   : this(range, resolution, PrepareData(range, resolution, signal), method) { }
 
   public BicubicInterpolator (Rfloat2 range, Rfloat2 resolution, float[,] data, Method method = Method.CatmullRom) {
-    Rfloat2 tval = range / resolution;
-    this.size = tval.CeilToInt() + Rint2.One;
+    this.size = (range / resolution).CeilToInt() + Rint2.One;
     scale = 1.0 / resolution;
     this.matrix = method switch {
       Method.CatmullRom => InterpolationTools.MatrixCatmullRom,
@@ -31,8 +30,7 @@ public class BicubicInterpolator {
   }
 
   public static float[,] PrepareData (Rfloat2 range, Rfloat2 resolution, Func<Rfloat2, double> signal) {
-    Rfloat2 tval = range / resolution;
-    Rint2 size = tval.CeilToInt() + Rint2.One;
+    Rint2 size = (range / resolution).CeilToInt() + Rint2.One;
     float[,] data = new float[2 * size.x + 1, 2 * size.y + 1];
 
     System.Threading.Tasks.Parallel.For(0, data.GetLength(1), j => {
